@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using GardaVia.PacsCmn;
+using GardaVia.PacsCmn.Attributes;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+namespace GardaVia.LnlOpenAccess
+{
+	/// <summary>
+	/// Newtonsoft converter for the listed types and their subclasses, driven by the per-class
+	/// field list cached in OAContext rather than by the CLR properties alone.
+	/// </summary>
+	public class OaJsonConverter : JsonConverter
+	{
+		private readonly Type[] _types;
+
+		internal List<string> FieldsToSerialize { get; set; }
+
+		public OAContext OaContext { get; set; }
+
+		public OaJsonConverter(OAContext context, params Type[] types)
+		{
+			this._types = types;
+			this.OaContext = context;
+		}
+        /// <summary>
+        /// Builds the object through its non-public constructor if needed and copies each JSON
+        /// property onto the matching CLR property by exact name.
+        /// </summary>
+        public override object ReadJson(JsonReader reader, Type type, object existingValue, JsonSerializer serializer)
+        {
+            AccessControlContext.log.Debug("JSON ReadJson(): Type Name=" + type.Name);
+            object obj = Activator.CreateInstance(type, true);
+            PropertyInfo[] properties = type.GetProperties();
+            // The indexer throws if the class has not been cached yet; unlike WriteJson, no
+            // caching is attempted here.
+            List<IFieldProperty> classPropertyList = OAContext.OaClassProperties[LnlClass.GetLnlClass(type)];
+            OpenAccessUserDefinedObject userDefinedObject = null;
+            if (obj is OpenAccessUserDefinedObject)
+            {
+                userDefinedObject = (OpenAccessUserDefinedObject)obj;
+                userDefinedObject.FieldProperties = classPropertyList;
+            }
+            JObject obj2 = JObject.Load(reader);
+            using (IEnumerator<JProperty> enumerator = obj2.Properties().GetEnumerator())
+            {
+                while (enumerator.MoveNext())
+                {
+                    JProperty jProp = enumerator.Current;
+                    if (jProp != null)
+                    {
+                        AccessControlContext.log.Debug($"JSON Deserialize(): jProp.Name={jProp.Name}, jProp.Value={jProp.Value}");
+                        PropertyInfo property = (from t in properties
+                                                 where t.Name == jProp.Name
+                                                 select t).FirstOrDefault<PropertyInfo>();
+                        try
+                        {
+                            if (property != null)
+                            {
+                                // Value-mapped properties arrive as a bare integer ID, so they are
+                                // wrapped rather than converted directly.
+                                if (property.PropertyType == typeof(OpenAccessValueMappedProperty))
+                                {
+                                    property.SetValue(obj, new OpenAccessValueMappedProperty
+                                    {
+                                        ID = jProp.Value.ToObject<int>()
+                                    }, null);
+                                    continue;
+                                }
+                                property.SetValue(obj, jProp.Value.ToObject(property.PropertyType), null);
+                                continue;
+                            }
+                            else if (userDefinedObject != null)
+                            {
+                                userDefinedObject.SetUserDefinedProperty(jProp.Name, jProp.Value, new bool?(true));
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            AccessControlContext.log.Error("Exception Occured", e);
+                        }
+                    }
+                }
+            }
+            return obj;
+        }
+        /// <summary>
+        /// Emits only fields known to the class property list, filtered by FieldsToSerialize when
+        /// that list is non-empty; any exception is logged and the writer may be left with nothing
+        /// written.
+        /// </summary>
+        public override void WriteJson(JsonWriter writer, object obj, JsonSerializer serializer)
+        {
+            try
+            {
+                JObject obj2 = new JObject();
+                Type type = obj.GetType();
+                PropertyInfo[] properties = type.GetProperties();
+                List<IFieldProperty> classPropertyList = new List<IFieldProperty>();
+                if (OAContext.OaClassProperties.ContainsKey(LnlClass.GetLnlClass(type)))
+                {
+                    classPropertyList = OAContext.OaClassProperties[LnlClass.GetLnlClass(type)];
+                }
+                else if (type != typeof(OpenAccessValueMappedProperty))
+                {
+                    this.OaContext.CacheClassProperties(type);
+                    if (OAContext.OaClassProperties.ContainsKey(LnlClass.GetLnlClass(type)))
+                    {
+                        classPropertyList = OAContext.OaClassProperties[LnlClass.GetLnlClass(type)];
+                    }
+                }
+                else
+                {
+                    classPropertyList = this.OaContext.GetClassProperties(((OpenAccessValueMappedProperty)obj).DropdownClassName);
+                }
+                foreach (IFieldProperty property in classPropertyList)
+                {
+                    // Null or empty FieldsToSerialize means every field; otherwise names match
+                    // case-insensitively.
+                    if (this.FieldsToSerialize == null || !this.FieldsToSerialize.Any<string>() || this.FieldsToSerialize.Any<string>((string f) => string.Equals(f, property.PropertyName, StringComparison.InvariantCultureIgnoreCase)))
+                    {
+                        object value = null;
+                        bool flag = false;
+                        try
+                        {
+                            PropertyInfo propertyInfo = (from x in properties
+                                                         where x.Name.Equals(property.PropertyName, StringComparison.InvariantCultureIgnoreCase)
+                                                         select x).FirstOrDefault<PropertyInfo>();
+                            // Read-only fields are never sent back to the server.
+                            if (propertyInfo != null && propertyInfo.CustomAttributes.Any<CustomAttributeData>((CustomAttributeData c) => c.AttributeType == typeof(ReadOnlyField)))
+                            {
+                                continue;
+                            }
+                            if (null != propertyInfo)
+                            {
+                                value = propertyInfo.GetValue(obj, null);
+                                flag = (propertyInfo.PropertyType == typeof(OpenAccessValueMappedProperty) || propertyInfo.PropertyType == typeof(IValueMappedProperty));
+                            }
+                            else
+                            {
+                                OpenAccessUserDefinedObject userDefinedObject = obj as OpenAccessUserDefinedObject;
+                                if (userDefinedObject == null)
+                                {
+                                    continue;
+                                }
+                                flag = userDefinedObject.IsPropertyDropdown(property.PropertyName);
+                                value = userDefinedObject.GetUserDefinedProperty(property.PropertyName);
+                            }
+                            if (value != null)
+                            {
+                                if (flag)
+                                {
+                                    // Dropdown values go out as their integer ID only.
+                                    obj2.Add(property.PropertyName, JToken.FromObject(((OpenAccessValueMappedProperty)value).ID));
+                                }
+                                else if (property.PropertyType.ToString() == "datetime (string)")
+                                {
+                                    // Date fields are re-emitted with a UTC offset, e.g.
+                                    // 2024-03-01T08:00:00+02:00; an unparseable value throws and
+                                    // only this field is skipped by the catch below.
+                                    if (DateTime.TryParse(value.ToString(), out DateTime date))
+                                    {
+                                        value = (date.ToString("yyyy-MM-ddTHH:mm:sszzz") ?? "");
+                                    }
+                                    else
+                                    {
+                                        throw new Exception("Error parsing '" + value.ToString() + "' to a DateTime");
+                                    }
+                                    obj2.Add(property.PropertyName, JToken.FromObject(value));
+                                }
+                                else
+                                {
+                                    obj2.Add(property.PropertyName, JToken.FromObject(value));
+                                }
+                            }
+                            else if (flag)
+                            {
+                                obj2.Add(property.PropertyName, 0);
+                            }
+                            else
+                            {
+                                obj2.Add(property.PropertyName, JValue.CreateNull());
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            AccessControlContext.log.Error($"JSON Serialize: prop.Name={property.PropertyName}, propVal={value}", e);
+                        }
+                    }
+                }
+                obj2.WriteTo(writer, Array.Empty<JsonConverter>());
+            }
+            catch (Exception e)
+            {
+                AccessControlContext.log.Error("Exception Occured.", e);
+            }
+        }
+        /// <summary>
+        /// Turns a value into a form usable as a JSON parameter: enums become ints, dates become
+        /// quoted JSON strings in UTC, mapped properties become their ID, and string dictionaries
+        /// become a JSON string.
+        /// </summary>
+        public object GetJSONCompliantValue(object paramValue)
+		{
+			if (paramValue == null)
+			{
+				return null;
+			}
+			object obj = paramValue;
+			Type type = paramValue.GetType();
+			if (type.IsEnum)
+			{
+				obj = Convert.ToInt32(paramValue);
+			}
+			else if (type == typeof(DateTime?))
+			{
+				DateTime? dateTime = (DateTime?)paramValue;
+				obj = ((dateTime != null) ? JsonConvert.SerializeObject(dateTime.Value, Formatting.None, new JsonSerializerSettings
+				{
+					DateTimeZoneHandling = DateTimeZoneHandling.Utc
+				}) : null);
+			}
+			else if (type == typeof(DateTime))
+			{
+				obj = JsonConvert.SerializeObject((DateTime)paramValue, Formatting.None, new JsonSerializerSettings
+				{
+					DateTimeZoneHandling = DateTimeZoneHandling.Utc
+				});
+			}
+			else if (type == typeof(OpenAccessValueMappedProperty))
+			{
+				obj = ((OpenAccessValueMappedProperty)paramValue).ID;
+			}
+			else if (type == typeof(Dictionary<string, string>))
+			{
+				obj = JsonConvert.SerializeObject((Dictionary<string, string>)paramValue);
+			}
+			return obj;
+		}
+
+		public override bool CanConvert(Type objectType)
+		{
+			// Matches the exact type or any subclass; interfaces listed in _types never match a
+			// class.
+			bool flag = _types.Any((Type t) => objectType.IsSubclassOf(t) || t == objectType);
+			return flag;
+		}
+	}
+}

@@ -1,0 +1,3 @@
+namespace GardaVia.LnlOpenAccess
+{
+}

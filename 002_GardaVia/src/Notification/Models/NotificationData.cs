@@ -1,0 +1,21 @@
+namespace GardaVia.Notification.Models
+{
+    using System.Collections.Generic;
+
+    public class NotificationData
+    {
+        public string ClientSystem { get; set; }
+        /// <summary>
+        /// Neither client system class fills this in, so it stays at the enum default unless a
+        /// caller sets it.
+        /// </summary>
+        public NotifySystemType SystemType { get; set; }
+        public NotificationStatus Status { get; set; }
+        public string? Message { get; set; }
+
+        /// <summary>
+        /// Holds each error message and its count since the client last came online.
+        /// </summary>
+        public Dictionary<string, int> Errors { get; set; } = new Dictionary<string, int>();
+    }
+}

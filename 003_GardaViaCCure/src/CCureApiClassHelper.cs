@@ -1,0 +1,31 @@
+using System;
+using System.Linq;
+using System.Reflection;
+
+namespace GardaVia.CCure
+{
+    internal static class CCureApiClassHelper
+    {
+        internal static Type GetPacsInterfaceImplementationType(Type interfaceType)
+        {
+            Assembly me = Assembly.GetExecutingAssembly();
+            Type[] asTypes = me.GetExportedTypes();
+
+            // Picks the first exported type of this assembly that can be assigned to the
+            // interface, which may be the interface itself if it comes first.
+            var asType = asTypes.FirstOrDefault(interfaceType.IsAssignableFrom);
+
+            // With no match, the interface type itself is returned, never null.
+            return asType ?? interfaceType;
+        }
+
+        internal static object[] GetCustomAttributes(Type objType, Type attribTybe = null)
+        {
+            // With no attribute type given the result is null rather than an empty array.
+            if (attribTybe == null)
+                return null;
+            else
+                return objType.GetCustomAttributes(attribTybe, false);
+        }
+    }
+}

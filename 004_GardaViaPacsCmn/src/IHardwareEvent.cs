@@ -1,0 +1,10 @@
+namespace GardaVia.PacsCmn
+{
+    /// <summary>
+    /// An event that reports communication status.
+    /// </summary>
+    public interface IHardwareEvent : IEvent
+    {
+        DeviceStatus CommunicationStatus { get; }
+    }
+}
