@@ -7,6 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 	/// <summary>
 	/// The kind of API operation that failed.
 	/// </summary>
-	public enum ApiFailedAction { ApiConnection, EventRegistration, EventPublication, EventNotification, Query }
+	public enum ApiFailedAction { ApiConnection, EventRegistration, EventPublication, EventNotification, Query, ApiMonitorCCure }
 
 }

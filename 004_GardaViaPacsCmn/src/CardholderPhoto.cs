@@ -22,7 +22,7 @@ namespace GardaVia.PacsCmn
 		string CardholderId { get; set; }
 		ImageTypes ImageType { get; set; }
 		byte[] ImageBytes { get; set; }
-		string Base64Image { get; set; }
+		string Base64Image { get; }
 		DateTime LastChanged { get; set; }
 	}
 }

@@ -24,7 +24,7 @@ namespace GardaVia.PacsCmn
         bool? IsActive { get; }
 
         IEnumerable<IBadge> Badges { get; set; }
-        IEnumerable<IAccessAssignment> AccessAssignments { get; set; }
+        IEnumerable<IAccessAssignment> AccessAssignments { get; }
 
         ICardholderPhoto PrimaryPhoto { get; set; }
 

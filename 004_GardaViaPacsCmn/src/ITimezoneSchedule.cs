@@ -12,7 +12,7 @@ namespace GardaVia.PacsCmn
 		string Name { get; set; }
 		DateTime StartTime { get; set; }
 		DateTime EndTime { get; set; }
-		List<DayOfWeek> Days { get; set; }
+		List<DayOfWeek> Days { get; }
 
 	}
 }

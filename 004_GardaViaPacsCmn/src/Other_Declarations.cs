@@ -44,7 +44,8 @@ namespace GardaVia.PacsCmn
 		Unknown = 2,
 		ServiceRestartInitiated = 3,
 		ServiceRestartComplete = 4,
-		ServiceRestartFailed = 5
+		ServiceRestartFailed = 5,
+		Restoring = 6
 
 	}
 
@@ -100,6 +101,8 @@ namespace GardaVia.PacsCmn
 		PacsSystemConfiguration = 21,
 		PacsPanelDownload = 22,
 		OverrideEnded = 99,
+		ReaderTimezoneMonitorService = 10,
+		Function = 11,
 		Unknown = 0
 	}
 }

@@ -25,12 +25,10 @@ namespace GardaVia.PacsCmn
         public AccessControlContext Context { get; set; }
         public string Query { get; set; }
 
-        /// <summary>
-        /// The arguments are not stored, so derived constructors must set Context and Query
-        /// themselves.
-        /// </summary>
         public PacsHardwareEventQuery(AccessControlContext context, string query)
         {
+            Context = context;
+            Query = query;
         }
 
         public abstract void StartListen();

@@ -37,13 +37,9 @@ namespace GardaVia.PacsCmn
         #region Constructor overrides
 
 
-        /// <summary>
-        /// The config is stored in the private field only, so the protected Config property stays
-        /// null until a derived class sets it.
-        /// </summary>
         public PacsMonitor(AccessControlContext context, ApiMonitoringConfigElement config)
         {
-            _config = config;
+            Config = _config = config;
             _context = context; 
 
         }

@@ -1,4 +1,3 @@
-using GardaVia.SoftwareWatchdog.Models;
 using System;
 using System.Configuration;
 

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
 
-namespace GardaVia.Flurl
+namespace GardaVia.FlurlCommon
 {
 	public static class FlurlExceptionLogger
 	{

@@ -1,12 +1,13 @@
 using Flurl;
 using Newtonsoft.Json;
+using NullValueHandling = Flurl.NullValueHandling;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-namespace GardaVia.Flurl
+namespace GardaVia.FlurlCommon
 {
 	public static class FlurlExtensions
 	{

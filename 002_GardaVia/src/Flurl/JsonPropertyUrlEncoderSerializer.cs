@@ -1,10 +1,11 @@
 using Flurl;
 using Flurl.Http.Configuration;
 using Newtonsoft.Json;
+using NullValueHandling = Flurl.NullValueHandling;
 using System;
 using System.Linq;
 
-namespace GardaVia.Flurl
+namespace GardaVia.FlurlCommon
 {
 	/// <summary>
 	/// One-way serialiser producing a form-encoded body from property values.

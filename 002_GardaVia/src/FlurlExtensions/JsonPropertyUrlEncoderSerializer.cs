@@ -1,6 +1,7 @@
 using Flurl;
 using Flurl.Http.Configuration;
 using Newtonsoft.Json;
+using NullValueHandling = Flurl.NullValueHandling;
 using System;
 using System.Linq;
 

@@ -1,5 +1,6 @@
 using Flurl;
 using Newtonsoft.Json;
+using NullValueHandling = Flurl.NullValueHandling;
 using System;
 using System.Collections;
 using System.Collections.Generic;

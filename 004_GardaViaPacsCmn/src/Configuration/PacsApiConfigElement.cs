@@ -1,5 +1,4 @@
 using System.Configuration;
-using GardaVia.GardaVia.Configuration;
 
 namespace GardaVia.PacsCmn.Configuration
 {

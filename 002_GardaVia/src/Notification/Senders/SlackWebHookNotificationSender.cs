@@ -93,7 +93,7 @@ namespace GardaVia.Notification.Senders
             }
             catch (FlurlHttpException ex)
             {
-                await GardaVia.Flurl.FlurlExceptionLogger.LogException(ex, "Slack WebHook", _log).ConfigureAwait(false);
+                await GardaVia.FlurlCommon.FlurlExceptionLogger.LogException(ex, "Slack WebHook", _log).ConfigureAwait(false);
             }
             
         }

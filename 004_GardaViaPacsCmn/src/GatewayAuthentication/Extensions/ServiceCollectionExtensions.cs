@@ -10,7 +10,7 @@ namespace GardaVia.PacsCmn.GatewayAuthentication.Extensions
     /// </summary>
     public static class ServiceCollectionExtensions
     {
-        public static IServiceCollection AddApiGeeProvider(IServiceCollection services)
+        public static IServiceCollection AddApiGeeProvider(this IServiceCollection services)
         {
             return services.AddSingleton<IGatewayAuthenticationProvider, ApigeeProvider>();
         }

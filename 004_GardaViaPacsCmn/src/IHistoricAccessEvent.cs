@@ -1,0 +1,9 @@
+namespace GardaVia.PacsCmn
+{
+    /// <summary>
+    /// An access event read back from the system's history.
+    /// </summary>
+    public interface IHistoricAccessEvent : IAccessEvent
+    {
+    }
+}
