@@ -115,6 +115,9 @@ namespace GardaVia.Notification
                 throw new NotificationClientAlreadyExistsException(clientName);
             }
 
+            // As in Initialize: the shared senders are added, and the checker takes the client name.
+            clientConfig.NotificationSenders.AddRange(_config.NotificationSenders.Where(sender => !clientConfig.NotificationSenders.Contains(sender)).ToList());
+            clientConfig.ConnectionCheckerConfig.ConnectionName = clientName;
             _clients.TryAdd(clientName,
                 new NotifyingClientSystem(clientName,
                                           clientConfig,

@@ -114,6 +114,7 @@ namespace GardaVia.Notification
             return new NotificationData
             {
                 ClientSystem = Name,
+                SystemType = ClientType,
                 Errors = GetMessages(),
                 Status = CurrentStatus
             };

@@ -5,10 +5,6 @@ namespace GardaVia.Notification.Models
     public class NotificationData
     {
         public string ClientSystem { get; set; }
-        /// <summary>
-        /// Neither client system class fills this in, so it stays at the enum default unless a
-        /// caller sets it.
-        /// </summary>
         public NotifySystemType SystemType { get; set; }
         public NotificationStatus Status { get; set; }
         public string? Message { get; set; }

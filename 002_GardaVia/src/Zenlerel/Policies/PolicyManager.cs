@@ -39,12 +39,12 @@ namespace Zenlerel.Policies
         /// Retries Flurl calls only when a status code is one of the transient ones; calls with no
         /// response, like refused connections, are not retried here.
         /// </summary>
-        public static AsyncRetryPolicy GetDefaultAsyncFlurlPolicy(DefaultPolicyConfig config = null)
+        public static AsyncRetryPolicy GetDefaultAsyncFlurlPolicy(GardaVia.Configuration.DefaultPolicyConfig config = null)
         {
             // A null config falls back to three retries with base-3 waits.
             if (config == null)
             {
-                config = new DefaultPolicyConfig();
+                config = new GardaVia.Configuration.DefaultPolicyConfig();
             }
 
             AsyncRetryPolicy policy;
@@ -137,11 +137,11 @@ namespace Zenlerel.Policies
             49919,
             49920
         };
-        public static AsyncRetryPolicy GetDefaultDatabaseRetryPolicy(DefaultPolicyConfig config = null)
+        public static AsyncRetryPolicy GetDefaultDatabaseRetryPolicy(GardaVia.Configuration.DefaultPolicyConfig config = null)
         {
             if (config == null)
             {
-                config = new DefaultPolicyConfig();
+                config = new GardaVia.Configuration.DefaultPolicyConfig();
             }
             AsyncRetryPolicy policy;
 
