@@ -128,7 +128,7 @@ namespace GardaVia.CCure
             return;
         }
 
-        public List<IFieldProperty> FieldProperties { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public List<PacsCmn.IFieldProperty> FieldProperties { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
 
         //UserDefinedFields property        
         [JsonExtensionData]

@@ -483,7 +483,7 @@ namespace GardaVia.CCure
                 ReaderModeChangeEvent args = new ReaderModeChangeEvent();
                 args.Reader = obj.Reader;
                 args.Time = obj.UtcTime;
-                args.ReaderMode = args.ReaderMode;
+                args.ReaderMode = obj.ReaderMode;
                 // Subscribers run on the thread pool, so a slow handler does not hold up the
                 // listener delivering the next event. An exception thrown by a subscriber is
                 // awaited here and is logged by the catch below.

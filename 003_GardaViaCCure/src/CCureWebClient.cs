@@ -19,6 +19,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Timers;
+using NullValueHandling = Flurl.NullValueHandling;
 
 namespace GardaVia.CCure
 {
@@ -221,8 +222,8 @@ namespace GardaVia.CCure
         /// <summary>
         /// Posts LoginRequest, stores the returned SessionId and Token, and starts the keepalive
         /// timer. A successful call always returns true. Every failure throws, so callers that test
-        /// the result never see false. isAutoLogin only stops the console message for the
-        /// AggregateException path.
+        /// the result never see false. isAutoLogin only stops the console message for an error
+        /// status from the server.
         /// </summary>
         internal async Task<bool> Login(bool isAutoLogin = false)
         {
@@ -261,10 +262,10 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (AggregateException aex) when (aex.InnerException != null && aex.InnerException.GetType() == typeof(Flurl.Http.FlurlHttpException))
+            catch (Exception aex) when (GetHttpError(aex) != null)
             {
                 log.Error("Error received in web request.", aex);
-                var fex = aex.InnerException as Flurl.Http.FlurlHttpException;
+                var fex = GetHttpError(aex);
 
                 // Strip the token from the exception message to prevent logging it (prevents token sniffing)
                 RemoveTokenFromException(fex);
@@ -295,8 +296,8 @@ namespace GardaVia.CCure
 
         /// <summary>
         /// Returns true without a request when there is no session. Otherwise the session values
-        /// are cleared on both "logged out" answers and on an unrecognised answer. A 401 wrapped in
-        /// an AggregateException counts as already logged out and keeps the values. The finally
+        /// are cleared on both "logged out" answers and on an unrecognised answer. A 401 counts as
+        /// already logged out and keeps the values. The finally
         /// block stops the keepalive timer on every path that reaches the request, including
         /// exceptions.
         /// </summary>
@@ -345,8 +346,7 @@ namespace GardaVia.CCure
                 return false;
 
             }
-            catch (AggregateException aex) when (aex.InnerException != null && aex.InnerException.GetType() == typeof(Flurl.Http.FlurlHttpException)
-                && (aex.InnerException as Flurl.Http.FlurlHttpException).Call.Response.StatusCode == (int)HttpStatusCode.Unauthorized)
+            catch (Exception aex) when (GetHttpError(aex)?.StatusCode == (int)HttpStatusCode.Unauthorized)
             {
                 log.Debug("Unauthorized on logout - not logged in.");
                 return true;
@@ -405,10 +405,10 @@ namespace GardaVia.CCure
 
 
             }
-            catch (Exception ex) when (ex.InnerException != null && ex.InnerException.GetType() == typeof(Flurl.Http.FlurlHttpException))
+            catch (Exception ex) when (GetHttpError(ex) != null)
             {
                 log.Error("Error received in web request.", ex);
-                var fex = ex.InnerException as Flurl.Http.FlurlHttpException;
+                var fex = GetHttpError(ex);
 
                 // Strip the token from the exception message to prevent logging it (prevents token sniffing)
                 RemoveTokenFromException(fex);
@@ -470,10 +470,10 @@ namespace GardaVia.CCure
                 return response;
 
             }
-            catch (Exception ex) when (ex.InnerException != null && ex.InnerException.GetType() == typeof(Flurl.Http.FlurlHttpException))
+            catch (Exception ex) when (GetHttpError(ex) != null)
             {
                 log.Error("Error received in web request.", ex);
-                var fex = ex.InnerException as Flurl.Http.FlurlHttpException;
+                var fex = GetHttpError(ex);
 
                 // Strip the token from the exception message to prevent logging it (prevents token sniffing)
                 RemoveTokenFromException(fex);
@@ -503,22 +503,23 @@ namespace GardaVia.CCure
         }
 
         /// <summary>
-        /// Persists inObj to Objects/Persist as JSON and returns true on any success status. A 401
-        /// caught directly leads to one Login and a retry with isRetry = true. That first catch
-        /// does not test isRetry, so a 401 on the retry logs in and calls Post again with no limit.
+        /// Posts inObj's form data (GetFormData) to the endpoint its RestApiCommand names, with its
+        /// GetQueryParams in the query (Objects/Persist when it names none), and returns true on
+        /// any success status. A 401 leads to one Login and a retry with isRetry = true; a 401 on
+        /// the retry is thrown.
         /// </summary>
         internal async Task<bool> Post<T>(T inObj, bool isRetry = false) where T : ICCurePostableObject
         {
-            var req = _baseUrl.AppendPathSegment("Objects/Persist")
+            var req = _baseUrl.AppendPathSegment(RestApiCommandAttribute.GetAttribute(typeof(T))?.BaseUrl ?? "Objects/Persist")
+                    .SetQueryParams(inObj.GetQueryParams())
                     .WithHeader("session-id", SessionId)
                     .SetQueryParam("token", SessionToken, NullValueHandling.Ignore);
 
             var poco = inObj.GetPropertyValuePairs();
 
             // These name/value pairs are only for the debug log. Values named in
-            // _sensitivePropertyNames are masked there, but the poco sent below is not masked. A
-            // property whose value is null throws NullReferenceException from ToString before the
-            // request is made.
+            // _sensitivePropertyNames are masked there, but the form data sent below is not masked.
+            // A null value is logged, and sent, as an empty string.
             var fieldValues = poco.PropertyValProperties
                     .Select(p => new KeyValuePair<string, string>(p.GetPropertyName(), p.GetValue(inObj).ToString()))
                     .ToList();
@@ -531,7 +532,7 @@ namespace GardaVia.CCure
 
                 log.Debug(string.Format("Calling POST to {0} with {1}", GetLoggedUrl(req.Url), string.Join("~", fieldValues.Select(f => "[" + f.Key + "] = [" + (_sensitivePropertyNames.Contains(f.Key, StringComparer.OrdinalIgnoreCase) ? "*****" : f.Value) + "]"))));
                 timer.Start();
-                var respString = await req.PostJsonAsync(poco).ReceiveString();
+                var respString = await req.PostAsync(new FormUrlEncodedContent(inObj.GetFormData())).ReceiveString();
                 timer.Stop();
 
                 log.Debug(string.Format("Response recieved from request {0}, url: [{1}], [{2}]", reqID, GetLoggedUrl(req.Url), timer.Elapsed));
@@ -540,7 +541,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -595,27 +596,28 @@ namespace GardaVia.CCure
         // Allows using an object and posting with the json notation instead of form url-encoded. Needed since we switched to CcureTypeAttribute from using inheritance 
         internal async Task<bool> PostWithJson<T>(T inObj, bool isRetry = false) where T : ICCurePostableObject
         {
-            var req = _baseUrl.AppendPathSegment("Objects/Persist")
+            // A request class names its own endpoint and query; a CCureType object goes to Objects/Persist.
+            var commandAttribute = RestApiCommandAttribute.GetAttribute(typeof(T));
+            var req = _baseUrl.AppendPathSegment(commandAttribute?.BaseUrl ?? "Objects/Persist")
+                    .SetQueryParams(inObj.GetQueryParams())
                     .WithHeader("session-id", SessionId)
                     .SetQueryParam("token", SessionToken, NullValueHandling.Ignore)
                     .WithHeader("content-type", "application/json")
                     .WithHeader("accept", "application/json");
 
             // If we got here with an unsupported object then could be logic error
-            if (CCureTypeAttribute.GetAttribute(typeof(T)) is CCureTypeAttribute attrib)
+            var attrib = CCureTypeAttribute.GetAttribute(typeof(T));
+            if (attrib == null && commandAttribute == null)
             {
-            }
-            else
-            {
-                throw new InvalidOperationException("Cannot create instance of an object without a CCureType Attribute. Type: " + typeof(T).Name);
+                throw new InvalidOperationException("Cannot post an object without a CCureType or RestApiCommand Attribute. Type: " + typeof(T).Name);
             }
 
 
             // Add attribs to poco
             var poco = inObj.GetPropertyValuePairs();
             // Persist needs the server type name; without it the object's kind cannot be resolved
-            // from the JSON.
-            poco.TypeName = attrib.Name;
+            // from the JSON. Request classes have none and send only their fields.
+            poco.TypeName = attrib?.Name;
 
             try
             {
@@ -635,7 +637,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -708,27 +710,28 @@ namespace GardaVia.CCure
         }
 
         // Same as PostWithJson, except this will return the result object as T (C-Cure will return the posted object typically with
-        // recalculated attributes etc.
+        // recalculated attributes etc.), or, when T's RestApiCommand names a ReturnType, as a List of that type.
         public async Task<object> PostWithReturn<T>(T inObj, bool isRetry = false) where T : ICCurePostableObject
         {
-            var req = _baseUrl.AppendPathSegment("Objects/Persist")
+            // A request class names its own endpoint and query; a CCureType object goes to Objects/Persist.
+            var commandAttribute = RestApiCommandAttribute.GetAttribute(typeof(T));
+            var req = _baseUrl.AppendPathSegment(commandAttribute?.BaseUrl ?? "Objects/Persist")
+                    .SetQueryParams(inObj.GetQueryParams())
                     .WithHeader("session-id", SessionId)
                     .SetQueryParam("token", SessionToken, NullValueHandling.Ignore)
                     .WithHeader("content-type", "application/json")
                     .WithHeader("accept", "application/json");
 
             // If we got here with an unsupported object then could be logic error
-            if (CCureTypeAttribute.GetAttribute(typeof(T)) is CCureTypeAttribute attrib)
+            var attrib = CCureTypeAttribute.GetAttribute(typeof(T));
+            if (attrib == null && commandAttribute == null)
             {
-            }
-            else
-            {
-                throw new InvalidOperationException("Cannot create instance of an object without a CCureType Attribute. Type: " + typeof(T).Name);
+                throw new InvalidOperationException("Cannot post an object without a CCureType or RestApiCommand Attribute. Type: " + typeof(T).Name);
             }
 
             // Add attribs to poco
             var poco = inObj.GetPropertyValuePairs();
-            poco.TypeName = attrib.Name;
+            poco.TypeName = attrib?.Name;
 
             try
             {
@@ -747,10 +750,10 @@ namespace GardaVia.CCure
                 log.Debug(string.Format("Response recieved from request {0}, url: [{1}], [{2}]", reqID, GetLoggedUrl(req.Url), timer.Elapsed));
                 log.Trace(string.Format("Response from request {0} [{1}]: {2}", reqID, GetLoggedUrl(req.Url), respString));
 
-                return GenericClassConverter.ConvertJsonToClass(typeof(T), respString);
+                return GenericClassConverter.ConvertJsonToClass(commandAttribute?.ReturnType != null ? typeof(List<>).MakeGenericType(commandAttribute.ReturnType) : typeof(T), respString);
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -803,7 +806,7 @@ namespace GardaVia.CCure
 
         /// <summary>
         /// Creates an object through form-encoded fields and returns the new ObjectID parsed from
-        /// the text response. The direct-401 catch retries without checking isRetry, as in Post.
+        /// the text response. A 401 is retried once after a Login, as in Post.
         /// </summary>
         internal async Task<int> Post<T>(List<KeyValuePair<string, string>> fieldValues, bool isRetry = false)
         {
@@ -879,7 +882,7 @@ namespace GardaVia.CCure
                 throw new Exception("Unexpected value as object ID. Expected Int32, got [" + objectId + "]");
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -975,7 +978,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -1072,7 +1075,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -1121,7 +1124,7 @@ namespace GardaVia.CCure
 
         /// <summary>
         /// Adds a child object of childType inside the parent object. The parent type is sent as
-        /// typeof(T).Name, the C# class name, not a CCureType attribute name. Names and values must
+        /// T's CCureType name (the C# class name when T has none). Names and values must
         /// have equal counts because the server pairs them by position. All form fields, values
         /// included, are logged unmasked.
         /// </summary>
@@ -1145,7 +1148,7 @@ namespace GardaVia.CCure
 
             // Build form body 
             var formData = new List<KeyValuePair<string, string>>();
-            formData.Add(new KeyValuePair<string, string>("ParentObjectType", typeof(T).Name));
+            formData.Add(new KeyValuePair<string, string>("ParentObjectType", CCureTypeAttribute.GetAttribute(typeof(T))?.Name ?? typeof(T).Name));
             formData.Add(new KeyValuePair<string, string>("ParentObjectId", parentObjectId.ToString()));
             formData.Add(new KeyValuePair<string, string>("ChildType", childAttribute.Name));
             foreach(var propName in childPropertyNames)
@@ -1186,7 +1189,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -1241,6 +1244,17 @@ namespace GardaVia.CCure
 
 
 
+
+        /// <summary>
+        /// The FlurlHttpException for an error status, whether thrown directly (as an awaited call
+        /// throws it) or wrapped in another exception; null for anything else, including a call that
+        /// got no response, which is left to travel unchanged.
+        /// </summary>
+        private static Flurl.Http.FlurlHttpException GetHttpError(Exception ex)
+        {
+            var fex = (ex as Flurl.Http.FlurlHttpException ?? ex.InnerException) as Flurl.Http.FlurlHttpException;
+            return fex != null && fex.GetType() == typeof(Flurl.Http.FlurlHttpException) && fex.StatusCode != null ? fex : null;
+        }
 
         /// <summary>
         /// Returns a copy with the "token" query parameter removed, so the caller's request URL

@@ -3,7 +3,6 @@ using GardaVia.Attributes;
 using Flurl;
 using System;
 using System.Collections.Generic;
-using GardaVia.Http;
 using GardaVia.PacsCmn;
 
 namespace GardaVia.CCure

@@ -281,12 +281,12 @@ namespace GardaVia.CCure
                                                                                                                 pc.ClearanceID == Convert.ToInt32(accessAssignment.AccessLevelId)).FirstOrDefault();
 
             if (existingCardAssignment == null)
-                throw new InvalidOperationException("Access Level ID " + accessAssignment.AccessLevelId + " is not assigned to Person with ID " + accessAssignment.CardholderInternalId);
+                throw new InvalidOperationException("Access Level ID " + accessAssignment.AccessLevelId + " is not assigned to Person with ID " + PersonnelID);
 
 
             UnassignAccessRequest request = new UnassignAccessRequest()
             {
-                PersonnelId = Convert.ToInt32(accessAssignment.CardholderInternalId),
+                PersonnelId = PersonnelID,
                 AssignmentId = existingCardAssignment.ObjectID
 
             };

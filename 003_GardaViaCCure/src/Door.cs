@@ -1,6 +1,5 @@
 using GardaVia.Attributes;
 using GardaVia.PacsCmn;
-using GardaVia.PacsCmn.Schedules;
 using Flurl;
 using Flurl.Http;
 using log4net;
@@ -16,7 +15,7 @@ namespace GardaVia.CCure
 {
     [CCureType("SoftwareHouse.NextGen.Common.SecurityObjects.Door")]
     [RestApiCommand(BaseUrl = "Objects/GetAllWithCriteria", HttpVerb = "GET")]
-    public class Door : CCureBaseObject, IDoor
+    public class Door : CCureBaseObject, IDoor, IReader
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private string _panelId;
@@ -81,7 +80,7 @@ namespace GardaVia.CCure
             {
                 // A fresh query runs on every read; the result is never cached.
                 return new List<IReader>(
-                    AccessControlContext.Instance.ExecuteQuery<Reader>(r => r.ObjectID == InReaderID.Value || r.ObjectID == OutReaderID.Value).ToList()
+                    AccessControlContext.Instance.ExecuteQuery<Reader>(r => r.ObjectID == InReaderID || r.ObjectID == OutReaderID).ToList()
                     );
             }
         }
@@ -208,13 +207,13 @@ namespace GardaVia.CCure
         }
 
         /// <summary>
-        /// Every mode other than Unlock sends LockDoor. Priority defaults to 75; 125 applies only
+        /// Every mode other than Unlocked sends LockDoor. Priority defaults to 75; 125 applies only
         /// when null is passed explicitly.
         /// </summary>
         public Task SetReaderModeAsync(DoorAccessModes mode, DateTime? startTime = null, DateTime? endTime = null, int? priority = 75)
         {
             string cmdName = $"{CCureActions.NameSpace}.UnLockDoor";
-            if (mode != DoorAccessModes.Unlock)
+            if (mode != DoorAccessModes.Unlocked)
             {
                 cmdName = $"{CCureActions.NameSpace}.LockDoor";
             }

@@ -44,7 +44,7 @@ namespace GardaVia.CCure
 
 
         /// <summary>
-        /// PropertyNames[] and Propertyvalues[] are matched by position. Every optional name added
+        /// PropertyNames[] and PropertyValues[] are matched by position. Every optional name added
         /// here needs its value added in the same order further down, or every value after it is
         /// paired with the wrong name.
         /// </summary>
@@ -66,21 +66,21 @@ namespace GardaVia.CCure
                 arr.Add(new KeyValuePair<string, string>("PropertyNames[]", "EndTime"));
             }
             arr.Add(new KeyValuePair<string, string>("PropertyNames[]", "Instructions"));
-            arr.Add(new KeyValuePair<string, string>("Propertyvalues[]", TargetType));
-            arr.Add(new KeyValuePair<string, string>("Propertyvalues[]", TargetID));
-            arr.Add(new KeyValuePair<string, string>("Propertyvalues[]", Priority.ToString()));
+            arr.Add(new KeyValuePair<string, string>("PropertyValues[]", TargetType));
+            arr.Add(new KeyValuePair<string, string>("PropertyValues[]", TargetID));
+            arr.Add(new KeyValuePair<string, string>("PropertyValues[]", Priority.ToString()));
 
             if (StartTime.HasValue)
             {
                 // The date is written month first with a 24-hour clock, for example 03/07/2024
                 // 14:05:00. It uses the current culture's date separator, not the time zone.
-                arr.Add(new KeyValuePair<string, string>("Propertyvalues[]", StartTime.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+                arr.Add(new KeyValuePair<string, string>("PropertyValues[]", StartTime.Value.ToString("MM/dd/yyyy HH:mm:ss")));
             }
             if (EndTime.HasValue)
             {
-                arr.Add(new KeyValuePair<string, string>("Propertyvalues[]", EndTime.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+                arr.Add(new KeyValuePair<string, string>("PropertyValues[]", EndTime.Value.ToString("MM/dd/yyyy HH:mm:ss")));
             }
-            arr.Add(new KeyValuePair<string, string>("Propertyvalues[]", Instructions));
+            arr.Add(new KeyValuePair<string, string>("PropertyValues[]", Instructions));
             return arr;
         }
 

@@ -43,10 +43,10 @@ namespace GardaVia.CCure
         }
 
         /// <summary>
-        /// Hides the base Description; throws if the XML has no Message element. Setting it does
-        /// nothing.
+        /// Overrides the base Description, so IEvent.Description also gives the message text;
+        /// throws if the XML has no Message element. Setting it does nothing.
         /// </summary>
-        public string Description { get => XmlMessage.Message.Value; set { } }
+        public override string Description { get => XmlMessage.Message.Value; set { } }
         public string EventText { get => Description; set { } }
 
         public JournalGenericEvent() : base()

@@ -33,7 +33,7 @@ namespace GardaVia.CCure
         public String DeviceId { get; set; }
         public String PanelId { get; set; }
         public String SecondaryDeviceId { get; set; }
-        public String Description { get => this.Notification.MessageType.ToString(); set => throw new NotImplementedException(); }
+        public virtual String Description { get => this.Notification.MessageType.ToString(); set => throw new NotImplementedException(); }
         public String EventText { get => this.Description; set => throw new NotImplementedException(); }
         public DateTime Time
         {

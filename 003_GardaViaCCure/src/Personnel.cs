@@ -207,7 +207,7 @@ namespace GardaVia.CCure
             // the current UTC time.
             get => _photo != null || string.IsNullOrEmpty(PrimaryPortraitFullImage)
                 ? _photo
-                : _photo = new CardholderPhoto(InternalId, PrimaryPortraitFullImage, LastModifiedTime ?? DateTime.UtcNow);
+                : _photo = new CardholderPhoto(InternalId, PrimaryPortraitFullImage, LastModifiedTime ?? DateTime.UtcNow, ImageTypes.Photo);
             // A value that is not a CardholderPhoto is stored as null, so the next read rebuilds
             // the photo from PrimaryPortraitFullImage.
             set => _photo = value as CardholderPhoto;

@@ -100,9 +100,9 @@ namespace GardaVia.CCure
                 switch (XmlMessage.StateCode.Value)
                 {
                     case "CommunicationsFailure":
-                        return DeviceStatus.CommunicationFault;
+                        return DeviceStatus.Offline;
                     case "CommunicationsRestored":
-                        return DeviceStatus.CommunicationOk;
+                        return DeviceStatus.Online;
                     default:
                         return DeviceStatus.Unknown;
                 }

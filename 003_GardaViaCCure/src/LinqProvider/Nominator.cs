@@ -27,7 +27,7 @@ namespace GardaVia.CCure.LinqProvider
             return this.candidates;
         }
 
-        protected override Expression Visit(Expression expression)
+        public override Expression Visit(Expression expression)
         {
             if (expression != null)
             {

@@ -19,6 +19,7 @@ namespace StandIn
         public string[] Auto = new string[0];
         public string Event;                       // software event object type (Cardholder, Badge, ...), or null
         public JObject Spec = new JObject();       // property name → "type [key] [read] [req] [list:Lnl_X]"
+        public JObject Defaults = new JObject();   // values an added object gets for fields it leaves out
         public Dictionary<string, string> Aliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public List<JObject> Items = new List<JObject>();
 
@@ -66,6 +67,7 @@ namespace StandIn
                 t.Auto = d["auto"]?.ToObject<string[]>() ?? t.Auto;
                 t.Event = (string)d["event"];
                 t.Spec = (JObject)d["properties"] ?? t.Spec;
+                t.Defaults = (JObject)d["defaults"] ?? t.Defaults;
                 foreach (var a in ((JObject)d["aliases"])?.Properties() ?? Enumerable.Empty<JProperty>()) t.Aliases[a.Name] = (string)a.Value;
                 foreach (JObject o in (JArray)d["instances"] ?? new JArray()) t.Items.Add(o);
                 if (d["generate"] is JObject g)
@@ -113,7 +115,7 @@ namespace StandIn
                 if (list != null)
                 {
                     var pv = new JObject();
-                    foreach (var v in Type(list).Items) pv[(string)Type(list).Get(v, "ID") ?? (string)Type(list).Get(v, "Id")] = Type(list).Get(v, "Name");
+                    foreach (var v in Type(list).Items) pv[(string)Type(list).Get(v, "ID")] = Type(list).Get(v, "Name");
                     prop["possible_values"] = pv;
                 }
                 props.Add(prop);

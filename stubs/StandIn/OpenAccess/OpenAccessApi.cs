@@ -132,7 +132,6 @@ namespace StandIn
 
             // Types and instances
             Route(app, "GET", "type", 2, (h, b) => Schema(Type(Q(h, "type_name"))));
-            Route(app, "GET", "types", 2, (h, b) => List(_types.Keys.Select(k => (JToken)new JObject { ["type_name"] = k })));
             Route(app, "GET", "instances", 2, (h, b) =>
             {
                 var t = Type(Q(h, "type_name"));
@@ -187,7 +186,6 @@ namespace StandIn
             });
 
             // Partner values
-            Route(app, "GET", "partner_values", 2, (h, b) => _partnerValues ?? throw OaError.NotFound("There are no partner values"));
             Route(app, "POST", "partner_values", 2, (h, b) =>
             {
                 if (_partnerValues != null) throw OaError.Exists("Partner values already exist");
@@ -244,6 +242,7 @@ namespace StandIn
         private JObject Add(OaType t, JObject pvm)
         {
             var o = Clean(t, pvm);
+            foreach (var d in t.Defaults.Properties().Where(d => OaFilter.IsNull(t.Get(o, d.Name)))) o[d.Name] = d.Value.DeepClone();
             HandOutKeys(t, o);
             if (t.Keys.Length > 0 && t.Keys.All(k => !OaFilter.IsNull(t.Get(o, k))) && Find(t, o) != null)
                 throw OaError.Exists($"An object of type {t.Name} with {KeyText(t, o)} already exists");
