@@ -32,6 +32,18 @@ namespace GardaVia.LnlOpenAccess
         Pulse=9,
     }
 
+    /// <summary>
+    /// The multimedia object kinds of Lnl_MultimediaObject (Object/Type pairs); the common
+    /// ImageTypes of PacsCmn is a different list.
+    /// </summary>
+    public enum ImageTypes
+    {
+        HEADSHOT,
+        THUMBNAIL,
+        VISITOR,
+        UNDEFINED
+    }
+
     public enum AreaTypes
     {
         Other,

@@ -2,7 +2,6 @@ namespace GardaVia.LnlOpenAccess
 {
     using GardaVia.Attributes;
     using GardaVia.LnlOpenAccess.Attributes;
-    using GardaVia.LnlOpenAccess.Communications;
     using GardaVia.PacsCmn;
     using GardaVia.PacsCmn.Attributes;
     using Newtonsoft.Json;

@@ -135,7 +135,7 @@ namespace GardaVia.LnlOpenAccess
                 if (this._badges == null)
                 {
                     this._badges = new List<IBadge>();
-                    this._badges.AddRange(new OAQuery<Lnl_Badge>(OAContext.OaInstance).Where(b => b.PERSONID == this.ID).ToList());
+                    this._badges.AddRange(new OAQuery<Lnl_Badge>(OAContext.OaInstance).AsQueryable().Where(b => b.PERSONID == this.ID).ToList());
                 }
                 return this._badges;
             }
@@ -179,7 +179,7 @@ namespace GardaVia.LnlOpenAccess
                     {
                        // One query per badge key, so the number of round trips grows with the
                        // badge count.
-                       assignments = new OAQuery<Lnl_AccessLevelAssignment>(OAContext.OaInstance).Where(a => a.BadgeKey == bk).ToList();                        
+                       assignments = new OAQuery<Lnl_AccessLevelAssignment>(OAContext.OaInstance).AsQueryable().Where(a => a.BadgeKey == bk).ToList();                        
                        this._accessAssignments.AddRange(assignments);
                     }
 
@@ -191,13 +191,18 @@ namespace GardaVia.LnlOpenAccess
                             // Fills in the level name with one more query per assignment; First
                             // throws when no access level matches, and int.Parse throws on a
                             // non-numeric id.
-                            string name = new OAQuery<Lnl_AccessLevel>(OAContext.OaInstance).Where(a => a.AccessLevelId == int.Parse(access.AccessLevelId)).First().Name;
+                            string name = new OAQuery<Lnl_AccessLevel>(OAContext.OaInstance).AsQueryable().Where(a => a.AccessLevelId == int.Parse(access.AccessLevelId)).First().Name;
                             access.AccessLevelName = name;
                         }
                     }
                 }
 
                 return this._accessAssignments;
+            }
+            set
+            {
+                // Null makes the next read build the list again.
+                this._accessAssignments = value?.ToList();
             }
         }
 

@@ -1,6 +1,5 @@
 using GardaVia.PacsCmn;
 using GardaVia.PacsCmn.Attributes;
-using GardaVia.LnlOpenAccess.Utilities;
 using GardaVia.Attributes;
 using System;
 using System.Linq;
@@ -78,11 +77,11 @@ namespace GardaVia.LnlOpenAccess
             {
                 // Only type 4 with subtype 76 or 77 is a panel communication event.
                 if (EventTypeId == "4" && EventSubTypeId == "76")
-                    return DeviceStatus.FullyOnline; // Panel is fully online and able to fully communicate up to PACS server
+                    return DeviceStatus.Online; // Panel is fully online and able to fully communicate up to PACS server
                 else if (EventTypeId == "4" && EventSubTypeId == "77")
                     return DeviceStatus.Offline; // Panel has disconnected communication to PACS server 
                 else
-                    return DeviceStatus.Error; // No panel comm event was found
+                    return DeviceStatus.NonStatusRelated; // No panel comm event was found
             }
         }
 

@@ -138,6 +138,16 @@ namespace GardaVia.LnlOpenAccess
             }
         }
 
+        /// <summary>
+        /// The common image kind: HEADSHOT is Photo, THUMBNAIL is Thumbnail, any other is Other;
+        /// Thumbnail sets THUMBNAIL and any other value HEADSHOT.
+        /// </summary>
+        PacsCmn.ImageTypes ICardholderPhoto.ImageType
+        {
+            get { return ImageType == ImageTypes.HEADSHOT ? PacsCmn.ImageTypes.Photo : ImageType == ImageTypes.THUMBNAIL ? PacsCmn.ImageTypes.Thumbnail : PacsCmn.ImageTypes.Other; }
+            set { ImageType = value == PacsCmn.ImageTypes.Thumbnail ? ImageTypes.THUMBNAIL : ImageTypes.HEADSHOT; }
+        }
+
         public byte[] ImageBytes
         {
             get

@@ -1,4 +1,3 @@
-using GardaVia.LnlOpenAccess.Utilities;
 using GardaVia.PacsCmn;
 using GardaVia.PacsCmn.Attributes;
 using Flurl;

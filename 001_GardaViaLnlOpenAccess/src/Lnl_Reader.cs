@@ -17,7 +17,7 @@ namespace GardaVia.LnlOpenAccess
     /// </summary>
     [LnlClass(Name = "Lnl_Reader")]
     public class Lnl_Reader : OpenAccessBaseObject,
-        IReader
+        IReader, IDoor
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         /// <summary>
@@ -258,7 +258,7 @@ namespace GardaVia.LnlOpenAccess
 
             // The property map carries the key fields (PanelID and ReaderID) that identify this
             // reader on the remote side, so both must be set before any remote method call.
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             var request = new ExecuteMethodRequest()
             {
@@ -285,7 +285,7 @@ namespace GardaVia.LnlOpenAccess
         /// <returns></returns>
         public IDoorAccessMode GetAccessMode()
         {
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             var request = new ExecuteMethodRequest()
             {
@@ -309,7 +309,7 @@ namespace GardaVia.LnlOpenAccess
         /// <returns></returns>
         public async Task<IDoorAccessMode> GetAccessModeAsync()
         {
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             var request = new ExecuteMethodRequest()
             {
@@ -333,7 +333,7 @@ namespace GardaVia.LnlOpenAccess
         /// <returns></returns>
         public ReaderAccessMode GetReaderMode()
         {
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             var request = new ExecuteMethodRequest()
             {
@@ -374,7 +374,7 @@ namespace GardaVia.LnlOpenAccess
         /// </summary>
         public void OpenDoor()
         {
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             var request = new ExecuteMethodRequest()
             {
@@ -413,7 +413,7 @@ namespace GardaVia.LnlOpenAccess
         /// <param name="isEnabled">if set to <c>true</c> [is enabled].</param>
         public void SetBiometricVerifyMode(bool isEnabled)
         {
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             // The flag is sent as the text produced by bool.ToString, "True" or "False".
             paramMap.Add("Value",isEnabled.ToString());
@@ -433,7 +433,7 @@ namespace GardaVia.LnlOpenAccess
         /// <param name="isEnabled">if set to <c>true</c> [is enabled].</param>
         public void SetFirstCardUnlockMode(bool isEnabled)
         {
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             paramMap.Add("Value", isEnabled.ToString());
             var request = new ExecuteMethodRequest()
@@ -452,7 +452,7 @@ namespace GardaVia.LnlOpenAccess
         /// <param name="mode"></param>
         public void SetMode(ReaderAccessMode mode)
         {
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             // The mode goes out as its underlying integer in text form, for example an enum value
             // of 2 is sent as "2".
@@ -473,7 +473,7 @@ namespace GardaVia.LnlOpenAccess
         /// <param name="mode"></param>
         public Task SetModeAsync(ReaderAccessMode mode)
         {
-            var valueMap = this.OaKeyFieldMapper.CreatePropertyMap(this);
+            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
             var paramMap = new Dictionary<string, object>();
             paramMap.Add("Mode", Convert.ToInt32(mode).ToString());
             var request = new ExecuteMethodRequest()

@@ -1,4 +1,3 @@
-using GardaVia.LnlOpenAccess.Utilities;
 using GardaVia.PacsCmn;
 using GardaVia.PacsCmn.Attributes;
 using System;
@@ -18,11 +17,11 @@ namespace GardaVia.LnlOpenAccess
             get
             {
                 if (this.EventTypeId == "4" && this.EventSubTypeId == "76")
-                    return DeviceStatus.FullyOnline; // Panel is fully online and able to fully communicate up to PACS server
+                    return DeviceStatus.Online; // Panel is fully online and able to fully communicate up to PACS server
                 else if (this.EventTypeId == "4" && this.EventSubTypeId == "77")
                     return DeviceStatus.Offline; // Panel has disconnected communication to PACS server 
                 else
-                    return DeviceStatus.Changed; // No panel comm event was found
+                    return DeviceStatus.NonStatusRelated; // No panel comm event was found
             }
         }
 

@@ -31,6 +31,10 @@ namespace GardaVia.LnlOpenAccess
 		public static string EVENTS = "event_subscriptions";
 		public static string EVENTBRIDGE = "eventbridge";
 		public static string EVENTSUBSCRIPTIONS = "event_subscriptions";
+		/// <summary>
+		/// One subscription; {0} is its id.
+		/// </summary>
+		public static string EVENTS_FORMAT = "event_subscriptions/{0}";
 		public static string LOGGEDEVENTS = "logged_events";
 		public static string LOGGEDEVENTSQUEUE = "queue/@@queue?version=1.0&queue=true";
 		public static string PRINTREQUEST = "print_request";

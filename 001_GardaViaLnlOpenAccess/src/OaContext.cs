@@ -1,6 +1,5 @@
 using Zenlerel.Policies;
 using GardaVia.Configuration;
-using GardaVia.LnlCommon;
 using GardaVia.LnlOpenAccess.ZenlerelModels;
 using GardaVia.LnlOpenAccess.Exceptions;
 using GardaVia.LnlOpenAccess.Extensions;
@@ -27,7 +26,9 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Version = GardaVia.LnlOpenAccess.ObjectModel.Version;
+using Version = GardaVia.LnlOpenAccess.Version;
+using DefaultPolicyConfig = GardaVia.Configuration.DefaultPolicyConfig;
+using NullValueHandling = Newtonsoft.Json.NullValueHandling;
 
 namespace GardaVia.LnlOpenAccess
 {
@@ -647,7 +648,7 @@ namespace GardaVia.LnlOpenAccess
                     .SetQueryParam("filter", filter)
                     .SetQueryParam("page_number", page_number)
                     .SetQueryParam("page_size", page_size)
-                    .SetQueryParam("orderby", orderBy)
+                    .SetQueryParam("order_by", orderBy)
                     .SetQueryParam("queue", false);
 
                 var json = await WebClient.Get(url);
@@ -1264,14 +1265,22 @@ namespace GardaVia.LnlOpenAccess
         {
             if (typeof(T) == typeof(IAccessEvent) || typeof(T) == typeof(Lnl_AccessEvent))
             {
-                // The filter passed in is ignored. Access event queries always use the fixed
-                // cardholder and device filter.
-                return new OaHardwareEventQuery<T>(this, "cardholder_key gt 0 and device_id ne 0");
+                // Access event queries always use the fixed cardholder and device filter; a filter
+                // passed in is added to it.
+                return new OaHardwareEventQuery<T>(this, string.IsNullOrEmpty(filter) ? "cardholder_key gt 0 and device_id ne 0" : $"cardholder_key gt 0 and device_id ne 0 and ({filter})");
             }
             else
             {
                 throw new NotSupportedException($"Event queries are not supported for type {typeof(T).Name}.");
             }
+        }
+
+        /// <summary>
+        /// The event filter that every hardware event subscription carries.
+        /// </summary>
+        public string GetBaseEventQueryString()
+        {
+            return "business_event_class eq 'hardware_event'";
         }
 
         /// <summary>
@@ -1914,6 +1923,8 @@ namespace GardaVia.LnlOpenAccess
             }
 
 
+            // A monitor from an earlier start is stopped, so only one raises mode changes.
+            _readerTzMonitorWorker?.Stop();
             _readerTzMonitorWorker = new OaReaderTzModeMonitor(pollingMinutes,
                     DBConnectionString,
                     ModeChangeMonitoredReaders);

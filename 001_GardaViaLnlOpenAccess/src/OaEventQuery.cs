@@ -7,13 +7,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
 using Flurl;
-using GardaVia.LnlCommon;
 using GardaVia.LnlOpenAccess.Extensions;
 using Polly;
 using Polly.Retry;
 using System.Diagnostics;
 using GardaVia.LnlOpenAccess.MessageSecurity;
-using GardaVia.LnlOpenAccess.Utilities;
 
 
 namespace GardaVia.LnlOpenAccess
@@ -67,7 +65,7 @@ namespace GardaVia.LnlOpenAccess
         public bool StopRequested { get; private set; }
         private bool _reconnecting = false;
         // * Constructor
-        public OaEventQuery(OAContext context, string filter, bool isDurable, bool useConnectionHeartbeat = true)
+        public OaEventQuery(OAContext context, string filter, bool isDurable = false, bool useConnectionHeartbeat = true)
         {
             log.Info($"New Event Query Filter:[{filter}] Durable: [{isDurable}] ConnectionHeartbeat [{ useConnectionHeartbeat}]");
 
@@ -348,7 +346,7 @@ namespace GardaVia.LnlOpenAccess
 
         private void ModifySubscription(OaConnectionInfo connInfo)
         {
-            _webEventBridgeProxy.Invoke<EventSubscription>("ModifySubscription", connInfo, _subscription);
+            _webEventBridgeProxy.Invoke<EventSubscription>("ModifySubscription", connInfo, _subscription).GetAwaiter().GetResult();
             _subscriptionStarted = true;
             log.Info($"[{ListenerName}] Subscription to message bus modified successfully. Subscription details:{_subscription}");
         }
@@ -472,6 +470,8 @@ namespace GardaVia.LnlOpenAccess
 
             var webResponseString = await _context.WebClient.Get(url);
             webResponseString = (webResponseString is "" || webResponseString.Contains("no object")) ? null : webResponseString;
+            if (webResponseString == null)
+                return null;
 
             var response = OaDeserializer.Parse<EventSubscription>(webResponseString);
             if (response.item_list is null)

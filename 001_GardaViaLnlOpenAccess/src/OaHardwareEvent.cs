@@ -1,7 +1,6 @@
 using GardaVia.LnlOpenAccess.Attributes;
 using GardaVia.PacsCmn;
 using GardaVia.PacsCmn.Attributes;
-using GardaVia.PacsCmn.Extensions;
 using System;
 using System.Collections.Generic;
 
@@ -304,8 +303,8 @@ namespace GardaVia.LnlOpenAccess
         {
             get
             {
-                // Always reports normal, whatever the event holds.
-                return DeviceStatus.STATUS_NORMAL;
+                // Reports no status, whatever the event holds.
+                return DeviceStatus.NonStatusRelated;
             }
         }
 

@@ -109,7 +109,7 @@ namespace GardaVia.LnlOpenAccess
 						ReaderModeChangeEvent rmce = new ReaderModeChangeEvent
 						{
 							Reader = new Lnl_Reader { ReaderID = rtz.ReaderId.ToString(), PanelID = rtz.PanelId.ToString(), Name = rtz.ReaderName },
-							ReaderMode = rtz.Mode,
+							ReaderMode = new ReaderMode { AccessMode = rtz.Mode }.DoorMode,
 							ReaderModeChangeReason = new ReaderModeChangeReason
 							{
 								Initiator = ReaderModeChangeInitiator.Function,

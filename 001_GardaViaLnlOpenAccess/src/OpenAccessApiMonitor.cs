@@ -178,7 +178,7 @@ namespace GardaVia.LnlOpenAccess
 			switch (Config.MonitoringType)
 			{
 				case PacsMonitoringOptions.HardwareEvents:
-				case PacsMonitoringOptions.HardwareAndSoftwareEvents:
+				case PacsMonitoringOptions.HardwareSoftwareEvents:
 					taskList.Add(Task.Run(() => CheckHardwareListener()));
 					break;
 				case PacsMonitoringOptions.SoftwareEvents:
@@ -208,7 +208,7 @@ namespace GardaVia.LnlOpenAccess
 				_notification.OfflineDetails.Add(new ApiStatusChangeDetails()
 				{
 					InnerException = ex,
-					FailedAction = ApiFailedAction.Connect,
+					FailedAction = ApiFailedAction.ApiConnection,
 					ServiceName = string.Empty
 
 				});
@@ -238,7 +238,7 @@ namespace GardaVia.LnlOpenAccess
 				_notification.OfflineDetails.Add(new ApiStatusChangeDetails()
 				{
 					InnerException = ex,
-					FailedAction = ApiFailedAction.Connect,
+					FailedAction = ApiFailedAction.ApiConnection,
 					ServiceName = string.Empty
 
 				});
@@ -297,7 +297,7 @@ namespace GardaVia.LnlOpenAccess
 				var description = new EventQueryTranslator<OaHardwareEvent>(expression).Translate();
 				// Existing events are skipped, so only a heartbeat sent after subscribing can
 				// count.
-				_pacsMonitorQry = new OaEventQuery<OaHardwareEvent>(_context, properties: description, showExistingEvents: false);
+				_pacsMonitorQry = new OaEventQuery<OaHardwareEvent>(_context, description, isDurable: false);
 				_pacsMonitorQry.LogDebugAllEventProperties = false;
 				_pacsMonitorQry.OnBusinessEventReceived += PacsMonitorQry_HardwareEventReceived;
 				try
@@ -310,7 +310,7 @@ namespace GardaVia.LnlOpenAccess
 					_notification.Status = PacsApiStatus.Offline;
 					_notification.OfflineDetails.Add(new ApiStatusChangeDetails()
 					{
-						FailedAction = ApiFailedAction.RegisterForHardwareEvents,
+						FailedAction = ApiFailedAction.EventRegistration,
 						InnerException = ex
 					});
 					return;
@@ -339,7 +339,7 @@ namespace GardaVia.LnlOpenAccess
 				_notification.Status = PacsApiStatus.Offline;
 				_notification.OfflineDetails.Add(new ApiStatusChangeDetails()
 				{
-					FailedAction = ApiFailedAction.SendHardwareEvent,
+					FailedAction = ApiFailedAction.EventPublication,
 					InnerException = ex
 				});
 
@@ -376,7 +376,7 @@ namespace GardaVia.LnlOpenAccess
 				_notification.Status = PacsApiStatus.Offline;
 				_notification.OfflineDetails.Add(new ApiStatusChangeDetails()
 				{
-					FailedAction = ApiFailedAction.RehceiveHardwareEventResponse
+					FailedAction = ApiFailedAction.EventNotification
 				});
 
 				try
@@ -418,7 +418,7 @@ namespace GardaVia.LnlOpenAccess
 				{
 					PacsApiStatusChangeNotification notification = new PacsApiStatusChangeNotification()
 					{
-						Status = PacsApiStatus.Restarting,
+						Status = PacsApiStatus.ServiceRestartInitiated,
 						FailureCount = _failureCount
 
 					};
@@ -438,7 +438,7 @@ namespace GardaVia.LnlOpenAccess
                         // resets the failure count anyway.
                         if (svcMan.RestartService(svcName))
 						{
-							notification.Status = PacsApiStatus.Restarted;
+							notification.Status = PacsApiStatus.ServiceRestartComplete;
 							await Task.Run(() => OnPacsApiStatusChange?.Invoke(notification));
 							//give monitor a second to process
 							await Task.Delay(TimeSpan.FromSeconds(1));
@@ -447,7 +447,7 @@ namespace GardaVia.LnlOpenAccess
                         }
 						else
 						{
-							notification.Status = PacsApiStatus.RestartFailed;
+							notification.Status = PacsApiStatus.ServiceRestartFailed;
 							await Task.Run(() => OnPacsApiStatusChange?.Invoke(notification));
 							await Task.Delay(TimeSpan.FromSeconds(1));
                             log.Error("Error restarting Service [" + svcName + "]");

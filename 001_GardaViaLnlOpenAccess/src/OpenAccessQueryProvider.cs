@@ -138,13 +138,13 @@ namespace GardaVia.LnlOpenAccess
                     case LinqReflectionHelpers.SequenceMethod.FirstPredicate:
                         {
                             // First throws on an empty sequence, matching the synchronous First.
-                            return (sequence, cancelationToken) => sequence.FirstAsync(cancelationToken);
+                            return (sequence, cancelationToken) => sequence.FirstAsync(cancelationToken).AsTask();
                         }
 
                     case LinqReflectionHelpers.SequenceMethod.FirstOrDefault:
                     case LinqReflectionHelpers.SequenceMethod.FirstOrDefaultPredicate:
                         {
-                            return (sequence, cancelationToken) => sequence.FirstOrDefaultAsync(cancelationToken);
+                            return (sequence, cancelationToken) => sequence.FirstOrDefaultAsync(cancelationToken).AsTask();
                         }
 
                     case LinqReflectionHelpers.SequenceMethod.Single:
@@ -152,14 +152,14 @@ namespace GardaVia.LnlOpenAccess
                         {
                             // Single and SinglePredicate map to SingleOrDefaultAsync, so an empty
                             // result gives default rather than throwing.
-                            return (sequence, cancelationToken) => sequence.SingleOrDefaultAsync(cancelationToken);
+                            return (sequence, cancelationToken) => sequence.SingleOrDefaultAsync(cancelationToken).AsTask();
                         }
                 }
             }
             
             // Any other or unrecognised root operator yields the first element, or default when
             // empty.
-            return (sequence, cancelationToken) => sequence.FirstOrDefaultAsync(cancelationToken);
+            return (sequence, cancelationToken) => sequence.FirstOrDefaultAsync(cancelationToken).AsTask();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Web;
-using GardaVia.LnlCommon;
 using GardaVia.PacsCmn;
 using GardaVia.PacsCmn.Attributes;
 using log4net;

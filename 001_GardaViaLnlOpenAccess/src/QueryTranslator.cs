@@ -423,7 +423,7 @@ namespace GardaVia.LnlOpenAccess
             return c;
         }
 
-        protected override Expression VisitMemberAccess(MemberExpression m)
+        protected override Expression VisitMember(MemberExpression m)
         {
             switch (m.Expression.NodeType)
             {

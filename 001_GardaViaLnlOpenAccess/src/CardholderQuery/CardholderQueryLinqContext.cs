@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using GardaVia.LnlOpenAccess.CardholderQuery.Models;
-using GardaVia.LnlOpenAccess.Cardholders;
 using GardaVia.PacsCmn.Attributes;
 using Dasync.Collections;
 using GardaVia.LnlOpenAccess;
@@ -171,12 +170,9 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
                         PageSize = baseOptions.PageSize,
                         ReturnSingle = baseOptions.ReturnSingle
                     };
-                    // Later pages query the instances endpoint by class name, not the cardholders
-                    // endpoint used for the first page.
-                    var cardHoldersUri = context.ApiAddress.AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.INSTANCES), false)
-                        .SetQueryParam("type_name", className);
-
-                    var queryUrl = cardHoldersUri.AddQueryOptions(pageOptions);
+                    // Later pages query the cardholders endpoint with the same cardholder options
+                    // as the first page.
+                    var queryUrl = GetQueryUri(context.ApiAddress, pageOptions, queryOptions);
                     var res = context.WebClient.Get(queryUrl).Result;
                     var parsedPage2 = genMethod.Invoke(null, new object[] {res});
                     var page2ItemList = resType.GetProperty("item_list").GetValue(parsedPage2);

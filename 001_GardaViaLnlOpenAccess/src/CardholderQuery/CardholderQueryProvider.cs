@@ -123,13 +123,13 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery {
         private static Func<IAsyncEnumerable<TResult>, CancellationToken, Task<TResult>> GetAsyncElementFunction<TResult>(Expression queryRoot) {
             if (LinqReflectionHelpers.TryGetSequenceMethod(queryRoot, true, out LinqReflectionHelpers.SequenceMethod sequenceMethod)) {
                 return sequenceMethod switch {
-                    LinqReflectionHelpers.SequenceMethod.First or LinqReflectionHelpers.SequenceMethod.Last => (sequence, cancellationToken) => sequence.FirstAsync(cancellationToken),
-                    LinqReflectionHelpers.SequenceMethod.FirstOrDefault or LinqReflectionHelpers.SequenceMethod.LastOrDefault => (sequence, cancellationToken) => sequence.FirstOrDefaultAsync(cancellationToken),
-                    LinqReflectionHelpers.SequenceMethod.SingleOrDefault or LinqReflectionHelpers.SequenceMethod.ElementAtOrDefault => (sequence, cancellationToken) => sequence.SingleOrDefaultAsync(cancellationToken),
-                    _ => (sequence, cancellationToken) => sequence.FirstOrDefaultAsync(cancellationToken),
+                    LinqReflectionHelpers.SequenceMethod.First or LinqReflectionHelpers.SequenceMethod.Last => (sequence, cancellationToken) => sequence.FirstAsync(cancellationToken).AsTask(),
+                    LinqReflectionHelpers.SequenceMethod.FirstOrDefault or LinqReflectionHelpers.SequenceMethod.LastOrDefault => (sequence, cancellationToken) => sequence.FirstOrDefaultAsync(cancellationToken).AsTask(),
+                    LinqReflectionHelpers.SequenceMethod.SingleOrDefault or LinqReflectionHelpers.SequenceMethod.ElementAtOrDefault => (sequence, cancellationToken) => sequence.SingleOrDefaultAsync(cancellationToken).AsTask(),
+                    _ => (sequence, cancellationToken) => sequence.FirstOrDefaultAsync(cancellationToken).AsTask(),
                 };
             } else {
-                return (sequence, cancellationToken) => sequence.FirstOrDefaultAsync(cancellationToken);
+                return (sequence, cancellationToken) => sequence.FirstOrDefaultAsync(cancellationToken).AsTask();
             }
         }
     }

@@ -30,7 +30,7 @@ namespace GardaVia.LnlOpenAccess.LinqProvider
             return this.candidates;
         }
 
-        protected override Expression Visit(Expression expression)
+        public override Expression Visit(Expression expression)
         {
             if (expression != null)
             {

@@ -23,7 +23,7 @@ namespace GardaVia.LnlOpenAccess.LinqProvider
             return this.Visit(exp);
         }
 
-        protected override Expression Visit(Expression exp)
+        public override Expression Visit(Expression exp)
         {
             if (exp == null)
             {

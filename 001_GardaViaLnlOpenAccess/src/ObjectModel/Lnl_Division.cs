@@ -1,8 +1,5 @@
-using GardaVia.ApiConnection;
-using GardaVia.Model;
 using GardaVia.PacsCmn.Attributes;
 using Newtonsoft.Json.Linq;
-using GardaVia.ApiConnection.Linking;
 
 namespace GardaVia.LnlOpenAccess.ObjectModel
 {

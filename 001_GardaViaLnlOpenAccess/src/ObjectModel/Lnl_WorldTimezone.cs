@@ -1,5 +1,4 @@
 using GardaVia.LnlOpenAccess.Attributes;
-using GardaVia.Model;
 using GardaVia.PacsCmn.Attributes;
 using Newtonsoft.Json.Linq;
 

@@ -12,6 +12,7 @@ using Polly.Wrap;
 
 using GardaVia.Configuration;
 using GardaVia.Exceptions;
+using DefaultPolicyConfig = GardaVia.Configuration.DefaultPolicyConfig;
 
 namespace GardaVia.LnlOpenAccess.Policies
 {
