@@ -2680,11 +2680,12 @@ namespace GardaVia.LnlOpenAccess
             return printItem;
         }
 
-        public async Task<PrintItem> GetPrintRequest(string printId)
+        public async Task<PrintItem> GetPrintRequest(int badgeKey, string printId)
         {
             var url = ApiAddress.AppendPathSegment("badge")
-            .AppendPathSegment(printId)
-            .AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.PRINTREQUEST));
+            .AppendPathSegment(badgeKey)
+            .AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.PRINTREQUEST))
+            .AppendPathSegment(printId);
 
             var respString = await WebClient.Get(url);
             PrintItem printItem = OaDeserializer.Parse<PrintItem>(respString).item_list.First();
@@ -2692,11 +2693,12 @@ namespace GardaVia.LnlOpenAccess
             return printItem;
         }
 
-        public Task<string> DeletePrintRequest(string printId)
+        public Task<string> DeletePrintRequest(int badgeKey, string printId)
         {
             var url = ApiAddress.AppendPathSegment("badge")
-                .AppendPathSegment(printId)
-                .AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.PRINTREQUEST));
+                .AppendPathSegment(badgeKey)
+                .AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.PRINTREQUEST))
+                .AppendPathSegment(printId);
 
             return WebClient.Delete(url, "");
         }

@@ -76,6 +76,8 @@ namespace GardaVia.LnlOpenAccess
 			// AllowNullReturn is set, otherwise First throws on an empty page.
 			if (!isEnumerable)
 			{
+				if (expression is MethodCallExpression call && call.Method.Name.StartsWith("Single"))
+					return queryOptions.AllowNullReturn ? (vals as IEnumerable<T>).SingleOrDefault() : (vals as IEnumerable<T>).Single();
 				if (queryOptions.AllowNullReturn)
 					return (vals as IEnumerable<T>).FirstOrDefault();
 				else

@@ -113,16 +113,17 @@ namespace GardaVia.LnlOpenAccess
                 return m;
             }
 
-            // Both First and FirstOrDefault come here. Only the source is visited; a predicate
-            // passed to First(x => ...) in Arguments[1] is ignored.
-            if (m.Method.DeclaringType == typeof(Queryable) && m.Method.Name.StartsWith("First"))
+            // First, FirstOrDefault, Single and SingleOrDefault come here. Only the source is
+            // visited; a predicate passed to First(x => ...) in Arguments[1] is ignored.
+            if (m.Method.DeclaringType == typeof(Queryable) && (m.Method.Name.StartsWith("First") || m.Method.Name.StartsWith("Single")))
             {
                 var lambda = StripQuotes(m.Arguments[0]);
-                _qOpts.PageSize = 1;
+                // Single reads two items, so that a second match can be reported.
+                _qOpts.PageSize = m.Method.Name.StartsWith("Single") ? 2 : 1;
                 _qOpts.ReturnSingle = true; //first and firstordefault causes a result of a single item and not an enumerable
-                // AllowNullReturn is true only for FirstOrDefault, so plain First with no match
+                // AllowNullReturn is true only for the OrDefault forms, so plain First with no match
                 // can be reported as an error.
-                _qOpts.AllowNullReturn = (m.Method.Name == "FirstOrDefault") ? true : false;
+                _qOpts.AllowNullReturn = m.Method.Name.EndsWith("OrDefault") ? true : false;
                 this.Visit(lambda);
                 return m;
             }
@@ -165,22 +166,26 @@ namespace GardaVia.LnlOpenAccess
                 this._currClause = CurrentClause.StartPage;
                 var lambda = StripQuotes(m.Arguments[1]);
                 this.Visit(lambda);
+                this._currClause = CurrentClause.None;
                 return base.VisitMethodCall(m);
             }
 
-            // Take's count becomes EndPage the same way. The clause is not reset afterwards; later
-            // constants are sent to EndPage until another operator changes it.
+            // Take's count becomes EndPage the same way. The clause is reset afterwards, so the
+            // counts met again while visiting the source are not taken as pages.
             if (m.Method.DeclaringType == typeof(Queryable) && m.Method.Name.Contains("Take"))
             {
                 this._currClause = CurrentClause.EndPage;
                 var lambda = StripQuotes(m.Arguments[1]);
                 this.Visit(lambda);
+                this._currClause = CurrentClause.None;
                 return base.VisitMethodCall(m);
             }
 
 
             // Only string.Contains counts; Enumerable.Contains on a list is not a string method
             // and is rejected at the end.
+            // The string methods occur only in a filter, so afterwards the clause goes back to
+            // Filter and the rest of the predicate is still written.
             if (m.Method.DeclaringType == typeof(string) && m.Method.Name == "Contains")
             {
                 _currClause = CurrentClause.Contains;
@@ -191,7 +196,7 @@ namespace GardaVia.LnlOpenAccess
                 // in the Contains method to produce the equivalent SQL)
                 lambda = StripQuotes(m.Arguments[0]);
                 this.Visit(lambda);
-                _currClause = CurrentClause.None;
+                _currClause = CurrentClause.Filter;
                 return m;
             }
 
@@ -205,7 +210,7 @@ namespace GardaVia.LnlOpenAccess
                 _currClause = CurrentClause.StartsWith;
                 lambda = StripQuotes(m.Arguments[0]);
                 this.Visit(lambda);
-                _currClause = CurrentClause.None;
+                _currClause = CurrentClause.Filter;
                 return m;
             }
 
@@ -218,7 +223,7 @@ namespace GardaVia.LnlOpenAccess
                 _currClause = CurrentClause.EndsWith;
                 lambda = StripQuotes(m.Arguments[0]);
                 this.Visit(lambda);
-                _currClause = CurrentClause.None;
+                _currClause = CurrentClause.Filter;
                 return m;
             }
 
@@ -270,10 +275,11 @@ namespace GardaVia.LnlOpenAccess
             switch (u.NodeType)
             {
                 case ExpressionType.Not:
-                    // NOT is written before its operand with no parentheses, so the effect of !(a
-                    // && b) depends on how the server groups it.
-                    this.Append(" NOT ");
+                    // NOT is written before its operand in parentheses, so !(a && b) negates the
+                    // whole group.
+                    this.Append(" NOT (");
                     this.Visit(u.Operand);
+                    this.Append(")");
                     break;
                 // Casts are dropped, so enum and nullable comparisons are sent as the underlying
                 // value.
@@ -291,8 +297,12 @@ namespace GardaVia.LnlOpenAccess
 
         protected override Expression VisitBinary(BinaryExpression b)
         {
-            // Operands are written without parentheses, so nested And/Or mixes reach the server
-            // flattened as written.
+            // An OR is written in parentheses, so it keeps its grouping inside an AND.
+            bool group = b.NodeType == ExpressionType.Or || b.NodeType == ExpressionType.OrElse;
+            if (group)
+            {
+                this.Append("(");
+            }
             this.Visit(b.Left);
             switch (b.NodeType)
             {
@@ -335,6 +345,10 @@ namespace GardaVia.LnlOpenAccess
             }
 
             this.Visit(b.Right);
+            if (group)
+            {
+                this.Append(")");
+            }
             return b;
         }
 

@@ -282,11 +282,11 @@ namespace StandIn
         private JObject PrintRequest(HttpContext h)
         {
             var key = (string)h.Request.RouteValues["key"];
-            var id = (string)h.Request.RouteValues["id"] ?? key;
-            // The client may name the request by its id or by its badge key: the id wins, else the badge's latest.
-            return _printRequests.FirstOrDefault(r => (string)r["badge_print_request_id"] == id)
-                ?? _printRequests.LastOrDefault(r => (string)r["BadgeKey"] == key)
-                ?? throw OaError.NotFound($"There is no print request {id}");
+            var id = (string)h.Request.RouteValues["id"];
+            // The path names the badge by its key, and the request by its id if it has one; else the badge's latest.
+            FindOrThrow(Type("Lnl_Badge"), new JObject { ["BADGEKEY"] = key });
+            return _printRequests.LastOrDefault(r => (string)r["BadgeKey"] == key && (id == null || (string)r["badge_print_request_id"] == id))
+                ?? throw OaError.NotFound($"There is no print request {id} for badge {key}");
         }
 
         // GET cardholders: cardholders with their badges, access levels, readers, timezones and multimedia nested,
