@@ -609,7 +609,7 @@ namespace GardaVia.LnlOpenAccess
                         try
                         {
                             await _context.ConnectAsync();
-                            await StartListeningAsync();
+                            await StartListeningAsync(_onEventReceivedFunc);
                             connected = true;
                             _reconnecting = false;
                             log.Info($"[{ListenerName}] Reconnection successful - set reconnect false.");

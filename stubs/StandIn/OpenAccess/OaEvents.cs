@@ -330,7 +330,10 @@ namespace StandIn
                     var badge = Type("Lnl_Badge").Items.FirstOrDefault(x => OaFilter.Compare(x["ID"], badgeId) == 0);
                     if (badge != null) { ev["badge_key"] = badge["BADGEKEY"]; ev["cardholder_key"] = badge["PERSONID"]; }
                 }
-                if (int.TryParse((string)inp["Device"], out var dev)) ev["device_id"] = dev;
+                // The device is named as the server knows it (a reader's name) or given by its id.
+                var reader = Type("Lnl_Reader").Items.FirstOrDefault(x => string.Equals((string)x["Name"], (string)inp["Device"], StringComparison.OrdinalIgnoreCase));
+                if (reader != null) { ev["controller_id"] = reader["PanelID"]; ev["controller_name"] = Panel(reader["PanelID"])?["Name"]; ev["device_id"] = reader["ReaderID"]; }
+                else if (int.TryParse((string)inp["Device"], out var dev)) ev["device_id"] = dev;
                 if (int.TryParse((string)inp["SubDevice"], out var subDev)) ev["subdevice_id"] = subDev;
                 HardwareEvent(ev);
             }
