@@ -65,6 +65,21 @@ namespace GardaVia.Tests
         }
 
         [Fact]
+        public async Task KeepAlive_LogsInAgainForAnExpiredSession()
+        {
+            using var ctx = CCureSetup.Connected(_standIn);
+            int Logins() => _standIn.Log.Lines.Count(l => l.StartsWith("CCURE login admin"));
+
+            Assert.True(await ctx.WebClient.TestKeepAlive());
+            Assert.Contains(_standIn.Log.Lines, l => l.StartsWith("POST /victorWebService/api/v2/session/keepalive"));
+
+            var logins = Logins();
+            CCureApi.Current.ExpireSessions();
+            Assert.True(await ctx.WebClient.TestKeepAlive());
+            Assert.Equal(logins + 1, Logins());
+        }
+
+        [Fact]
         public async Task WrongCredentialsOrAddress_AreRefused()
         {
             var wrongPassword = CCureSetup.Context(_standIn.BaseUrl, "wrong");
