@@ -225,7 +225,7 @@ namespace StandIn
         {
             var types = TypesOf(ResolveType(Need(f, "TypeFullName")));
             Func<JObject, bool> where;
-            try { where = CCureWhere.Parse(f.Get("WhereClause")); }
+            try { where = OaFilter.ParseWhere(f.Get("WhereClause")); }
             catch (FormatException e) { throw new CCureError(400, "Invalid WhereClause: " + e.Message); }
             var rows = _objects.Values.Where(o => types.Contains((string)o["ClassType"]) && where(o)).ToList();
             if (string.Equals(f.Get("CountOnly"), "true", StringComparison.OrdinalIgnoreCase)) return Json(rows.Count);

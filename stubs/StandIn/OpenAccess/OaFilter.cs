@@ -2,6 +2,8 @@
 // (Field = 5, !=, <, >, <=, >=, AND, OR, NOT, LIKE "%x%", "quoted" strings, 1/0 booleans, quoted ISO dates, null,
 // parentheses) and the event-subscription grammar the event query translators write (field eq 'x' and/or/not,
 // ne/gt/ge/lt/le, 'single quoted' strings). Both go through one parser; order_by lists ("Name,-Id") sort the same way.
+// The C-CURE web service's WhereClause (CONTRACTS.md: [Field], IS [NOT] NULL, [NOT] LIKE, [NOT] IN (...), TRUE/FALSE as
+// 1/0) goes through it too, with its own comparisons and value coercion (ParseWhere, Where, SqlCompare).
 namespace StandIn
 {
     using System;
@@ -20,16 +22,25 @@ namespace StandIn
         private class Tok { public char Kind; public string Text; }   // Kind: w word, s string, n number, o operator, ( )
 
         /// <summary>Parses a filter; empty or null matches everything. Throws FormatException on bad syntax.</summary>
-        public static Pred Parse(string filter)
+        public static Pred Parse(string filter) => Parse(filter, false);
+
+        /// <summary>Compiles a C-CURE WhereClause to a row test (field names ignore case); empty matches every row.</summary>
+        public static Func<JObject, bool> ParseWhere(string clause)
+        {
+            var pred = Parse(clause, true);
+            return r => pred(n => r.Property(n, StringComparison.OrdinalIgnoreCase)?.Value);
+        }
+
+        private static Pred Parse(string filter, bool sql)
         {
             if (string.IsNullOrWhiteSpace(filter)) return f => true;
-            var p = new Parser { Toks = Lex(filter) };
+            var p = new Parser { Toks = Lex(filter, sql), Sql = sql };
             var pred = p.Or();
             if (p.Pos < p.Toks.Count) throw new FormatException($"Unexpected '{p.Toks[p.Pos].Text}' in filter [{filter}]");
             return pred;
         }
 
-        private static List<Tok> Lex(string s)
+        private static List<Tok> Lex(string s, bool sql)
         {
             var toks = new List<Tok>();
             int i = 0;
@@ -56,7 +67,15 @@ namespace StandIn
                     toks.Add(new Tok { Kind = 's', Text = sb.ToString() });
                     continue;
                 }
-                bool afterOperand = toks.Count > 0 && (toks[^1].Kind == 'w' || toks[^1].Kind == 's' || toks[^1].Kind == 'n' || toks[^1].Kind == ')');
+                if (c == '[')
+                {
+                    int j = s.IndexOf(']', i);
+                    if (j < 0) throw new FormatException($"Unclosed '[' in filter [{s}]");
+                    toks.Add(new Tok { Kind = 'w', Text = s.Substring(i + 1, j - i - 1) });
+                    i = j + 1;
+                    continue;
+                }
+                bool afterOperand = !sql && toks.Count > 0 && (toks[^1].Kind == 'w' || toks[^1].Kind == 's' || toks[^1].Kind == 'n' || toks[^1].Kind == ')');
                 if (char.IsDigit(c) || ((c == '-' || c == '+') && !afterOperand && i + 1 < s.Length && char.IsDigit(s[i + 1])))
                 {
                     int st = i++;
@@ -64,10 +83,10 @@ namespace StandIn
                     toks.Add(new Tok { Kind = 'n', Text = s.Substring(st, i - st) });
                     continue;
                 }
-                if (char.IsLetter(c) || c == '_' || c == '@')
+                if (char.IsLetter(c) || c == '_' || c == '@' || c == '*')
                 {
                     int st = i;
-                    while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '.' || s[i] == '@')) i++;
+                    while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '.' || s[i] == '@' || s[i] == '*')) i++;
                     toks.Add(new Tok { Kind = 'w', Text = s.Substring(st, i - st) });
                     continue;
                 }
@@ -90,9 +109,12 @@ namespace StandIn
         {
             public List<Tok> Toks;
             public int Pos;
+            public bool Sql;
             Tok Peek => Pos < Toks.Count ? Toks[Pos] : null;
             bool IsWord(string w) => Peek != null && Peek.Kind == 'w' && string.Equals(Peek.Text, w, StringComparison.OrdinalIgnoreCase);
             void Expect(char k) { if (Peek == null || Peek.Kind != k) throw new FormatException($"Expected '{k}'"); Pos++; }
+            bool Word(string w) { if (!IsWord(w)) return false; Pos++; return true; }
+            Tok Next() => Peek != null ? Toks[Pos++] : throw new FormatException("clause ends too early");
 
             public Pred Or()
             {
@@ -112,7 +134,67 @@ namespace StandIn
             {
                 if (IsWord("not")) { Pos++; var a = Not(); return f => !a(f); }
                 if (Peek?.Kind == '(') { Pos++; var e = Or(); Expect(')'); return e; }
-                return Comparison();
+                return Sql ? Where() : Comparison();
+            }
+
+            // A C-CURE condition: Field IS [NOT] NULL, Field [NOT] LIKE 'p', Field [NOT] IN (v, ...), Field op value.
+            Pred Where()
+            {
+                var field = Next();
+                if (field.Kind != 'w') throw new FormatException("field name expected at '" + field.Text + "'");
+                string name = field.Text;
+                if (Word("is"))
+                {
+                    bool not = Word("not");
+                    if (!Word("null")) throw new FormatException("NULL expected after IS");
+                    return f => IsNull(f(name)) == !not;
+                }
+                bool neg = Word("not");
+                if (Word("like"))
+                {
+                    var pat = Next();
+                    var rx = new Regex("^" + Regex.Escape(pat.Text).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    return f => { var v = f(name); return !IsNull(v) && rx.IsMatch(Str(v)) != neg; };
+                }
+                if (Word("in"))
+                {
+                    Expect('(');
+                    var items = new List<object> { Literal() };
+                    while (Peek?.Kind == ',') { Pos++; items.Add(Literal()); }
+                    Expect(')');
+                    return f => { var v = f(name); return !IsNull(v) && items.Any(x => x != null && SqlCompare(v, x) == 0) != neg; };
+                }
+                if (neg) throw new FormatException("LIKE or IN expected after NOT");
+                var op = Next();
+                if (op.Kind != 'o') throw new FormatException("operator expected at '" + op.Text + "'");
+                var lit = Literal();
+                return f =>
+                {
+                    var v = f(name);
+                    if (IsNull(v) || lit == null) return false;   // as in SQL, a comparison with NULL is never true
+                    int c = SqlCompare(v, lit);
+                    return op.Text switch
+                    {
+                        "=" or "==" => c == 0,
+                        "<>" or "!=" => c != 0,
+                        "<" => c < 0,
+                        ">" => c > 0,
+                        "<=" => c <= 0,
+                        _ => c >= 0,
+                    };
+                };
+            }
+
+            // A C-CURE value: a number is a double, a quoted one a string; NULL is null, TRUE/FALSE are 1/0.
+            object Literal()
+            {
+                var t = Next();
+                if (t.Kind == 'n') return double.Parse(t.Text, CultureInfo.InvariantCulture);
+                if (t.Kind == 's') return t.Text;
+                if (t.Kind == 'w' && t.Text.Equals("NULL", StringComparison.OrdinalIgnoreCase)) return null;
+                if (t.Kind == 'w' && t.Text.Equals("TRUE", StringComparison.OrdinalIgnoreCase)) return 1d;
+                if (t.Kind == 'w' && t.Text.Equals("FALSE", StringComparison.OrdinalIgnoreCase)) return 0d;
+                throw new FormatException("value expected at '" + t.Text + "'");
             }
 
             // An operand: a field name, a literal, or a function call (contains/startswith/endswith/substringof).
@@ -234,6 +316,43 @@ namespace StandIn
             if (TryNum(a, out var da) && TryNum(b, out var db)) return da.CompareTo(db);
             if (TryDate(a, out var ta) && TryDate(b, out var tb)) return ta.CompareTo(tb);
             return string.Compare(a.ToString(), b.ToString(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        // C-CURE coercion: stored values as text (dates as yyyy-MM-ddTHH:mm:ss), numbers as doubles (booleans 1/0).
+        private static string Str(JToken v) => v.Type == JTokenType.Date ? ((DateTime)v).ToString("yyyy-MM-ddTHH:mm:ss") : v is JValue jv ? Convert.ToString(jv.Value, CultureInfo.InvariantCulture) : v.ToString();
+
+        private static bool Num(JToken v, out double d)
+        {
+            d = 0;
+            switch (v.Type)
+            {
+                case JTokenType.Integer:
+                case JTokenType.Float: d = (double)v; return true;
+                case JTokenType.Boolean: d = (bool)v ? 1 : 0; return true;
+                case JTokenType.String:
+                    var s = (string)v;
+                    if (bool.TryParse(s, out var b)) { d = b ? 1 : 0; return true; }
+                    return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+                default: return false;
+            }
+        }
+
+        private static bool Date(string s, out DateTime d)
+        {
+            d = default;
+            return Regex.IsMatch(s, @"^\d{4}-\d{2}-\d{2}") && DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out d);
+        }
+
+        // A C-CURE comparison of a stored value with a literal: numbers as numbers, ISO dates as dates, anything else
+        // as text without case.
+        private static int SqlCompare(JToken v, object lit)
+        {
+            if (lit is double d)
+                return Num(v, out var x) ? x.CompareTo(d) : string.Compare(Str(v), d.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
+            var s = (string)lit;
+            if (Num(v, out var x2) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) return x2.CompareTo(y);
+            if (Date(s, out var dl) && Date(Str(v), out var dv)) return dv.CompareTo(dl);
+            return string.Compare(Str(v), s, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Sorts by an order list such as "Name,-Id" (a leading '-' sorts descending); stable.</summary>
