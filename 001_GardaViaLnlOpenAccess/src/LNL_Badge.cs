@@ -531,14 +531,13 @@ namespace GardaVia.LnlOpenAccess
             return accessAssignment;
         }
         /// <summary>
-        /// The badge key comes from the assignment's BadgeInternalId, not from this badge.
-        /// Convert.ToInt32 throws on text that is not a number and turns null into 0.
+        /// BADGEKEY must be set, as for AssignAccess: the level is removed from this badge.
         /// </summary>
         public void RemoveAccess(IAccessAssignment accessAssignment)
         {
             Lnl_AccessLevelAssignment _obj = new Lnl_AccessLevelAssignment()
             {
-                BadgeKey = Convert.ToInt32(accessAssignment.BadgeInternalId),
+                BadgeKey = BADGEKEY.Value,
                 AccessLevelId = accessAssignment.AccessLevelId,
                 Activate = accessAssignment.ActivateDate,
                 Deactivate = accessAssignment.DeactivateDate
@@ -554,7 +553,7 @@ namespace GardaVia.LnlOpenAccess
         {
             Lnl_AccessLevelAssignment _obj = new Lnl_AccessLevelAssignment()
             {
-                BadgeKey = Convert.ToInt32(accessAssignment.BadgeInternalId),
+                BadgeKey = BADGEKEY.Value,
                 AccessLevelId = accessAssignment.AccessLevelId,
                 Activate = accessAssignment.ActivateDate,
                 Deactivate = accessAssignment.DeactivateDate

@@ -1061,7 +1061,7 @@ namespace GardaVia.LnlOpenAccess
             {
                 (instance as OpenAccessBaseObject).SetKeyFieldsForNewObject(respObj);
             }
-            else if (typeof(T) == typeof(OpenAccessValueMappedProperty))
+            else if (instance is OpenAccessValueMappedProperty)
             {
                 (instance as OpenAccessValueMappedProperty).ID = (respObj as OpenAccessValueMappedProperty).ID;
             }

@@ -149,6 +149,9 @@ namespace GardaVia.LnlOpenAccess
             {
                 this._currClause = CurrentClause.ThenBy;
                 var lambda = StripQuotes(m.Arguments[1]);
+                // Each ThenBy key is comma-prefixed, e.g. OrderBy(Name).ThenByDescending(Id)
+                // gives "Name,-Id".
+                this.Append(",");
                 if (m.Method.Name.Contains("Descending"))
                 {
                     this.Append("-");
@@ -503,9 +506,7 @@ namespace GardaVia.LnlOpenAccess
                     _qOpts.OrderByString += value;
                     break;
                 case CurrentClause.ThenBy:
-                    // Each ThenBy key is comma-prefixed, e.g. OrderBy(Name).ThenByDescending(Id)
-                    // gives "Name,-Id".
-                    thenByClause += "," + value;
+                    thenByClause += value;
                     break;
                 case CurrentClause.Contains:
                     _qOpts.FilterString += value;

@@ -217,7 +217,7 @@ namespace GardaVia.CCure
         /// </summary>
         public override List<T> GetInstances<T>(IQueryOptions qo)
         {
-            return this.ExecuteQuery<T>(i => true).ToList();
+            return this.ExecuteQuery<T>(i => true, (CCureQueryOptions)qo).ToList();
         }
 
         /// <summary>
@@ -410,6 +410,10 @@ namespace GardaVia.CCure
             // not a list of HistoricAccessEvent.
             var _result = await WebClient.PostWithReturn<HistoricAccessRequest>(_request);
             List<HistoricAccessEvent> _historicEvents = _result as List<HistoricAccessEvent>;
+            if (!string.IsNullOrEmpty(panelIdFilter))
+            {
+                _historicEvents = _historicEvents.Where(e => e.PanelId == panelIdFilter).ToList();
+            }
             log.Debug(String.Format("{0} historic events retrieved.", _historicEvents.Count));
             return _historicEvents;
         }

@@ -86,7 +86,7 @@ namespace GardaVia.Tests
             Assert.Contains("1401", sam.AccessAssignments.Select(a => a.AccessLevelId));
             Assert.Equal("1402", ctx.ExecuteQuery<IAccessLevel>(a => a.Name == "Lobby Only").Single().Id);
 
-            Assert.Equal(3, ctx.GetInstances<Reader>(new CCureQueryOptions()).Count);
+            Assert.Equal(new[] { "Data Center In Reader" }, ctx.GetInstances<Reader>(new CCureQueryOptions { FilterString = "ControllerID = 1002" }).Select(r => r.Name));
             Assert.Equal(new[] { "Data Center In Reader" }, (await ctx.GetInstancesAsync<Reader>(2, 2)).Select(r => r.Name));
             Assert.Equal(2, (await ctx.ExecuteQuery<Reader>(r => r.ControllerID == 1001).ToListAsync()).Count);
             var slim = ctx.ExecuteQuery<Personnel>(p => p.ObjectID == 1801, new CCureQueryOptions { FieldsToLoad = new List<string> { "ObjectID" } }).Single();
@@ -187,14 +187,17 @@ namespace GardaVia.Tests
             using var ctx = CCureSetup.Connected(_standIn);
             var tag = CCureSetup.Tag();
             var from = DateTime.UtcNow.AddSeconds(-1);
-            CCureApi.Current.Swipe(10001, 1302, "OutDirection");
+            CCureApi.Current.Swipe(10001, 1301, "OutDirection");
             ctx.SendEvent("", "historic " + tag);
             ctx.AttachEventLogMessage(new PersistEventLogMessage { appName = "tests", eventID = 1601, eventName = "Stand-in Alarm Event", logMessage = "note " + tag });
             var to = DateTime.UtcNow.AddSeconds(2);
 
-            var swipe = ctx.GetHistoricAccessEvents(from, to).Single(e => e.BadgeId == "10001" && e.DoorGuid == "c0c0e000-0000-4000-8000-000000001302");
+            var swipe = ctx.GetHistoricAccessEvents(from, to).Single(e => e.BadgeId == "10001" && e.DoorGuid == "c0c0e000-0000-4000-8000-000000001301");
             Assert.True(swipe.AccessGranted);
             Assert.Equal(AccessDirection.OutDirection, swipe.Direction);
+            Assert.Equal("c0c0e000-0000-4000-8000-000000001001", swipe.PanelId);
+            Assert.Contains(ctx.GetHistoricAccessEvents(from, to, swipe.PanelId), e => e.GUID == swipe.GUID);
+            Assert.DoesNotContain(ctx.GetHistoricAccessEvents(from, to, "c0c0e000-0000-4000-8000-000000001002"), e => e.GUID == swipe.GUID);
 
             var journal = await ctx.GetHistoricEventsAsync(from, to);
             Assert.Contains(journal, e => e.MessageType.EndsWith(".LogMessage") && e.MessageText == "historic " + tag);

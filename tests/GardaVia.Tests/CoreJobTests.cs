@@ -47,6 +47,7 @@ namespace GardaVia.Tests
     <FieldMappings>
       <FieldMapping SourceAlias=""EmpId"" SourceField=""EMPLOYEE_ID"" OnGuardField=""SSNO"" IsKeyField=""true"" />
     </FieldMappings>
+    <ApiMonitoringConfig HeartbeatMessage=""ping"" />
   </{ZenlerelConfigurationSection.SECTION_NAME}>
 </configuration>");
             var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
@@ -57,6 +58,7 @@ namespace GardaVia.Tests
             Assert.Equal(2525, section.EmailConfig.Port);
             Assert.Equal("SSNO", section.FieldMappingConfig[0].OnGuardField);
             Assert.True(section.FieldMappingConfig[0].IsKeyField);
+            Assert.Equal(new[] { 60, 60, -1 }, new[] { section.ApiMonitoringConfig.PollingTimeMinutes, section.ApiMonitoringConfig.ResponseTimeoutSeconds, section.ApiMonitoringConfig.FailuresBeforeServiceRestart });
         }
 
         [Fact]

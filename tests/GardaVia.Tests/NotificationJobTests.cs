@@ -44,7 +44,7 @@ namespace GardaVia.Tests
         private static Task<SinkMail> MailWithSubject(string subject) =>
             StandInFixture.WaitFor(() => Mail.Mails.FirstOrDefault(m => m.Subject == subject));
 
-        private NotificationManager ComposeManager(string clientName, string templateFolder)
+        private NotificationManager ComposeManager(string clientName, string templateFolder, string emailBodyBuilder = "Html")
         {
             var tokenReplacer = new EmailTokenReplacer();
             var bodyBuilders = new BodyBuilderFactory(new INotificationBodyBuilder[]
@@ -67,7 +67,7 @@ namespace GardaVia.Tests
                 {
                     new
                     {
-                        name = "Email", bodyBuilder = "Html", recipients = new[] { "ops@example.com" },
+                        name = "Email", bodyBuilder = emailBodyBuilder, recipients = new[] { "ops@example.com" },
                         templateConfig = new { name = "Alert.html", location = templateFolder, subject = "{{ClientSystem}} is {{Status}}" },
                         settings = JsonConvert.SerializeObject(SmtpConfig())
                     },
@@ -123,13 +123,17 @@ namespace GardaVia.Tests
         [Fact]
         public async Task ClientAddedLaterGetsTheSharedSenders()
         {
-            var manager = ComposeManager("First", Path.GetTempPath());
+            var manager = ComposeManager("First", Path.GetTempPath(), "Default");
             manager.AddClient("Late client", new NotifyingClientConfig { Name = "Late client" });
 
             await manager.Notify("Late client", NotificationStatus.Offline, "late");
 
             Assert.NotNull(await StandInFixture.WaitFor(() => Mail.SlackPosts.FirstOrDefault(p => p.Contains("Late client went Online"))));
             Assert.Throws<GardaVia.Notification.Exceptions.NotificationClientAlreadyExistsException>(() => manager.AddClient("Late client", new NotifyingClientConfig()));
+
+            manager.GetClient("Late client").OfflineTimer.Interval = 100;
+            manager.SetSystemOffline("Late client", "disk full");
+            Assert.Contains("<li>disk full</li>", (await MailWithSubject("Late client is Offline")).Data);
         }
 
         [Fact]

@@ -72,6 +72,7 @@ namespace GardaVia.Tests
             var lastFirst = context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 4).OrderByDescending(c => c.LastName).First();
             Assert.Equal("Cooper", lastFirst.LastName);
             Assert.Equal("Engineering", lastFirst.DEPT.Name);
+            Assert.Equal("Cooper", context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 4).OrderBy(c => c.ALLOWEDVISITORS).ThenByDescending(c => c.LastName).First().LastName);
             Assert.Null(context.ExecuteQuery<Lnl_Cardholder>(c => c.LastName == "Nobody").FirstOrDefault());
             Assert.Equal("Bob", context.ExecuteQuery<Lnl_Cardholder>(c => c.ID == 2).Single().FirstName);
             Assert.Throws<InvalidOperationException>(() => context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 3).Single());
@@ -99,6 +100,7 @@ namespace GardaVia.Tests
             var back = context.ExecuteQuery<Lnl_Cardholder>(c => c.ID == cardholder.ID).First();
             Assert.Equal("Logistics", back.DEPT.Name);
             Assert.True(back.DEPT.ID > 0);
+            Assert.True(context.AddInstance(new Lnl_Department { Name = "Facilities" }).ID > 0);
 
             var badge = new Lnl_Badge { PERSONID = cardholder.ID.Value, TYPE = new OpenAccessValueMappedProperty { ID = 2 }, STATUS = new OpenAccessValueMappedProperty { ID = 1 } };
             context.AddInstance(badge);
@@ -128,7 +130,7 @@ namespace GardaVia.Tests
             badge.AssignAccess(new Lnl_AccessLevelAssignment { AccessLevelId = "2", ActivateDate = DateTime.UtcNow });
             badge.AssignAccessLevel(new List<int> { 1, 3 });
             Assert.Equal("1,2,3", Levels());
-            badge.RemoveAccess(new Lnl_AccessLevelAssignment { BadgeKey = badge.BADGEKEY.Value, AccessLevelId = "3" });
+            Assert.True(cardholder.RemoveAccess(new Lnl_AccessLevelAssignment { AccessLevelId = "3" }));
             Assert.Equal("1,2", Levels());
             Assert.Equal(new[] { "All Doors", "Lobby Only" }, context.ExecuteQuery<Lnl_Cardholder>(c => c.ID == cardholder.ID).First().AccessAssignments.Select(a => a.AccessLevelName).OrderBy(n => n));
 

@@ -16,7 +16,7 @@ namespace GardaVia.Configuration
         /// <summary>
         /// Sets the amount of time to wait between checking the monitored API
         /// </summary>
-        [ConfigurationProperty("PollingTimeMinutes")]
+        [ConfigurationProperty("PollingTimeMinutes", DefaultValue = 60)]
         public int PollingTimeMinutes
         {
             // Polling is measured in minutes, while ResponseTimeoutSeconds is in seconds.
@@ -87,7 +87,7 @@ namespace GardaVia.Configuration
         /// <summary>
         /// Number of seconds to wait for a response from the API
         /// </summary>
-        [ConfigurationProperty("ResponseTimeoutSeconds")]
+        [ConfigurationProperty("ResponseTimeoutSeconds", DefaultValue = 60)]
         public int ResponseTimeoutSeconds
         {
             get
@@ -107,7 +107,7 @@ namespace GardaVia.Configuration
         /// <summary>
         /// Number of times the API heartbeat fails before restarting the specified services (only used if AutoRestartOnFailure = true)
         /// </summary>
-        [ConfigurationProperty("FailuresBeforeServiceRestart")]
+        [ConfigurationProperty("FailuresBeforeServiceRestart", DefaultValue = -1)]
         public int FailuresBeforeServiceRestart
         {
             get

@@ -69,7 +69,7 @@ public class DefaultNotificationBodyBuilder : INotificationBodyBuilder
         builder.AppendLine("<h2>Errors:</h2>");
         builder.AppendLine("<ul>");
         builder.AppendLine("{{#each Errors}}");
-        builder.AppendLine("<li>{{this}}</li>");
+        builder.AppendLine("<li>{{@key}}</li>");
         builder.AppendLine("{{/each}}");
         builder.AppendLine("</ul>");
         builder.AppendLine("</body>");
