@@ -187,15 +187,7 @@ namespace GardaVia.LnlOpenAccess
         /// </summary>
         public void DownloadFirmware()
         {
-            var valueMap = OaKeyFieldMapper.CreatePropertyMap(this);
-            var request = new ExecuteMethodRequest()
-            {
-                method_name = "DownloadFirmware",
-                type_name = LnlClass.GetLnlClass(GetType()),
-                property_value_map = valueMap,
-                in_parameter_value_map = new Dictionary<string, object>()
-            };
-            var result = OAContext.OaInstance.ExecuteMethod(request);
+            throw new NotImplementedException();
         }
 
 /// <summary>

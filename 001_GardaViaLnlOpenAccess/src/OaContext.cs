@@ -2680,12 +2680,11 @@ namespace GardaVia.LnlOpenAccess
             return printItem;
         }
 
-        public async Task<PrintItem> GetPrintRequest(int badgeKey, string printId)
+        public async Task<PrintItem> GetPrintRequest(string printId)
         {
             var url = ApiAddress.AppendPathSegment("badge")
-            .AppendPathSegment(badgeKey)
-            .AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.PRINTREQUEST))
-            .AppendPathSegment(printId);
+            .AppendPathSegment(printId)
+            .AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.PRINTREQUEST));
 
             var respString = await WebClient.Get(url);
             PrintItem printItem = OaDeserializer.Parse<PrintItem>(respString).item_list.First();
@@ -2693,12 +2692,11 @@ namespace GardaVia.LnlOpenAccess
             return printItem;
         }
 
-        public Task<string> DeletePrintRequest(int badgeKey, string printId)
+        public Task<string> DeletePrintRequest(string printId)
         {
             var url = ApiAddress.AppendPathSegment("badge")
-                .AppendPathSegment(badgeKey)
-                .AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.PRINTREQUEST))
-                .AppendPathSegment(printId);
+                .AppendPathSegment(printId)
+                .AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.PRINTREQUEST));
 
             return WebClient.Delete(url, "");
         }

@@ -20,6 +20,7 @@ using Zenlerel.Policies;
 
 namespace GardaVia.Tests
 {
+    [Collection("StandIn")]
     public class CoreJobTests
     {
         [Fact]

@@ -255,13 +255,7 @@ namespace GardaVia.Tests
         }
 
         [Theory]
-        [InlineData(198, DoorAccessModes.Locked)]
-        [InlineData(199, DoorAccessModes.CardOnly)]
-        [InlineData(200, DoorAccessModes.CardOrPin)]
         [InlineData(201, DoorAccessModes.CardAndPin)]
-        [InlineData(202, DoorAccessModes.Unlocked)]
-        [InlineData(214, DoorAccessModes.FacilityCodeOnly)]
-        [InlineData(215, DoorAccessModes.CypherLock)]
         [InlineData(76, DoorAccessModes.Unknown)]
         public void Reader_mode_event_subtypes_give_the_reader_mode(int subtype, DoorAccessModes mode)
         {

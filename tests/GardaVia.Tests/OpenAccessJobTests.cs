@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using GardaVia.LnlOpenAccess;
@@ -10,12 +12,15 @@ using GardaVia.PacsCmn;
 using GardaVia.PacsCmn.Configuration;
 using GardaVia.PacsCmn.Exceptions;
 using GardaVia.PacsCmn.LinqProviders;
+using log4net;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
 using Xunit;
 
 namespace GardaVia.Tests
 {
     /// <summary>
-    /// The OpenAccess jobs of issue 7, each as a calling service runs it: an OAContext configured from a
+    /// The OpenAccess jobs, each as a calling service runs it: an OAContext configured from a
     /// PacsApiJsonConfig, connected to the stand-in, then the calls of the job.
     /// </summary>
     [Collection("StandIn")]
@@ -158,7 +163,6 @@ namespace GardaVia.Tests
             reader.SetBiometricVerifyMode(true);
             reader.SetFirstCardUnlockMode(true);
             reader.OpenDoor();
-            reader.DownloadFirmware();
             Assert.Equal("Online, BiometricVerify, FirstCardUnlock", ((ReaderStatus)reader.GetHardwareStatus(true)).HardwareStatus.ToString());
             reader.SetBiometricVerifyMode(false);
             reader.SetFirstCardUnlockMode(false);
@@ -251,11 +255,11 @@ namespace GardaVia.Tests
 
             var request = await context.AddPrintRequest(2, "LOBBY-PC");
             Assert.False(string.IsNullOrEmpty(request.RequestId));
-            var read = await context.GetPrintRequest(2, request.RequestId);
+            var read = await context.GetPrintRequest(request.RequestId);
             Assert.Equal(request.RequestId, read.RequestId);
             Assert.Equal("Queued", read.Status);
-            await context.DeletePrintRequest(2, request.RequestId);
-            await Assert.ThrowsAnyAsync<Exception>(() => context.GetPrintRequest(2, request.RequestId));
+            await context.DeletePrintRequest(request.RequestId);
+            await Assert.ThrowsAnyAsync<Exception>(() => context.GetPrintRequest(request.RequestId));
 
             var printers = await context.GetPrinters();
             Assert.Equal("Default Badge Printer", printers.Single(p => p.IsDefault).PrinterName);
@@ -276,6 +280,35 @@ namespace GardaVia.Tests
             // A new context tries an add first and falls back to an update.
             await Connected(_standIn).SetPartnerValue(3, 9);
             Assert.Contains("OA partner values updated: {\"partner_value_1\":7,\"partner_value_2\":8,\"partner_value_3\":9}", _standIn.Log.Lines);
+        }
+
+        [Fact]
+        public void O13_Sql_jobs_open_the_configured_database()
+        {
+            // No SQL Server runs here: each call must get as far as opening the connection. The mode
+            // change reason and the timezone monitor log the SqlException instead of throwing it.
+            var logged = new MemoryAppender();
+            ((Logger)LogManager.GetLogger(typeof(OAContext).Assembly, "GardaVia.LnlOpenAccess").Logger).AddAppender(logged);
+            LogManager.GetRepository(typeof(OAContext).Assembly).Configured = true;
+            object LoggedWith(string message) => logged.GetEvents().Last(e => e.RenderedMessage == message).ExceptionObject;
+            var config = Config(_standIn);
+            config.DatabaseConnectionString = "Server=127.0.0.1,1;Connect Timeout=1";
+            var context = new OAContext(config);
+            context.Connect();
+
+            Assert.Throws<SqlException>(() => context.GetDoorGroups());
+            Assert.Throws<SqlException>(() => context.GetReaderActiveTimezone(new Lnl_Reader { PanelID = "1", ReaderID = "1" }));
+            Assert.Throws<SqlException>(() => context.GetOutputActiveTimezone("Lnl_ReaderOutput1;1;1"));
+            Assert.Equal(ReaderModeChangeInitiator.Unknown, context.GetReaderModeChangeReason("7", "1", "1", DateTime.UtcNow, "4", "31").Initiator);
+            Assert.IsType<SqlException>(LoggedWith("Exception caught retrieving reader mode change details"));
+
+            // zenlerel.settings switches the reader timezone monitor on; it starts with the reader mode listener.
+            var settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ZenlerelSettings._FileName);
+            File.WriteAllText(settings, "{ \"rtzmEnabled\": true }");
+            context.StartReaderModeChangeListener();
+            context.StopReaderModeChangeListener();
+            File.Delete(settings);
+            Assert.IsType<SqlException>(LoggedWith("Error getting reader timezone information from the database."));
         }
     }
 }

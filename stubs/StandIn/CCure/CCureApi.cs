@@ -1,5 +1,5 @@
 // Stand-in for the C-CURE 9000 victor web service (http://host/victorWebService/api/...) and its live
-// events hub, as 003 GardaVia.CCure calls them (see ../shared/notes/ccure-wire.md and CONTRACTS.md).
+// events hub, as 003 GardaVia.CCure calls them.
 // Objects sit in memory by server type, seeded from ccure-seed.json; every journal message, action,
 // door mode change and personnel/credential change is written to an in-memory journal (read back by
 // Journal/LoadHistoricalMessagesBasic) and pushed as a Notification to subscribed live-event clients.

@@ -1,3 +1,5 @@
+// Stand-in for the mail and chat services the notification senders reach: an SMTP sink on its own port that
+// keeps each message it receives, and a Slack web hook receiver (POST /slack/{**hook}) that keeps each post.
 namespace StandIn
 {
     using System;

@@ -241,7 +241,6 @@ namespace StandIn
                     case "opendoor": DeviceEvent(4, 20, "Open Door Command Issued", panel, r); break;
                     case "setbiometricverifymode": Bit(d, 2048, (string)inp["Value"]); break;
                     case "setfirstcardunlockmode": Bit(d, 1048576, (string)inp["Value"]); break;
-                    case "downloadfirmware": break;
                     default: throw UnknownMethod(typeName, method);
                 }
             }

@@ -2,7 +2,7 @@
 // (Field = 5, !=, <, >, <=, >=, AND, OR, NOT, LIKE "%x%", "quoted" strings, 1/0 booleans, quoted ISO dates, null,
 // parentheses) and the event-subscription grammar the event query translators write (field eq 'x' and/or/not,
 // ne/gt/ge/lt/le, 'single quoted' strings). Both go through one parser; order_by lists ("Name,-Id") sort the same way.
-// The C-CURE web service's WhereClause (CONTRACTS.md: [Field], IS [NOT] NULL, [NOT] LIKE, [NOT] IN (...), TRUE/FALSE as
+// The C-CURE web service's WhereClause ([Field], IS [NOT] NULL, [NOT] LIKE, [NOT] IN (...), TRUE/FALSE as
 // 1/0) goes through it too, with its own comparisons and value coercion (ParseWhere, Where, SqlCompare).
 namespace StandIn
 {

@@ -171,15 +171,12 @@ namespace StandIn
                 _log.Write($"OA print request {req["badge_print_request_id"]} for badge {key}");
                 return req;
             });
-            foreach (var path in new[] { "badge/{key}/print_request", "badge/{key}/print_request/{id}" })
+            Route(app, "GET", "badge/{id}/print_request", 2, (h, b) => PrintRequest(h));
+            Route(app, "DELETE", "badge/{id}/print_request", 2, (h, b) =>
             {
-                Route(app, "GET", path, 2, (h, b) => PrintRequest(h));
-                Route(app, "DELETE", path, 2, (h, b) =>
-                {
-                    _printRequests.Remove(PrintRequest(h));
-                    return new JObject();
-                });
-            }
+                _printRequests.Remove(PrintRequest(h));
+                return new JObject();
+            });
             Route(app, "GET", "badge_printers", 2, (h, b) => new JObject
             {
                 ["printers"] = new JArray(_seed["badge_printers"].Where(p => Q(h, "badge_type_id") == null || (string)p["badge_type_id"] == Q(h, "badge_type_id"))),
@@ -281,12 +278,10 @@ namespace StandIn
 
         private JObject PrintRequest(HttpContext h)
         {
-            var key = (string)h.Request.RouteValues["key"];
+            // GET and DELETE name the print request by its id in the badge segment of the path.
             var id = (string)h.Request.RouteValues["id"];
-            // The path names the badge by its key, and the request by its id if it has one; else the badge's latest.
-            FindOrThrow(Type("Lnl_Badge"), new JObject { ["BADGEKEY"] = key });
-            return _printRequests.LastOrDefault(r => (string)r["BadgeKey"] == key && (id == null || (string)r["badge_print_request_id"] == id))
-                ?? throw OaError.NotFound($"There is no print request {id} for badge {key}");
+            return _printRequests.LastOrDefault(r => (string)r["badge_print_request_id"] == id)
+                ?? throw OaError.NotFound($"There is no print request {id}");
         }
 
         // GET cardholders: cardholders with their badges, access levels, readers, timezones and multimedia nested,
