@@ -43,7 +43,8 @@ namespace GardaVia.LnlOpenAccess
         private CurrentClause _currClause = CurrentClause.None;
         /// <summary>
         /// ThenBy keys are gathered apart and appended after the OrderBy key, because the outermost
-        /// ThenBy call is visited before the inner OrderBy.
+        /// ThenBy call is visited before the inner OrderBy. Each key is put in front of the keys
+        /// already gathered, as those belong to later ThenBy calls.
         /// </summary>
         private string thenByClause = string.Empty;
         private OpenAccessQueryOptions _qOpts = new OpenAccessQueryOptions();
@@ -149,6 +150,8 @@ namespace GardaVia.LnlOpenAccess
             {
                 this._currClause = CurrentClause.ThenBy;
                 var lambda = StripQuotes(m.Arguments[1]);
+                var laterKeys = thenByClause;
+                thenByClause = string.Empty;
                 // Each ThenBy key is comma-prefixed, e.g. OrderBy(Name).ThenByDescending(Id)
                 // gives "Name,-Id".
                 this.Append(",");
@@ -158,6 +161,7 @@ namespace GardaVia.LnlOpenAccess
                 }
 
                 this.Visit(lambda);
+                thenByClause += laterKeys;
                 this._currClause = CurrentClause.None;
                 return base.VisitMethodCall(m);
             }

@@ -77,7 +77,7 @@ namespace GardaVia.Tests
             var lastFirst = context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 4).OrderByDescending(c => c.LastName).First();
             Assert.Equal("Cooper", lastFirst.LastName);
             Assert.Equal("Engineering", lastFirst.DEPT.Name);
-            Assert.Equal("Cooper", context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 4).OrderBy(c => c.ALLOWEDVISITORS).ThenByDescending(c => c.LastName).First().LastName);
+            Assert.Equal("Cooper", context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 4).OrderBy(c => c.ALLOWEDVISITORS).ThenByDescending(c => c.LastName).ThenBy(c => c.ID).First().LastName);
             Assert.Null(context.ExecuteQuery<Lnl_Cardholder>(c => c.LastName == "Nobody").FirstOrDefault());
             Assert.Equal("Bob", context.ExecuteQuery<Lnl_Cardholder>(c => c.ID == 2).Single().FirstName);
             Assert.Throws<InvalidOperationException>(() => context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 3).Single());
