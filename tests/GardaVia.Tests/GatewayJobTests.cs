@@ -54,6 +54,7 @@ namespace GardaVia.Tests
             var wrong = new KongProvider(NullLogger<KongProvider>.Instance);
             wrong.Configure(new GatewayAuthenticationSettings(_standIn.BaseUrl + "kong/", "gardavia-client", "not-the-secret"));
             Assert.Equal("Client authentication failed", (await Assert.ThrowsAsync<AuthenticationException>(() => wrong.GetHeadersAsync())).Message);
+            Assert.EndsWith("Response: 502 - <html>Bad gateway</html>", Assert.Throws<GatewayException>(() => kong.RaiseGatewayException("u", "GET", "502", "<html>Bad gateway</html>")).Message);
         }
 
         [Fact]
@@ -75,6 +76,7 @@ namespace GardaVia.Tests
             var wrong = new ApigeeProvider(NullLogger<ApigeeProvider>.Instance);
             wrong.Configure(new GatewayAuthenticationSettings(_standIn.BaseUrl + "apigee/", "gardavia-client", "not-the-secret"));
             Assert.Equal("Invalid client credentials", (await Assert.ThrowsAsync<AuthenticationException>(() => wrong.GetHeadersAsync())).Message);
+            Assert.EndsWith("Response: 500 - ", Assert.Throws<GatewayException>(() => apigee.RaiseGatewayException("u", "POST", "500", "")).Message);
         }
     }
 }

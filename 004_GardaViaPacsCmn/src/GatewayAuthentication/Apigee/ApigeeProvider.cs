@@ -91,7 +91,8 @@ namespace GardaVia.PacsCmn.GatewayAuthentication.Apigee
 
         public override void RaiseGatewayException(string url, string httpVerb, string status, string message)
         {
-            var error = JsonSerializer.Deserialize<ErrorResponse>(message);
+            ErrorResponse error = null;
+            try { error = JsonSerializer.Deserialize<ErrorResponse>(message); } catch (JsonException) { }
             throw new GatewayException("Error calling: " + httpVerb + " - " + url + " Response: " + status + " - " + (error?.Description ?? message));
         }
     }

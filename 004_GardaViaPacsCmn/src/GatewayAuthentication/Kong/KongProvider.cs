@@ -181,12 +181,13 @@ namespace GardaVia.PacsCmn.GatewayAuthentication.Kong
         }
 
         /// <summary>
-        /// Always throws. The message must be JSON; the error description is used when present,
+        /// Always throws. The error description is used when the message is JSON that holds one,
         /// otherwise the raw message.
         /// </summary>
         public override void RaiseGatewayException(string url, string httpVerb, string status, string message)
         {
-            var error = JsonSerializer.Deserialize<ErrorResponse>(message);
+            ErrorResponse error = null;
+            try { error = JsonSerializer.Deserialize<ErrorResponse>(message); } catch (JsonException) { }
             throw new GatewayException("Error calling: " + httpVerb + " - " + url + " Response: " + status + " - " + (error?.Description ?? message));
         }
     }
