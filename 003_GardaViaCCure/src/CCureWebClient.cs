@@ -52,7 +52,7 @@ namespace GardaVia.CCure
         private Timer _keepAliveTimer;
         /// <summary>
         /// Property names whose values are masked in logs, compared without case. Only MaskToken,
-        /// Post&lt;T&gt;(inObj) and Post&lt;T&gt;(fieldValues) read this list.
+        /// Post&lt;T&gt;(inObj), Post&lt;T&gt;(fieldValues) and Put&lt;T&gt; read this list.
         /// </summary>
         internal string[] _sensitivePropertyNames = { "DecodedPIN" };
 
@@ -107,20 +107,28 @@ namespace GardaVia.CCure
 
         /// <summary>
         /// Runs on a thread-pool thread each time the interval passes. It is async void, so an
-        /// exception thrown by TestKeepAlive or Login here is not observed by any caller. When the
-        /// keepalive fails, the session is cleared and a fresh Login restarts the timer.
+        /// exception thrown by TestKeepAlive or Login here is caught and logged, as no caller could
+        /// observe it. When the keepalive fails, the session is cleared and a fresh Login restarts
+        /// the timer.
         /// </summary>
         private async void KeepAliveTimer_Elapsed(Object sender, ElapsedEventArgs e)
         {
-            // TestKeepAlive itself stops the timer and clears the session on every false path, so
-            // the lines below repeat that before logging in again.
-            bool isKeptAlive = await TestKeepAlive();
-            if (!isKeptAlive)
+            try
             {
-                _keepAliveTimer.Enabled = false;
-                SessionId = "";
-                SessionToken = "";
-                await Login();
+                // TestKeepAlive itself stops the timer and clears the session on every false path, so
+                // the lines below repeat that before logging in again.
+                bool isKeptAlive = await TestKeepAlive();
+                if (!isKeptAlive)
+                {
+                    _keepAliveTimer.Enabled = false;
+                    SessionId = "";
+                    SessionToken = "";
+                    await Login();
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error("KeepAlive failed.", ex);
             }
         }
         /// <summary>
@@ -160,7 +168,7 @@ namespace GardaVia.CCure
             var ccureVersion = await Get<CCureVersion>();
             // Throws if WebServiceVersion is null or is not a dotted number, for example "2.90" or
             // "3.0.1". That call runs outside the try below, so such a failure goes up to the
-            // caller, or out of the async void timer handler.
+            // caller, or to the timer handler, which logs it.
             var version = new Version(ccureVersion.WebServiceVersion);
             if (version < CcureConstants.minKeepAliveWebServiceVersion)
             {
@@ -625,7 +633,7 @@ namespace GardaVia.CCure
                 var reqID = Guid.NewGuid().ToString();
                 var timer = new Stopwatch();
 
-                log.Debug(string.Format("Calling POST to {0} with {1}", GetLoggedUrl(req.Url), JsonConvert.SerializeObject(poco, typeof(PocoFlurlObject), Formatting.None, new JsonSerializerSettings())));
+                log.Debug(string.Format("Calling POST to {0} with {1}", GetLoggedUrl(req.Url), MaskSensitiveJsonFields(JsonConvert.SerializeObject(poco, typeof(PocoFlurlObject), Formatting.None, new JsonSerializerSettings()))));
                 timer.Start();
                 var respString = await req.PostJsonAsync(poco).ReceiveString();
                 timer.Stop();
@@ -739,7 +747,7 @@ namespace GardaVia.CCure
                 var reqID = Guid.NewGuid().ToString();
                 var timer = new Stopwatch();
 
-                log.Debug(string.Format("Calling POST to {0} with {1}", GetLoggedUrl(req.Url), JsonConvert.SerializeObject(poco, typeof(PocoFlurlObject), Formatting.None, new JsonSerializerSettings())));
+                log.Debug(string.Format("Calling POST to {0} with {1}", GetLoggedUrl(req.Url), MaskSensitiveJsonFields(JsonConvert.SerializeObject(poco, typeof(PocoFlurlObject), Formatting.None, new JsonSerializerSettings()))));
                 timer.Start();
                 var response = await req.PostJsonAsync(poco);
                 // The body is read before the timer stops, so the logged duration includes the
@@ -930,9 +938,8 @@ namespace GardaVia.CCure
 
         /// <summary>
         /// Updates objId with form-encoded name/value pairs in the same positional layout as
-        /// Post&lt;T&gt;(fieldValues). Only the key "PASSWORD" is masked in the log, and
-        /// _sensitivePropertyNames is not used here, so a DecodedPIN value is logged as is. Any
-        /// success status returns true without checking the body.
+        /// Post&lt;T&gt;(fieldValues). The key "PASSWORD" and the names in _sensitivePropertyNames
+        /// are masked in the log. Any success status returns true without checking the body.
         /// </summary>
         internal async Task<bool> Put<T>(long objId, List<KeyValuePair<string, string>> fieldValues, bool isRetry = false) where T : CCureBaseObject
         {
@@ -955,7 +962,7 @@ namespace GardaVia.CCure
             foreach (var kvp in fieldValues)
             {
                 formData.Add(new KeyValuePair<string, string>("PropertyValues[]", kvp.Value));
-                fieldValuesInLog.Add(new KeyValuePair<string, string>("PropertyValues[]", kvp.Key.ToUpper() == "PASSWORD" ? "*****" : kvp.Value)); // also mask password
+                fieldValuesInLog.Add(new KeyValuePair<string, string>("PropertyValues[]", kvp.Key.ToUpper() == "PASSWORD" || _sensitivePropertyNames.Contains(kvp.Key, StringComparer.OrdinalIgnoreCase) ? "*****" : kvp.Value)); // also mask password and sensitive info
             }
 
 
