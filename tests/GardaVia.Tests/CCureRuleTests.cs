@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GardaVia.CCure;
 using GardaVia.PacsCmn;
+using log4net;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
 using Microsoft.AspNetCore.WebUtilities;
 using Newtonsoft.Json;
 using StandIn;
@@ -77,6 +81,50 @@ namespace GardaVia.Tests
             CCureApi.Current.ExpireSessions();
             Assert.True(await ctx.WebClient.TestKeepAlive());
             Assert.Equal(logins + 1, Logins());
+        }
+
+        [Fact]
+        public async Task PersistentUnauthorized_IsRetriedOnceAfterLogin_ThenThrown()
+        {
+            using var ctx = CCureSetup.Connected(_standIn);
+            int Logins() => _standIn.Log.Lines.Count(l => l.StartsWith("CCURE login admin"));
+            async Task RefusedAfterOneLogin(Func<Task> call)
+            {
+                var logins = Logins();
+                var e = await Assert.ThrowsAnyAsync<Exception>(() => call().WaitAsync(TimeSpan.FromSeconds(20)));
+                Assert.Contains("Session is invalid or has expired.", e.Message);
+                Assert.Equal(logins + 1, Logins());
+            }
+            var person = new Personnel { ObjectID = 1801 };
+            CCureApi.Current.RefuseAfterLogin = true;
+            try
+            {
+                await RefusedAfterOneLogin(() => ctx.SendEventAsync("", "refused"));
+                await RefusedAfterOneLogin(() => ctx.AttachEventLogMessageAsync(new CCure.ObjectModel.PersistEventLogMessage { logMessage = "refused" }));
+                await RefusedAfterOneLogin(() => ctx.GetHistoricEventsAsync(DateTime.Now.AddHours(-1), DateTime.Now));
+                await RefusedAfterOneLogin(() => ctx.AddCcureInstanceAsync(new Personnel { LastName = "Refused" }, "LastName"));
+                await RefusedAfterOneLogin(() => ctx.ModifyCcureInstanceAsync<Personnel>(1801, new List<KeyValuePair<string, string>> { new("LastName", "Refused") }));
+                await RefusedAfterOneLogin(() => ctx.DeleteInstanceAsync(person));
+                await RefusedAfterOneLogin(() => person.AssignPhotoAsync("AAA=", false));
+            }
+            finally
+            {
+                CCureApi.Current.RefuseAfterLogin = false;
+            }
+        }
+
+        [Fact]
+        public async Task Pin_IsMaskedInTheDebugLog()
+        {
+            using var ctx = CCureSetup.Connected(_standIn);
+            var logged = new MemoryAppender();
+            var logger = (Logger)LogManager.GetLogger(typeof(CCureContext).Assembly, "GardaVia.CCure.CCureWebClient").Logger;
+            logger.AddAppender(logged);
+            LogManager.GetRepository(typeof(CCureContext).Assembly).Configured = true;
+            Assert.True(await ctx.ModifyCcureInstanceAsync<Credential>(1811, new List<KeyValuePair<string, string>> { new("DecodedPIN", "4321") }));
+            logger.RemoveAppender(logged);
+            Assert.Contains(logged.GetEvents(), e => e.RenderedMessage.Contains("Objects/Update") && e.RenderedMessage.Contains("[PropertyValues[]] = [*****]"));
+            Assert.DoesNotContain(logged.GetEvents(), e => e.RenderedMessage.Contains("4321"));
         }
 
         [Fact]

@@ -96,6 +96,8 @@ namespace StandIn
         private long _nextJournalId = 1;
 
         public SignalR2Hub Hub { get; }
+        /// <summary>Stand-in hook: while set, every call but Login answers 401, even on a live session.</summary>
+        public bool RefuseAfterLogin { get; set; }
         /// <summary>Journal rows (JournalEvent shape), oldest first.</summary>
         public List<JObject> Journal { get; } = new List<JObject>();
 
@@ -126,7 +128,7 @@ namespace StandIn
             {
                 lock (_gate)
                 {
-                    if (!path.Equals("Authenticate/Login", StringComparison.OrdinalIgnoreCase) && !SessionOk(ctx.Request))
+                    if (!path.Equals("Authenticate/Login", StringComparison.OrdinalIgnoreCase) && (RefuseAfterLogin || !SessionOk(ctx.Request)))
                         throw new CCureError(401, "Session is invalid or has expired.");
                     result = Dispatch(ctx.Request.Method, path, f);
                 }
