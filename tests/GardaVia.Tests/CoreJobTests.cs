@@ -44,7 +44,7 @@ namespace GardaVia.Tests
     <section name=""{ZenlerelConfigurationSection.SECTION_NAME}"" type=""GardaVia.Configuration.ZenlerelConfigurationSection, GardaVia"" />
   </configSections>
   <{ZenlerelConfigurationSection.SECTION_NAME}>
-    <EmailConfig ServerName=""127.0.0.1"" Port=""2525"" FromAddress=""pacs@example.com"" Recipients=""ops@example.com"" />
+    <EmailConfig ServerName=""127.0.0.1"" Port=""2525"" FromAddress=""pacs@example.com"" Recipients=""ops@example.com"" Password=""smtp-pass"" />
     <FieldMappings>
       <FieldMapping SourceAlias=""EmpId"" SourceField=""EMPLOYEE_ID"" OnGuardField=""SSNO"" IsKeyField=""true"" />
     </FieldMappings>
@@ -57,6 +57,7 @@ namespace GardaVia.Tests
 
             Assert.Equal("127.0.0.1", section.EmailConfig.ServerName);
             Assert.Equal(2525, section.EmailConfig.Port);
+            Assert.DoesNotContain("smtp-pass", section.EmailConfig.ToString());
             Assert.Equal("SSNO", section.FieldMappingConfig[0].OnGuardField);
             Assert.True(section.FieldMappingConfig[0].IsKeyField);
             Assert.Equal(new[] { 60, 60, -1 }, new[] { section.ApiMonitoringConfig.PollingTimeMinutes, section.ApiMonitoringConfig.ResponseTimeoutSeconds, section.ApiMonitoringConfig.FailuresBeforeServiceRestart });

@@ -206,8 +206,9 @@ namespace GardaVia.Configuration
             // as ElementInformation.
             foreach (PropertyInfo prop in GetType().GetProperties())
             {
-                // A null value prints as an empty string because of ?.ToString.
-                sb.Append("\t" + prop.Name + ":\t\t" + prop.GetValue(this)?.ToString());
+                // A null value prints as an empty string because of ?.ToString. The password is
+                // written as a fixed mask instead of its value.
+                sb.Append("\t" + prop.Name + ":\t\t" + (prop.Name == nameof(Password) ? "********" : prop.GetValue(this)?.ToString()));
                 sb.Append(Environment.NewLine);
             }
 

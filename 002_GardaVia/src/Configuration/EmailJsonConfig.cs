@@ -77,8 +77,8 @@ namespace GardaVia.Configuration
         public string BodyTemplateHtmlFile { get; set; }
         /// <summary>
         /// Serializes the whole object as indented JSON using the JsonProperty names, e.g.
-        /// "serverName". Json.NET writes enums as numbers by default, so Priority High appears as
-        /// 2.
+        /// "serverName", with the password written as a fixed mask. Json.NET writes enums as
+        /// numbers by default, so Priority High appears as 2.
         /// </summary>
         public override string ToString()
         {
@@ -86,7 +86,9 @@ namespace GardaVia.Configuration
             sb.Append(Environment.NewLine);
             sb.Append("Email Configuration:");
             sb.Append(Environment.NewLine);
-            sb.Append(JsonConvert.SerializeObject(this, Formatting.Indented));
+            EmailJsonConfig masked = (EmailJsonConfig)MemberwiseClone();
+            masked.Password = "********";
+            sb.Append(JsonConvert.SerializeObject(masked, Formatting.Indented));
 
             return sb.ToString();
         }
