@@ -69,8 +69,8 @@ namespace GardaVia
         }
 
         /// <summary>
-        /// Unlike EncryptProperties, CanWrite is not checked here, so a marked read-only property
-        /// ends in the general catch and throws.
+        /// Unlike EncryptProperties, CanWrite is checked only for class-typed properties, so a
+        /// marked read-only property ends in the general catch and throws.
         /// </summary>
         public static object DecryptProperties(object inObj, Type actualType)
         {
@@ -98,7 +98,7 @@ namespace GardaVia
 
                         log.Info("Decrypted configuration value " + actualType.Name + "." + p.Name);
                     }
-                    else if (p.PropertyType.IsClass)
+                    else if (p.PropertyType.IsClass && p.CanWrite)
                     {
                         p.SetValue(inObj, DecryptProperties(p.GetValue(inObj), p.PropertyType));
                     }

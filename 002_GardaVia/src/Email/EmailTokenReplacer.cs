@@ -7,11 +7,12 @@ namespace GardaVia.Email
 	{
 		public string Replace(string input, object data)
 		{
-			// Providers go on the static Handlebars configuration, so they also apply to every
-			// later Compile in the process.
-			Handlebars.Configuration.FormatterProviders.Add(new EmailTokenNotFoundFormatter());
+			// Providers go on an environment of this call, so the static Handlebars configuration
+			// is left as it is.
+			var handlebars = Handlebars.Create();
+			handlebars.Configuration.FormatterProviders.Add(new EmailTokenNotFoundFormatter());
 
-			var template = Handlebars.Compile(input);
+			var template = handlebars.Compile(input);
 
 			return template(data);
 		}
@@ -19,10 +20,11 @@ namespace GardaVia.Email
 		public string Replace(string input, string dateFormat, object data)
 		{
 			// The date provider is registered before the not-found one.
-			Handlebars.Configuration.FormatterProviders.Add(new EmailTokenDateFormatter(dateFormat));
-			Handlebars.Configuration.FormatterProviders.Add(new EmailTokenNotFoundFormatter());
+			var handlebars = Handlebars.Create();
+			handlebars.Configuration.FormatterProviders.Add(new EmailTokenDateFormatter(dateFormat));
+			handlebars.Configuration.FormatterProviders.Add(new EmailTokenNotFoundFormatter());
 
-			var template = Handlebars.Compile(input);
+			var template = handlebars.Compile(input);
 
 			return template(data);
 		}

@@ -25,7 +25,7 @@ namespace GardaVia.FlurlExtensions
 				var name = prop.Name;
 
 				if (prop.GetCustomAttributes(typeof(JsonPropertyAttribute), true).FirstOrDefault() is JsonPropertyAttribute attrib)
-					name = attrib.PropertyName;
+					name = attrib.PropertyName ?? prop.Name;
 
 
 				var value = prop.GetValue(obj);
