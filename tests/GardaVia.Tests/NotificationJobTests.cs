@@ -137,6 +137,29 @@ namespace GardaVia.Tests
         }
 
         [Fact]
+        public async Task ClientsNotifyingAtOnceKeepTheirOwnSenderSettings()
+        {
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(folder, "Alert.html"), "<p>{{ClientSystem}} {{Status}}</p>");
+            var manager = ComposeManager("First", folder);
+            var names = new[] { "North", "South" };
+            foreach (var name in names)
+            {
+                manager.AddClient(name, new NotifyingClientConfig { Name = name, NotificationSenders = { new NotificationSenderConfig {
+                    Name = "Email", BodyBuilder = "Html", Recipients = { name + "-ops@example.com" }, Settings = JsonConvert.SerializeObject(SmtpConfig(name + "-pacs@example.com")),
+                    TemplateConfig = new Email.Configuration.EmailTemplateConfig { Name = "Alert.html", Location = folder, Subject = name + " gate: {{ClientSystem}}" } } } });
+            }
+
+            await Task.WhenAll(names.Select(name => manager.Notify(name, NotificationStatus.Unknown)));
+
+            foreach (var name in names)
+            {
+                var mail = await StandInFixture.WaitFor(() => Mail.Mails.FirstOrDefault(m => m.Recipients.Contains(name + "-ops@example.com")));
+                Assert.Equal(new[] { name + "-pacs@example.com", $"{name} gate: {name}" }, new[] { mail?.From, mail?.Subject });
+            }
+        }
+
+        [Fact]
         public async Task EmailWithFileTemplateAttachesItsImages()
         {
             var folder = Directory.CreateTempSubdirectory().FullName;

@@ -9,6 +9,7 @@ namespace GardaVia.Notification
     using System;
     using System.Collections.Concurrent;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
 
     /// <summary>
@@ -32,6 +33,10 @@ namespace GardaVia.Notification
         /// </summary>
         private readonly ConcurrentDictionary<string, HealthStatusSystem> _managedSystems = new ConcurrentDictionary<string, HealthStatusSystem>();
         private readonly ConcurrentDictionary<string, NotifyingClientSystem> _clients = new ConcurrentDictionary<string, NotifyingClientSystem>();
+        /// <summary>
+        /// Keeps each create and send together, as the factory's senders are shared by all clients.
+        /// </summary>
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Class constructor for DI.
@@ -310,10 +315,12 @@ namespace GardaVia.Notification
 
             foreach (var senderConfig in client.Config.NotificationSenders)
             {
+                await _sendLock.WaitAsync().ConfigureAwait(false);
                 try
                 {
                     // The factory hands back a shared sender and re-initializes it with this
-                    // config on every call. Its state therefore belongs to the last config used.
+                    // config on every call. Its state therefore belongs to the last config used,
+                    // so no other client may create it until this send is done.
                     var sender = _senderFactory.Create(senderConfig);
                     // The factory returns null when the name matches no sender. The resulting
                     // exception is caught below and logged.
@@ -327,6 +334,10 @@ namespace GardaVia.Notification
                 {
                     // One sender failing does not stop the remaining senders.
                     _log.LogError(ex, $"Error sending [{senderConfig.Name}] notification. System: [{clientSystem}] Reason: [{reason.ToString()}]");
+                }
+                finally
+                {
+                    _sendLock.Release();
                 }
             }
 
