@@ -44,7 +44,7 @@ namespace GardaVia.Notification
                     ClientSystem = client.Name,
                     Errors = client.GetMessages(),
                     Message = message,
-                    Status = reason.ToString(),
+                    Status = reason,
                 };
                 // Error details go into one JSON column, so the table shape stays fixed whatever
                 // the errors hold.

@@ -25,7 +25,7 @@ namespace GardaVia.Notification
             var d = new NotificationData
             {
                 ClientSystem = client.Name,
-                Status = reason.ToString(),
+                Status = reason,
                 Errors = client.GetMessages(),
                 Message = message,
             };
@@ -61,9 +61,9 @@ namespace GardaVia.Notification
             // Iterates the Errors property of the contents object; an empty list leaves an empty
             // ul with the heading still shown.
             sb.AppendLine("{{#each Errors}}");
-            // Each error is written through {{this}}; Handlebars double braces HTML-escape the
-            // text.
-            sb.AppendLine("<li>{{this}}</li>");
+            // Errors maps each error text to its count, so the text is the key, written through
+            // {{@key}}; Handlebars double braces HTML-escape the text.
+            sb.AppendLine("<li>{{@key}}</li>");
             sb.AppendLine("{{/each}}");
             sb.AppendLine("</ul>");
             sb.AppendLine("</body>");

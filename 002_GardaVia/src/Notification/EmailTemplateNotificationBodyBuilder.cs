@@ -26,7 +26,7 @@ namespace GardaVia.Notification
             var d = new NotificationData
             {
                 ClientSystem = client.Name,
-                Status = reason.ToString(),
+                Status = reason,
                 Errors = client.GetMessages(),
                 Message = message,
             };
