@@ -5,6 +5,7 @@ namespace GardaVia.LnlOpenAccess
     using System;
     using System.Linq;
     using System.Reflection;
+    using System.Globalization;
     using Newtonsoft.Json;
     using GardaVia.Attributes;
     using GardaVia.PacsCmn.Attributes;
@@ -103,22 +104,27 @@ namespace GardaVia.LnlOpenAccess
 
         protected override Expression VisitMethodCall(MethodCallExpression m)
         {
-            // Only the predicate is visited, not the source (Arguments[0]), so anything chained
-            // below a Where is never translated.
+            // The source (Arguments[0]) is visited first, so operators chained below a Where are
+            // translated too; the filters of several Where calls are joined by AND.
             if (m.Method.DeclaringType == typeof(Queryable) && m.Method.Name == "Where")
             {
+                this.Visit(m.Arguments[0]);
                 this._currClause = CurrentClause.Filter;
+                if (!string.IsNullOrEmpty(_qOpts.FilterString))
+                {
+                    this.Append(" AND ");
+                }
                 var lambda = (LambdaExpression)StripQuotes(m.Arguments[1]);
                 this.Visit(lambda.Body);
                 this._currClause = CurrentClause.None;
                 return m;
             }
 
-            // First, FirstOrDefault, Single and SingleOrDefault come here. Only the source is
-            // visited; a predicate passed to First(x => ...) in Arguments[1] is ignored.
+            // First, FirstOrDefault, Single and SingleOrDefault come here. A predicate passed to
+            // First(x => ...) in Arguments[1] is translated as a Where on the source.
             if (m.Method.DeclaringType == typeof(Queryable) && (m.Method.Name.StartsWith("First") || m.Method.Name.StartsWith("Single")))
             {
-                var lambda = StripQuotes(m.Arguments[0]);
+                var lambda = m.Arguments.Count > 1 ? Expression.Call(typeof(Queryable), "Where", m.Method.GetGenericArguments(), m.Arguments[0], m.Arguments[1]) : StripQuotes(m.Arguments[0]);
                 // Single reads two items, so that a second match can be reported.
                 _qOpts.PageSize = m.Method.Name.StartsWith("Single") ? 2 : 1;
                 _qOpts.ReturnSingle = true; //first and firstordefault causes a result of a single item and not an enumerable
@@ -433,9 +439,9 @@ namespace GardaVia.LnlOpenAccess
                             this.Append(dateString);
                             break;
                         default:
-                            // Numbers use ToString under the current culture, so decimal
-                            // separators follow it.
-                            this.Append(c.Value.ToString());
+                            // Numbers are written in the invariant culture, so the decimal
+                            // separator is always a point.
+                            this.Append(Convert.ToString(c.Value, CultureInfo.InvariantCulture));
                             break;
                     }
                 }
@@ -446,11 +452,10 @@ namespace GardaVia.LnlOpenAccess
 
         protected override Expression VisitMember(MemberExpression m)
         {
-            switch (m.Expression.NodeType)
+            switch (m.Expression?.NodeType)
             {
                 case ExpressionType.Parameter:
-                    // m.Expression has already been dereferenced in the switch above, so a static
-                    // member (null Expression) throws before this point.
+                    // A static member (null Expression) is evaluated below, as a captured value is.
                     if (m.Expression != null)
                     {
                         // Can no longer work on an interface, have to work on the implementation.
@@ -471,6 +476,9 @@ namespace GardaVia.LnlOpenAccess
                         }
                         else
                         {
+                            // A field without the attribute clears a type left by an earlier
+                            // field, e.g. an OrderBy key, so its own constant keeps its type.
+                            this.convertNextConstant = null;
                             this.Append(m.Member.Name);
                         }
                     }
@@ -478,14 +486,17 @@ namespace GardaVia.LnlOpenAccess
                 case ExpressionType.Call:
                     this.Visit(m.Expression);
                     return m;
+                case null:
                 case ExpressionType.Constant:
-                    // Captured closure values are evaluated now and appended as raw text: strings
-                    // are not quoted and dates are not ISO-formatted here.
+                    // Captured closure values and static members are evaluated now and written as
+                    // constants are: strings quoted and escaped, dates as ISO text.
                     var value = Expression.Lambda(m).Compile().DynamicInvoke();
-                    this.Append(value.ToString());
+                    this.VisitConstant(Expression.Constant(value));
                     return m;
                 case ExpressionType.MemberAccess:
-                    this.Visit(m.Expression);
+                    // A member of a captured object is evaluated whole, like a captured value.
+                    var folded = Evaluator.PartialEval(m);
+                    this.Visit(folded is ConstantExpression ? folded : m.Expression);
                     return m;
             }
             return m;

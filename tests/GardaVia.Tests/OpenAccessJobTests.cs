@@ -80,6 +80,9 @@ namespace GardaVia.Tests
             Assert.Equal("Cooper", context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 4).OrderBy(c => c.ALLOWEDVISITORS).ThenByDescending(c => c.LastName).ThenBy(c => c.ID).First().LastName);
             Assert.Null(context.ExecuteQuery<Lnl_Cardholder>(c => c.LastName == "Nobody").FirstOrDefault());
             Assert.Equal("Bob", context.ExecuteQuery<Lnl_Cardholder>(c => c.ID == 2).Single().FirstName);
+            Assert.Equal("Baker", context.ExecuteQuery<Lnl_Cardholder>().First(c => c.LastName == "Baker").LastName);
+            Assert.Equal("Cooper", context.ExecuteQuery<Lnl_Cardholder>().OrderByDescending(c => c.ID).Where(c => c.ID < 4).First().LastName);
+            Assert.Equal("Archer", Assert.Single(context.ExecuteQuery<Lnl_Cardholder>(c => c.LastName == "Archer").OrderBy(c => c.InternalId).ToList()).LastName);
             Assert.Throws<InvalidOperationException>(() => context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 3).Single());
             Assert.Equal(3, (await context.ExecuteQuery<Lnl_Panel>(p => p.ID > 0).ToListAsync()).Count);
             Assert.Equal("Main Building Panel", (await context.ExecuteQuery<Lnl_Panel>(p => p.ID == 1).FirstOrDefaultAsync()).Name);

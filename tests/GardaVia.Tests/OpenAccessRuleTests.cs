@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
@@ -56,6 +57,26 @@ namespace GardaVia.Tests
             var dated = Run(context.ExecuteQuery<Lnl_Cardholder>(c => c.LastChanged >= new DateTime(2024, 1, 3, 0, 0, 0, DateTimeKind.Utc) && c.ID <= 3));
             Assert.Equal("LastChanged >= \"2024-01-03T00:00:00Z\" AND ID <= 3", dated.Filter);
             Assert.Equal(new[] { "Baker", "Cooper" }, dated.LastNames);
+
+            var chained = Run(context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 4).Where(c => c.LastName != "Baker"));
+            Assert.Equal("ID < 4 AND LastName != \"Baker\"", chained.Filter);
+            Assert.Equal(new[] { "Archer", "Cooper" }, chained.LastNames);
+
+            // Numbers are written with a decimal point whatever the culture.
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = comma;
+            (List<string> LastNames, string Filter) fraction;
+            try { fraction = Run(context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 2.5)); } finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal("ID < 2.5", fraction.Filter);
+            Assert.Equal(new[] { "Archer", "Baker" }, fraction.LastNames);
+
+            // The query text (not folded beforehand) writes captured values, members of captured objects and static
+            // members as constants.
+            var archer = new { LastName = "Archer" };
+            Assert.Equal("filter=CITY = \"Cork\" AND LastName = \"Archer\" AND LastChanged > \"0001-01-01T00:00:00\"&page_number=1&page_size=100",
+                context.ExecuteQuery<Lnl_Cardholder>(c => c.CITY == city && c.LastName == archer.LastName && c.LastChanged > DateTime.MinValue).ToString());
         }
 
         [Fact]
