@@ -98,9 +98,10 @@ namespace GardaVia.LnlOpenAccess
 			var list = Activator.CreateInstance(listOfGeneric, new[] {vals});
 			var mi = listOfGeneric.GetMethod("AddRange");
 			var lstLock = new object();
-			// Pages after the first are fetched on up to four threads and appended in completion
-			// order, so the merged list does not keep server page order. The first page's items
-			// seed the list.
+			// Pages after the first are fetched on up to four threads; each page's items are kept
+			// by page number and appended in page order afterwards, so the merged list keeps the
+			// server's order. The first page's items seed the list.
+			var pages = new object[endPage + 1];
 			System.Threading.Tasks.Parallel.For((pageNumber + 1), endPage + 1,
 				new ParallelOptions {MaxDegreeOfParallelism = 4}, p =>
 				{
@@ -127,8 +128,10 @@ namespace GardaVia.LnlOpenAccess
 					var innerVals = resType.GetProperty("item_list").GetValue(innerRes);
 
 					lock (lstLock)
-						mi.Invoke(list, new[] {innerVals});
+						pages[p] = innerVals;
 				});
+			for (int p = pageNumber + 1; p <= endPage; p++)
+				mi.Invoke(list, new[] {pages[p]});
 			return (T) list;
 		}
 
@@ -166,7 +169,7 @@ namespace GardaVia.LnlOpenAccess
 
 				var res = genMethod.Invoke(null, new[] { json });
 				var resType = res.GetType();
-				var retList = resType.GetProperty("item_list")?.GetValue(res) as List<T>;
+				var retList = resType.GetProperty("item_list")?.GetValue(res) as IReadOnlyList<T>;
 
 				int totalPages = (int) resType.GetProperty("total_pages").GetValue(res);
 				int pageNumber = (int) resType.GetProperty("page_number").GetValue(res);
@@ -198,7 +201,7 @@ namespace GardaVia.LnlOpenAccess
 
 					var innerRes = genMethod.Invoke(null, new[] { j });
 
-					var rets = resType.GetProperty("item_list").GetValue(innerRes) as List<T>;
+					var rets = resType.GetProperty("item_list").GetValue(innerRes) as IReadOnlyList<T>;
 
 					// An empty page stops the stream even if totalPages promised more.
 					if (rets.Count == 0)

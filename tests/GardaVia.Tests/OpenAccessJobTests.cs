@@ -86,6 +86,7 @@ namespace GardaVia.Tests
             Assert.Throws<InvalidOperationException>(() => context.ExecuteQuery<Lnl_Cardholder>(c => c.ID < 3).Single());
             Assert.Equal(3, (await context.ExecuteQuery<Lnl_Panel>(p => p.ID > 0).ToListAsync()).Count);
             Assert.Equal("Main Building Panel", (await context.ExecuteQuery<Lnl_Panel>(p => p.ID == 1).FirstOrDefaultAsync()).Name);
+            Assert.Equal(3, (await context.ExecuteQuery<IPanel>(p => p.PanelID != "0").ToListAsync()).Count);
 
             Assert.Equal(3, context.GetInstances<Lnl_Panel>(2, 1).Count);
             var readers = await context.GetInstancesAsync<Lnl_Reader>(new OpenAccessQueryOptions { FilterString = "PanelID = 1", PageSize = 1, PageNumber = 1 });
