@@ -372,7 +372,8 @@ namespace StandIn
                 return o;
             }
 
-            return Page(h, selected, ch.Name, ch.Get, Project, filter: "");
+            // A filter, as on instances, narrows the cardholders further.
+            return Page(h, selected, ch.Name, ch.Get, Project);
         }
     }
 }
