@@ -226,6 +226,21 @@ namespace GardaVia.Tests
             Assert.True(meta.TotalPages >= 2);
             Assert.Equal(meta.TotalCount, list.Count);
             Assert.Equal(list.Count, list.Select(c => c.ID).Distinct().Count());
+
+            // A Where condition reaches the request, for the items and for the paging counts.
+            var archers = (ICardholderQueryBuilder<Cardholder>)all.ExecuteAsync(c => c.LastName == "Archer");
+            Assert.Equal("Alice", Assert.Single(await ((IQueryable<Cardholder>)archers).ToListAsync()).FirstName);
+            Assert.Equal(1, (await archers.GetPagingMetadataAsync()).TotalCount);
+
+            // Over four pages: sorted pages keep their order, and Skip/Take asks for no page past the last.
+            var fillers = Enumerable.Range(0, 200).Select(n => context.AddInstance(new Lnl_Cardholder { FirstName = "Page", LastName = "Filler" + n })).ToList();
+            var ids = all.ExecuteAsync().OrderByDescending(c => c.ID).ToList().Select(c => c.ID).ToList();
+            Assert.Equal(ids.OrderByDescending(i => i), ids);
+            var pages = (await all.GetPagingMetadataAsync()).TotalPages;
+            var before = _standIn.Log.Lines.Count;
+            Assert.NotEmpty(await all.ExecuteAsync().Skip(pages).Take(2).ToListAsync());
+            Assert.DoesNotContain(_standIn.Log.Lines.Skip(before), l => l.Contains("/cardholders?") && l.Contains($"page_number={pages + 1}&"));
+            fillers.ForEach(c => context.DeleteInstance(c));
         }
 
         [Fact]

@@ -74,10 +74,11 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
             var endPage = resultSet.total_pages;
             // EndPage counts pages from StartPage, not an absolute page number. For example,
             // StartPage 1 and EndPage 3 give last page 3 when total_pages is 10. EndPage of zero,
-            // null, or at least total_pages keeps every page.
+            // null, or at least total_pages keeps every page. The last page is never past
+            // total_pages.
             if (queryOptions.EndPage != null && queryOptions.EndPage > 0 && queryOptions.EndPage < resultSet.total_pages)
             {
-                endPage = queryOptions.StartPage + queryOptions.EndPage.Value - 1;
+                endPage = Math.Min(queryOptions.StartPage + queryOptions.EndPage.Value - 1, resultSet.total_pages);
             }
 
             return new AsyncEnumerable<List<Cardholder>>(async yield =>
@@ -176,8 +177,9 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
 
                             // Population counts as finished once the received count reaches
                             // pageEnd. A failed page never increments the count, but the yield
-                            // loop throws on the Fail item first.
-                            _populationRunning = Volatile.Read(ref pagesReceived) < pageEnd;
+                            // loop throws on the Fail item first. Only the false is written, so a
+                            // task that read an older count cannot set the flag back to true.
+                            if (Volatile.Read(ref pagesReceived) >= pageEnd) _populationRunning = false;
                         }, cancellationToken);
                     }
                 }

@@ -34,10 +34,7 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
             CancellationToken cancellationToken
         )
         {
-            // The filter is cleared after translation, so the server-side query is not filtered by
-            // the filter string.
             var baseOptions = new QueryTranslator().Translate(expression, pageSize);
-            baseOptions.FilterString = String.Empty; 
             var retriever = new CardholderPageRetriever(context);
             var pageMetadata = await retriever.GetPageCountsAsync(baseOptions, queryOptions, cancellationToken).ConfigureAwait(false);
             return pageMetadata;
@@ -53,7 +50,6 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
         )
         {
             var baseQueryOptions = new QueryTranslator().Translate(expression, pageSize);
-            baseQueryOptions.FilterString = String.Empty;
             // Flattens page lists into single cardholders, and disposes the page enumerator even
             // when iteration stops early or throws.
             return new AsyncEnumerable<Cardholder>(async yield =>
@@ -155,7 +151,8 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
             // The first page's items seed the list, so the parallel loop starts at the next page.
             var destLst = Activator.CreateInstance(listType, new object[] {itemLstType});
             var addRangeMethod = listType.GetMethod("AddRange");
-            var lstLock = new Object();
+            // Each later page's items are kept by page number and appended in page order below.
+            var pageItemLists = new object[totalPages + 1];
             
             //Thread out the remaining pages
             Parallel.For(currentPageNum+1, totalPages+1,
@@ -176,13 +173,12 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
                     var res = context.WebClient.Get(queryUrl).Result;
                     var parsedPage2 = genMethod.Invoke(null, new object[] {res});
                     var page2ItemList = resType.GetProperty("item_list").GetValue(parsedPage2);
-                    // List<T>.AddRange is not thread-safe, so appends from parallel iterations are
-                    // serialized.
-                    lock (lstLock)
-                    {
-                        addRangeMethod.Invoke(destLst, new object[] {page2ItemList});
-                    }
+                    pageItemLists[p] = page2ItemList;
                 });
+            for (var p = currentPageNum + 1; p <= totalPages; p++)
+            {
+                addRangeMethod.Invoke(destLst, new object[] {pageItemLists[p]});
+            }
             
             return (T) destLst;
         }
