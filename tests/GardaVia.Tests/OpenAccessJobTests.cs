@@ -244,6 +244,23 @@ namespace GardaVia.Tests
         }
 
         [Fact]
+        public void O9_Cardholder_query_json_converter_read_only_fields_dropdowns_and_null()
+        {
+            var context = Connected(_standIn);
+            string Write(object o, bool readOnly) => Newtonsoft.Json.JsonConvert.SerializeObject(o,
+                new CardholderQueryJsonConverter(context, new CardholderQueryJsonConverterOptions { SerializeReadOnlyFields = readOnly }, o.GetType()));
+
+            var changed = new Cardholder { FirstName = "Ann", LastChanged = new DateTime(2024, 1, 2) };
+            Assert.Contains("LastChanged", Write(changed, true));
+            Assert.DoesNotContain("LastChanged", Write(changed, false));
+            // A dropdown without an ID is left out; the fields after it are still written.
+            var written = Newtonsoft.Json.Linq.JObject.Parse(Write(new Lnl_Visit { Purpose = "Tour", Type = new OpenAccessValueMappedProperty(), VisitorId = 7 }, false));
+            Assert.Equal(7, (int)written["VisitorId"]);
+            Assert.Null(written["Type"]);
+            Assert.Null(Newtonsoft.Json.JsonConvert.DeserializeObject<Cardholder>("null", new CardholderQueryJsonConverter(context, new CardholderQueryJsonConverterOptions(), typeof(Cardholder))));
+        }
+
+        [Fact]
         public async Task O10_Logged_events_last_reader_mode_and_generic_events()
         {
             var context = Connected(_standIn);

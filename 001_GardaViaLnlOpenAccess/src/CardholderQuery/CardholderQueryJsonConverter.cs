@@ -51,8 +51,8 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery {
                         }
                     }
 
-                    // When this option is true, properties marked ReadOnlyField are skipped.
-                    if (_Opts.SerializeReadOnlyFields) {
+                    // Unless this option is true, properties marked ReadOnlyField are skipped.
+                    if (!_Opts.SerializeReadOnlyFields) {
                         if (prop.CustomAttributes.Any(c => c.AttributeType == typeof(ReadOnlyField))) {
                             continue;
                         }
@@ -67,15 +67,15 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery {
                     object propVal = prop.GetValue(value, null);
                     bool isDropdownProp = prop.PropertyType == typeof(OpenAccessValueMappedProperty) || prop.PropertyType == typeof(IValueMappedProperty);
                     string propName = GetPropName(prop);
+                    // The dropdown value is read before the name is written, so a dropdown that
+                    // throws is logged and left out without leaving a name behind.
+                    object dropDownVal = isDropdownProp ? GetDropdownValue(propVal, _Opts.SerializeDropdownNames) : null;
 
-                    // A property that throws is logged, but its name may already have been written
-                    // without a value, which can leave the output unbalanced.
                     writer.WritePropertyName(propName);
 
                     if (!isDropdownProp) {
                         serializer.Serialize(writer, propVal);
                     } else {
-                        object dropDownVal = GetDropdownValue(propVal, _Opts.SerializeDropdownNames);
                         serializer.Serialize(writer, dropDownVal);
                     }
 
@@ -120,6 +120,9 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery {
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) {
+            if (reader.TokenType == JsonToken.Null) {
+                return null;
+            }
             // The nonpublic parameter allows types with only a private parameterless constructor.
             object target = Activator.CreateInstance(objectType, true);
             List<IFieldProperty> classProps = GetClassProps(objectType, null);
@@ -209,7 +212,7 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery {
         private string GetPropName(PropertyInfo prop) {
             var jsonProp = prop.GetCustomAttribute<JsonPropertyAttribute>();
             if (jsonProp != null) {
-                return jsonProp.PropertyName;
+                return jsonProp.PropertyName ?? prop.Name;
             }
             return prop.Name;
         }

@@ -11,7 +11,7 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
         /// </summary>
         public bool SerializeDropdownNames { get; set; }
         /// <summary>
-        /// When true, properties marked ReadOnlyField are left out.
+        /// When true, properties marked ReadOnlyField are written as well; otherwise they are left out.
         /// </summary>
         public bool SerializeReadOnlyFields { get; set; }
     }
