@@ -230,6 +230,38 @@ namespace GardaVia.Tests
             Assert.True(meta.TotalPages >= 2);
             Assert.Equal(meta.TotalCount, list.Count);
             Assert.Equal(list.Count, list.Select(c => c.ID).Distinct().Count());
+
+            // A Where condition reaches the request, for the items and for the paging counts.
+            var archers = (ICardholderQueryBuilder<Cardholder>)all.ExecuteAsync(c => c.LastName == "Archer");
+            Assert.Equal("Alice", Assert.Single(await ((IQueryable<Cardholder>)archers).ToListAsync()).FirstName);
+            Assert.Equal(1, (await archers.GetPagingMetadataAsync()).TotalCount);
+
+            // Over four pages: sorted pages keep their order, and Skip/Take asks for no page past the last.
+            var fillers = Enumerable.Range(0, 200).Select(n => context.AddInstance(new Lnl_Cardholder { FirstName = "Page", LastName = "Filler" + n })).ToList();
+            var ids = all.ExecuteAsync().OrderByDescending(c => c.ID).ToList().Select(c => c.ID).ToList();
+            Assert.Equal(ids.OrderByDescending(i => i), ids);
+            var pages = (await all.GetPagingMetadataAsync()).TotalPages;
+            var before = _standIn.Log.Lines.Count;
+            Assert.NotEmpty(await all.ExecuteAsync().Skip(pages).Take(2).ToListAsync());
+            Assert.DoesNotContain(_standIn.Log.Lines.Skip(before), l => l.Contains("/cardholders?") && l.Contains($"page_number={pages + 1}&"));
+            fillers.ForEach(c => context.DeleteInstance(c));
+        }
+
+        [Fact]
+        public void O9_Cardholder_query_json_converter_read_only_fields_dropdowns_and_null()
+        {
+            var context = Connected(_standIn);
+            string Write(object o, bool readOnly) => Newtonsoft.Json.JsonConvert.SerializeObject(o,
+                new CardholderQueryJsonConverter(context, new CardholderQueryJsonConverterOptions { SerializeReadOnlyFields = readOnly }, o.GetType()));
+
+            var changed = new Cardholder { FirstName = "Ann", LastChanged = new DateTime(2024, 1, 2) };
+            Assert.Contains("LastChanged", Write(changed, true));
+            Assert.DoesNotContain("LastChanged", Write(changed, false));
+            // A dropdown without an ID is left out; the fields after it are still written.
+            var written = Newtonsoft.Json.Linq.JObject.Parse(Write(new Lnl_Visit { Purpose = "Tour", Type = new OpenAccessValueMappedProperty(), VisitorId = 7 }, false));
+            Assert.Equal(7, (int)written["VisitorId"]);
+            Assert.Null(written["Type"]);
+            Assert.Null(Newtonsoft.Json.JsonConvert.DeserializeObject<Cardholder>("null", new CardholderQueryJsonConverter(context, new CardholderQueryJsonConverterOptions(), typeof(Cardholder))));
         }
 
         [Fact]
