@@ -162,8 +162,8 @@ public class AccessEvent : LiveJournalEvent, IAccessEvent
 		public string CardholderInternalId
 		{
 			// Asks only for the ObjectID, which may return a stub Personnel carrying no other
-			// fields.
-			get => GetCardholder(true).InternalId;
+			// fields; null when the event names no cardholder or none is found.
+			get => GetCardholder(true)?.InternalId;
 			set => throw new NotImplementedException();
 		}
 
@@ -239,7 +239,7 @@ public class AccessEvent : LiveJournalEvent, IAccessEvent
 					});
 
 				Personnel result = idCardholder.FirstOrDefault();
-				ObjectCache.CacheGuidToObjectId(chid, result.ObjectID);
+				if (result != null) ObjectCache.CacheGuidToObjectId(chid, result.ObjectID);
 				return result;
 			}
 			

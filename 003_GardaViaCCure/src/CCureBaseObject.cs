@@ -57,7 +57,7 @@ namespace GardaVia.CCure
                     {
                         if (typeof(T) == typeof(string))
                         {
-                            object value = prop.GetValue(this).ToString();
+                            object value = prop.GetValue(this)?.ToString();
                             return (T)value;
                         }
                         else
@@ -70,7 +70,7 @@ namespace GardaVia.CCure
                     {
                         // Wraps any conversion failure in InvalidCastException with the raw value
                         // in the message.
-                        throw new InvalidCastException("Value " + prop.GetValue(this).ToString() + " can not be cast as type " + typeof(T).Name + " for property " + propName);
+                        throw new InvalidCastException("Value " + prop.GetValue(this)?.ToString() + " can not be cast as type " + typeof(T).Name + " for property " + propName);
                     }
                 }
             }
@@ -106,9 +106,10 @@ namespace GardaVia.CCure
                 else
                 {
                     // Converts with the target property type's converter when the runtime type
-                    // differs from it.
+                    // differs from it, or with Convert.ChangeType (say an int for a long) when that
+                    // converter cannot take the value's type.
                     var converter = System.ComponentModel.TypeDescriptor.GetConverter(prop.PropertyType);
-                    var convertedVal = converter.ConvertFrom(value);
+                    var convertedVal = converter.CanConvertFrom(value.GetType()) ? converter.ConvertFrom(value) : Convert.ChangeType(value, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                     prop.SetValue(this, convertedVal);
                 }
             }
@@ -121,8 +122,8 @@ namespace GardaVia.CCure
                 if (!this.UdfValues.ContainsKey(propName))
                     this.UdfValues.Add(propName, null);
                 // The value is serialized with JToken.FromObject, so the stored entry holds a JSON
-                // copy of it.
-                var val = JToken.FromObject(value);
+                // copy of it; a null value is stored as a JSON null.
+                var val = value == null ? JValue.CreateNull() : JToken.FromObject(value);
                 this.UdfValues[propName] = val;
             }
             return;

@@ -23,6 +23,7 @@ namespace GardaVia.CCure
         private CCureWebClient _webClient;
         private PacsHardwareEventQuery<CCureReaderModeChangeEvent> _readerStatusQuery;
         private bool _includeReaderChangeReason;
+        private List<IReader> _modeChangeReaders;
         public System.Version ApplicationVersion { get; set; } = new System.Version("1.0");
         public string ClientName { get; set; } = "Zenlerel API Client";
         public string TLSCertFullPath { get; set; } = String.Empty;
@@ -450,9 +451,11 @@ namespace GardaVia.CCure
             // The flag is stored before listening starts, so the first event already sees the
             // chosen setting.
             _includeReaderChangeReason = includeReason;
-            // Only notifications that carry at least one iStarDoor message object reach the
-            // handler; all other hardware events are dropped by this predicate.
-            _readerStatusQuery = GetEventQuery<CCureReaderModeChangeEvent>(new Predicate<CCureReaderModeChangeEvent>(e => e.Notification.MessageObjects.Any(m => m.ClassType == "SoftwareHouse.NextGen.Common.SecurityObjects.iStarDoor")));
+            _modeChangeReaders = readerList;
+            // Only notifications that carry at least one iStarDoor message object (one of the
+            // listed readers, by ReaderID, when a list is given) reach the handler; all other
+            // hardware events are dropped by this predicate.
+            _readerStatusQuery = GetEventQuery<CCureReaderModeChangeEvent>(new Predicate<CCureReaderModeChangeEvent>(e => e.Notification.MessageObjects.Any(m => m.ClassType == "SoftwareHouse.NextGen.Common.SecurityObjects.iStarDoor" && (readerList == null || readerList.Any(r => r.ReaderID == m.ObjectID.ToString())))));
             _readerStatusQuery.HardwareEventReceived += ReaderStatusChangeEventReceived;
             _readerStatusQuery.OnErrorReceived += ReaderStatusListenerErrorReceived;
             _readerStatusQuery.ListenerName = "ReaderStatusQuery";
@@ -465,10 +468,10 @@ namespace GardaVia.CCure
             log.Error("Error in reader mode change listener. Listener will be restarted.", exListener);
             try
             {
-                // Restarts with the default arguments, which means includeReason is false after a
-                // restart. If the restart throws, the error is only logged and no listener is
+                // Restarts with the same reader list but the default includeReason, which is false
+                // after a restart. If the restart throws, the error is only logged and no listener is
                 // running until StartReaderModeChangeListener is called again.
-                this.StartReaderModeChangeListener();
+                this.StartReaderModeChangeListener(_modeChangeReaders);
             }
             catch (Exception e)
             {

@@ -194,7 +194,7 @@ namespace GardaVia.CCure
         }
 
         #region Access Controll
-        public IEnumerable<IAccessAssignment> AccessAssignments => GetCardholder().AccessAssignments;
+        public IEnumerable<IAccessAssignment> AccessAssignments => GetCardholder()?.AccessAssignments ?? Enumerable.Empty<IAccessAssignment>();
 
 
         

@@ -133,12 +133,12 @@ namespace GardaVia.CCure
 
         public Task OpenDoorAsync()
         {
-            // Unlike the lock and unlock commands, the target type here is fixed rather than read
-            // from the stored door.
+            // Like the lock and unlock commands, the target type is the door's own class type; a
+            // door built without one is taken for an iStar door.
             string cmdName = "SoftwareHouse.NextGen.Common.Actions.MomentaryUnLockDoor";
             ExecuteActionRequest req = new ExecuteActionRequest(cmdName)
             {
-                TargetType = "SoftwareHouse.NextGen.Common.SecurityObjects.iStarDoor",
+                TargetType = ClassType ?? "SoftwareHouse.NextGen.Common.SecurityObjects.iStarDoor",
                 TargetID = ObjectID.ToString(),
                 Priority = 125,
             };

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using GardaVia.Attributes;
 using GardaVia.PacsCmn;
 
@@ -73,12 +74,12 @@ namespace GardaVia.CCure
             if (StartTime.HasValue)
             {
                 // The date is written month first with a 24-hour clock, for example 03/07/2024
-                // 14:05:00. It uses the current culture's date separator, not the time zone.
-                arr.Add(new KeyValuePair<string, string>("PropertyValues[]", StartTime.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+                // 14:05:00, with slashes whatever the current culture; no time zone is added.
+                arr.Add(new KeyValuePair<string, string>("PropertyValues[]", StartTime.Value.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)));
             }
             if (EndTime.HasValue)
             {
-                arr.Add(new KeyValuePair<string, string>("PropertyValues[]", EndTime.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+                arr.Add(new KeyValuePair<string, string>("PropertyValues[]", EndTime.Value.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)));
             }
             arr.Add(new KeyValuePair<string, string>("PropertyValues[]", Instructions));
             return arr;

@@ -91,10 +91,9 @@ namespace GardaVia.CCure
         public string PanelId { get => GetPanel()?.PanelID ?? string.Empty; set => throw new NotSupportedException(); }
         public string SecondaryDeviceId { get => string.Empty; set => throw new NotSupportedException(); }
         /// <summary>
-        /// Throws NullReferenceException when no cardholder can be resolved, because GetPersonnel
-        /// can return null.
+        /// Null when no cardholder can be resolved, because GetPersonnel can return null.
         /// </summary>
-        public string CardholderInternalId { get { var p = GetPersonnel(true);  return p.ObjectID.ToString(); } set => throw new NotSupportedException(); }
+        public string CardholderInternalId { get { var p = GetPersonnel(true);  return p?.ObjectID.ToString(); } set => throw new NotSupportedException(); }
 
         public IBadge GetBadge()
         {
@@ -158,10 +157,10 @@ namespace GardaVia.CCure
             }
             if (objectIdOnly)
             {
-                // Loads only ObjectID to keep the query small. ch.ObjectID throws if no Personnel
-                // matches the GUID.
+                // Loads only ObjectID to keep the query small. Null if no Personnel matches the
+                // GUID, and then nothing is cached.
                 var ch = CCureContext.CCureInstance.ExecuteQuery<Personnel>(c => c.GUID == PrimaryObjectIdentity, new CCureQueryOptions {FieldsToLoad = new List<string>{"ObjectID"} }).FirstOrDefault();
-                ObjectCache.CacheGuidToObjectId(PrimaryObjectIdentity, ch.ObjectID);
+                if (ch != null) ObjectCache.CacheGuidToObjectId(PrimaryObjectIdentity, ch.ObjectID);
                 return ch; 
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using GardaVia.Attributes;
 
 namespace GardaVia.CCure;
@@ -80,9 +81,9 @@ namespace GardaVia.CCure;
 			result.Add(new KeyValuePair<string, string>("Children[0][PropertyValues][]", PersonnelId.ToString()));
 			result.Add(new KeyValuePair<string, string>("Children[0][PropertyValues][]", ClearanceId.ToString()));
 			if (StartDateTime != null)
-				result.Add(new KeyValuePair<string, string>("Children[0][PropertyValues][]", StartDateTime.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+				result.Add(new KeyValuePair<string, string>("Children[0][PropertyValues][]", StartDateTime.Value.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)));
 			if (EndDateTime != null)
-				result.Add(new KeyValuePair<string, string>("Children[0][PropertyValues][]", EndDateTime.Value.ToString("MM/dd/yyyy HH:mm:ss")));
+				result.Add(new KeyValuePair<string, string>("Children[0][PropertyValues][]", EndDateTime.Value.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)));
 			return result;
 		}
 
