@@ -297,6 +297,9 @@ namespace StandIn
                 var link = childType.EndsWith(".Credential") || childType.EndsWith(".PersonnelClearancePair") ? "PersonnelID" : "ParentID";
                 if (!pairs.Any(p => p.Item1.Equals(link, StringComparison.OrdinalIgnoreCase))) pairs.Add((link, parentId));
                 if (link == "ParentID") pairs.Add(("ParentClassType", (string)parent["ClassType"]));
+                foreach (var (name, value) in pairs.Where(p => childType.EndsWith(".PersonnelClearancePair") && p.Item1.EndsWith("DateTime", StringComparison.OrdinalIgnoreCase)))
+                    if (!DateTime.TryParseExact(value, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+                        throw new CCureError(400, $"PersistToContainer failed: {name} '{value}' is not MM/dd/yyyy HH:mm:ss");
                 var child = NewObject(childType, pairs);
                 ids.Add((string)child["ObjectID"]);
                 if (childType.EndsWith(".Credential")) Changed(child, "Added");
@@ -332,6 +335,11 @@ namespace StandIn
             var props = Pairs(f, "PropertyNames", "PropertyValues").GroupBy(p => p.Item1, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Item2, StringComparer.OrdinalIgnoreCase);
             var target = Find(props.GetValueOrDefault("TargetID"), "ExecuteAction");
             var source = f.Get("SourceName");
+            if (props.TryGetValue("TargetType", out var targetType) && !TypesOf(targetType).Contains((string)target["ClassType"]))
+                throw new CCureError(400, $"ExecuteAction failed: object {target["ObjectID"]} is a {target["ClassType"]}, not a {targetType}");
+            foreach (var time in new[] { "StartTime", "EndTime" })
+                if (props.TryGetValue(time, out var t) && !DateTime.TryParseExact(t, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+                    throw new CCureError(400, $"ExecuteAction failed: {time} '{t}' is not MM/dd/yyyy HH:mm:ss");
             bool isDoor = ((string)target["ClassType"]).EndsWith("Door");
             if (isDoor && (name.Equals("UnLockDoor", StringComparison.OrdinalIgnoreCase) || name.Equals("LockDoor", StringComparison.OrdinalIgnoreCase)))
             {
