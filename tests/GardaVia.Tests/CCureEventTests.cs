@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -61,7 +62,16 @@ namespace GardaVia.Tests
             var admitted = access.Single(a => a.AccessGranted);
             Assert.Equal(("10001", Door1301Guid, AccessDirection.InDirection), (admitted.BadgeId, admitted.DoorGuid, admitted.Direction));
             var rejected = access.Single(a => !a.AccessGranted);
-            Assert.Equal(("-1", AccessDirection.OutDirection), (rejected.BadgeId, rejected.Direction));
+            Assert.Equal(("-1", AccessDirection.OutDirection, (string)null), (rejected.BadgeId, rejected.Direction, rejected.CardholderInternalId));
+
+            // A swipe whose cardholder is deleted before the event is read names no cardholder.
+            int gone = ctx.AddCcureInstance(new Personnel { FirstName = "Gus", LastName = "Gone-" + tag }, "FirstName", "LastName");
+            var goner = ctx.ExecuteQuery<Personnel>(p => p.ObjectID == gone).Single();
+            goner.AssignCredential(new Credential { BadgeID = 900000 + gone }, "BadgeID");
+            CCureApi.Current.Swipe(900000 + gone, 1301);
+            var orphan = await StandInFixture.WaitFor(() => access.FirstOrDefault(a => a.BadgeId == (900000 + gone).ToString()));
+            ctx.DeleteInstance(goner);
+            Assert.Null(orphan.CardholderInternalId);
 
             // The journal message that does not match the predicate never reaches the handler.
             await StandInFixture.WaitFor(() => journal.FirstOrDefault());
@@ -69,6 +79,17 @@ namespace GardaVia.Tests
 
             door.SetReaderMode(DoorAccessModes.Locked);
             Assert.NotNull(await StandInFixture.WaitFor(() => modes.FirstOrDefault(m => m.ReaderMode == DoorAccessModes.Locked)));
+
+            // With a reader list, only the listed doors' mode changes come through.
+            var dataCenter = ctx.ExecuteQuery<Door>(d => d.ObjectID == 1302).Single();
+            var listed = new ConcurrentQueue<ReaderModeChangeEvent>();
+            ctx.OnReaderModeChange += listed.Enqueue;
+            ctx.StartReaderModeChangeListener(new List<IReader> { dataCenter });
+            door.SetReaderMode(DoorAccessModes.Locked);
+            dataCenter.SetReaderMode(DoorAccessModes.Locked);
+            await StandInFixture.WaitFor(() => listed.FirstOrDefault());
+            await Task.Delay(500);
+            Assert.Equal(new[] { 1302L }, listed.Select(m => ((Door)m.Reader).ObjectID));
             ctx.StopReaderModeChangeListener();
             journalQuery.StopListen();
         }

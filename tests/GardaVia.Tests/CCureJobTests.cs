@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using GardaVia.CCure;
@@ -39,6 +40,14 @@ namespace GardaVia.Tests
 
         public static Task<string> Logged(StandInFixture standIn, string text) =>
             StandInFixture.WaitFor(() => standIn.Log.Lines.FirstOrDefault(l => l.Contains(text)), 5);
+
+        /// <summary>A host culture whose dates read 01.02.2030.</summary>
+        public static CultureInfo DottedDates()
+        {
+            var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.DateTimeFormat.DateSeparator = ".";
+            return culture;
+        }
     }
 
     [Collection("StandIn")]
@@ -105,6 +114,11 @@ namespace GardaVia.Tests
             var person = ctx.ExecuteQuery<Personnel>(p => p.ObjectID == id).Single();
             Assert.Equal(("Anna", last), (person.FirstName, person.LastName));
             Assert.Equal("B-7", person.GetPropertyValue<string>("Badge"));
+            // An unset value reads as null, an int sets a long, and null clears a user field.
+            Assert.Null(person.GetPropertyValue<string>("Date1"));
+            person.SetUserDefinedProperty("Int1", 5);
+            person.SetUserDefinedProperty("Badge", null);
+            Assert.Equal(((long?)5, (string)null), (person.Int1, person.GetPropertyValue<string>("Badge")));
 
             long cardNo = 700000 + id;
             Assert.True(person.AssignCredential(new Credential { BadgeID = cardNo, Active = true, ActivateDate = DateTime.Now.AddDays(-1), DeactivateDate = DateTime.Now.AddYears(1) },
@@ -134,7 +148,10 @@ namespace GardaVia.Tests
             var start = new DateTime(2030, 1, 2, 3, 4, 5);
             List<PersonnelClearance> Pairs() => ctx.ExecuteQuery<PersonnelClearance>(pc => pc.PersonnelID == id).ToList();
 
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CCureSetup.DottedDates();
             Assert.True(person.AssignAccess(new PersonnelClearance { ClearanceID = 1402, StartDateTime = start, EndDateTime = start.AddDays(10) }));
+            CultureInfo.CurrentCulture = culture;
             var pair = Pairs().Single();
             Assert.Equal((1402L, (DateTime?)start, (DateTime?)start.AddDays(10)), (pair.ClearanceID, pair.StartDateTime, pair.EndDateTime));
             Assert.True(await person.RemoveAccessAsync(1402));
@@ -151,6 +168,7 @@ namespace GardaVia.Tests
             Assert.True(await ctx.RemoveAccessAsync(new UnassignAccessRequest { PersonnelId = id, AssignmentId = Pairs().Single().ObjectID }));
             Assert.Empty(Pairs());
             ctx.DeleteInstance(person);
+            Assert.Empty(new Credential { PersonnelID = id }.AccessAssignments);
         }
 
         [Fact]
@@ -163,7 +181,10 @@ namespace GardaVia.Tests
             Assert.NotNull(await CCureSetup.Logged(_standIn, $"CCURE event LogMessage 'journal {tag}'"));
 
             var args = new EventActionArgs { EventObjectId = "1601", SourceName = tag, StartTime = DateTime.Now, EndTime = DateTime.Now.AddMinutes(5), Instructions = "check" };
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CCureSetup.DottedDates();
             Assert.True(await ctx.PulseEventAsync(args));
+            CultureInfo.CurrentCulture = culture;
             Assert.True(await ctx.ActivateEventAsync(args));
             Assert.True(await ctx.DeactivateEventAsync(args));
             Assert.True(await ctx.LatchEventAsync(args));
@@ -175,6 +196,12 @@ namespace GardaVia.Tests
             var opened = _standIn.Log.Lines.Count(l => l.Contains("'MomentaryUnLockDoor on Data Center Door"));
             door.OpenDoor();
             Assert.Equal(opened + 1, _standIn.Log.Lines.Count(l => l.Contains("'MomentaryUnLockDoor on Data Center Door")));
+            // A door of another class type is unlocked as that type.
+            long sideId = ctx.AddCcureInstance(new Door { Name = "Side Door " + tag }, "Name");
+            var side = ctx.ExecuteQuery<Door>(d => d.ObjectID == sideId).Single();
+            side.OpenDoor();
+            Assert.NotNull(await CCureSetup.Logged(_standIn, $"'MomentaryUnLockDoor on Side Door {tag}"));
+            ctx.DeleteInstance(side);
             door.SetReaderMode(DoorAccessModes.Unlocked);
             Assert.Equal(CCureReaderModes.Unlocked, ctx.ExecuteQuery<Door>(d => d.ObjectID == 1302).Single().ModeStatus);
             await door.SetReaderModeAsync(DoorAccessModes.CardOnly);
@@ -188,6 +215,13 @@ namespace GardaVia.Tests
             var tag = CCureSetup.Tag();
             var from = DateTime.UtcNow.AddSeconds(-1);
             CCureApi.Current.Swipe(10001, 1301, "OutDirection");
+            // An unknown card, and a card whose holder is deleted before the events are read.
+            int gone = ctx.AddCcureInstance(new Personnel { FirstName = "Gus", LastName = "Gone-" + tag }, "FirstName", "LastName");
+            var goner = ctx.ExecuteQuery<Personnel>(p => p.ObjectID == gone).Single();
+            goner.AssignCredential(new Credential { BadgeID = 900000 + gone }, "BadgeID");
+            CCureApi.Current.Swipe(900000 + gone, 1301);
+            CCureApi.Current.Swipe(987654321, 1302);
+            ctx.DeleteInstance(goner);
             ctx.SendEvent("", "historic " + tag);
             ctx.AttachEventLogMessage(new PersistEventLogMessage { appName = "tests", eventID = 1601, eventName = "Stand-in Alarm Event", logMessage = "note " + tag });
             var to = DateTime.UtcNow.AddSeconds(2);
@@ -198,6 +232,8 @@ namespace GardaVia.Tests
             Assert.Equal("c0c0e000-0000-4000-8000-000000001001", swipe.PanelId);
             Assert.Contains(ctx.GetHistoricAccessEvents(from, to, swipe.PanelId), e => e.GUID == swipe.GUID);
             Assert.DoesNotContain(ctx.GetHistoricAccessEvents(from, to, "c0c0e000-0000-4000-8000-000000001002"), e => e.GUID == swipe.GUID);
+            var noHolder = ctx.GetHistoricAccessEvents(from, to).Where(e => e.BadgeId == "-1" || e.BadgeId == (900000 + gone).ToString());
+            Assert.Equal(new string[] { null, null }, noHolder.Select(e => e.CardholderInternalId));
 
             var journal = await ctx.GetHistoricEventsAsync(from, to);
             Assert.Contains(journal, e => e.MessageType.EndsWith(".LogMessage") && e.MessageText == "historic " + tag);
