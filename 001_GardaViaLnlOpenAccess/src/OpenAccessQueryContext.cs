@@ -89,9 +89,10 @@ namespace GardaVia.LnlOpenAccess
 
 			int endPage = totalPages;
 			// With StartPage 1 and EndPage 3 out of 10 total pages, endPage is 1 + 3 - 1 = 3, so
-			// pages 2 and 3 are fetched. EndPage at or above totalPages leaves every page.
+			// pages 2 and 3 are fetched. EndPage at or above totalPages leaves every page, and the
+			// last page is never past totalPages.
 			if (queryOptions.EndPage != null && queryOptions.EndPage > 0 && queryOptions.EndPage < totalPages)
-				endPage = queryOptions.StartPage + (int) queryOptions.EndPage - 1;
+				endPage = Math.Min(queryOptions.StartPage + (int) queryOptions.EndPage - 1, totalPages);
 
 			var listType = typeof(List<>);
 			var listOfGeneric = listType.MakeGenericType(typeObj);
@@ -176,10 +177,10 @@ namespace GardaVia.LnlOpenAccess
 
 				// Unlike the synchronous path this bound is exclusive: 10 total pages gives
 				// endPage 11, and StartPage 1 with EndPage 3 gives 4, so pages 2 and 3 follow the
-				// first.
+				// first. It never passes totalPages + 1.
 				int endPage = totalPages + 1;
 				if (queryOptions.EndPage != null && queryOptions.EndPage > 0 && queryOptions.EndPage < totalPages)
-					endPage = queryOptions.StartPage + (int) queryOptions.EndPage;
+					endPage = Math.Min(queryOptions.StartPage + (int) queryOptions.EndPage, totalPages + 1);
 
 				foreach(T next in retList)
 					await yield.ReturnAsync(next);
