@@ -79,6 +79,7 @@ namespace GardaVia.LnlOpenAccess
                     if (!valFp.PossibleValues.ContainsKey(id))
                     {
                         OAContext.OaInstance.CacheClassProperties(GetType());
+                        valFp.PossibleValues = new Dictionary<int, string>(OAContext.OaClassProperties[className].First(fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase)).PossibleValues);
                         valFp =
                             FieldProperties.Where(
                                     fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase))
@@ -95,13 +96,19 @@ namespace GardaVia.LnlOpenAccess
                     if (!valFp.PossibleValues.ContainsValue(nameVal))
                     {
                         OAContext.OaInstance.CacheClassProperties(GetType());
+                        valFp.PossibleValues = new Dictionary<int, string>(OAContext.OaClassProperties[className].First(fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase)).PossibleValues);
                         valFp =
                             FieldProperties.Where(
                                     fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase))
                                 .First();
                     }
-                    // If nameVal is still absent after the recache, FirstOrDefault yields a
-                    // default pair, so id becomes 0, the same id used for a blank value.
+                    // A name still absent after the recache is an error, as in the plain string
+                    // branch below. An empty name keeps id 0, the id used for a blank value.
+                    if (nameVal != string.Empty && !valFp.PossibleValues.ContainsValue(nameVal))
+                    {
+                        throw new ArgumentOutOfRangeException("Dropdown " + className + ".[" + propName + "] did NOT contain [" + nameVal +
+                                                          "] after a recache");
+                    }
                     id = valFp.PossibleValues.FirstOrDefault(pv => pv.Value.Equals(nameVal)).Key;
                 }
                 else if (objVal is string)
@@ -126,6 +133,7 @@ namespace GardaVia.LnlOpenAccess
                         {
                             log.Debug("Dropdown for " + className + ".[" + propName + "] doesn't contain [" + nameVal + "]. Re-caching before adding.");
                             OAContext.OaInstance.CacheClassProperties(GetType());
+                            valFp.PossibleValues = new Dictionary<int, string>(OAContext.OaClassProperties[className].First(fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase)).PossibleValues);
                             valFp = FieldProperties.First(fp =>
                                 fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase));
                         }
@@ -171,10 +179,9 @@ namespace GardaVia.LnlOpenAccess
                                 {
                                     valFp.PossibleValues.Add(valmap.ID.Value, valmap.Name);
                                 }
-                                // The shared class cache is only touched when the property is
-                                // absent from it. In that case FirstOrDefault returns null and the
-                                // Add would throw.
-                                if (!OAContext.OaClassProperties[className].Any(p => p.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase)))
+                                // The shared class cache gets the new entry too, so objects made
+                                // later find it without a recache.
+                                if (OAContext.OaClassProperties[className].Any(p => p.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase)))
                                 {
                                     OAContext.OaClassProperties[className]
                                         .FirstOrDefault(p => p.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase))
@@ -429,9 +436,9 @@ public        virtual object GetUserDefinedProperty(string propName)
 
             if (val == null)
             {
-                // yes . . . FirstOrDefault() isn't working here. potentially a field has a null value?
+                // A name with no field definition either gives null.
                 IFieldProperty field =
-                    FieldProperties.Where(fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase))?.First();
+                    FieldProperties.Where(fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase))?.FirstOrDefault();
                 if (field == null)
                     return null;
                 val = field.Value;
@@ -505,8 +512,9 @@ public        virtual object GetUserDefinedProperty(string propName)
                     }
                     else if (typeof(T) == typeof(DateTime) || (typeof(T) == typeof(DateTime?)))
                     {
-                        // date was returned as string and custom parse is applied to make it .NET friendly
-                        return (T)(object)DateTime.Parse((string)field.Value);
+                        // a date set from a JSON date token is already a DateTime; a date returned as
+                        // string gets a custom parse to make it .NET friendly
+                        return (T)(object)(field.Value is DateTime ? (DateTime)field.Value : DateTime.Parse((string)field.Value));
                     }
                     // test if value is assignable to T and return it if so
                     else if (typeof (T).IsAssignableFrom(field.Value.GetType()))
@@ -578,6 +586,7 @@ public        virtual object GetUserDefinedProperty(string propName)
 
         public override string ToString()
         {
+            ValidatePropertyCache();
             string toStr = base.ToString();
             // get any properties in the dynamic property list that are not in the class
             foreach (IFieldProperty p in FieldProperties)
