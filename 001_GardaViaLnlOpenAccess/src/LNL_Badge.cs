@@ -67,7 +67,7 @@ namespace GardaVia.LnlOpenAccess
         /// <value>The internal badge id.</value>
         [DataMember]
         [ApiDataQueryField(Name = "BADGEKEY", DataType = typeof(int))]
-        public string InternalBadgeId { get => BADGEKEY.ToString(); set => BADGEKEY = Convert.ToInt32(value); }
+        public string InternalBadgeId { get => BADGEKEY.ToString(); set => BADGEKEY = string.IsNullOrEmpty(value) ? (int?)null : Convert.ToInt32(value); }
 
         /// <summary>
         /// Gets or sets the Deactivate date.
@@ -264,11 +264,11 @@ namespace GardaVia.LnlOpenAccess
         public OpenAccessValueMappedProperty TYPE { get; set; }
 
         /// <summary>
-        /// TYPE has no initial value, so this getter throws until TYPE is set with an ID.
+        /// TYPE has no initial value; until TYPE is set with an ID this reads 0.
         /// </summary>
         [ApiDataQueryField(Name = "TYPE")]
         [DataMember]
-        public int TypeId { get => (int)TYPE.ID.Value; }
+        public int TypeId { get => TYPE?.ID ?? 0; }
 
         [JsonIgnore]
         public IValueMappedProperty BadgeType 
@@ -280,7 +280,7 @@ namespace GardaVia.LnlOpenAccess
             set
             {
                 // Any value that is not an OpenAccessValueMappedProperty is stored as null, and
-                // TypeId then throws.
+                // TypeId then reads 0.
                 TYPE = value as OpenAccessValueMappedProperty;
             }
         }
@@ -293,12 +293,11 @@ namespace GardaVia.LnlOpenAccess
         public int? USELIMIT { get; set; }
 
         /// <summary>
-        /// True only when the status ID is 1. An unset status ID counts as 0, which gives false,
-        /// but a null STATUS throws. The setter discards its value, so the only way to change this
-        /// is through STATUS.
+        /// True only when the status ID is 1. An unset status ID or a null STATUS gives false. The
+        /// setter discards its value, so the only way to change this is through STATUS.
         /// </summary>
         [DataMember]
-        public bool IsActive { get => STATUS.ID.GetValueOrDefault() == 1; set { } }
+        public bool IsActive { get => STATUS?.ID.GetValueOrDefault() == 1; set { } }
 
         /// <summary>
         /// An unset EMBOSSED reads as 0, so 0 and unset look the same here.

@@ -94,9 +94,9 @@ namespace GardaVia.LnlOpenAccess
 			}
 			set
 			{
-				// Convert.ToInt32 turns a null string into 0 rather than null, and throws
-				// FormatException or OverflowException on text that is not a 32-bit integer.
-				ID = Convert.ToInt32(value);
+				// A null or empty string clears the ID, so the getter's "" round-trips; other text
+				// that is not a 32-bit integer throws FormatException or OverflowException.
+				ID = string.IsNullOrEmpty(value) ? (int?)null : Convert.ToInt32(value);
 			}
 		}
 	}
