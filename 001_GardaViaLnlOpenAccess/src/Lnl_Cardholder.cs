@@ -231,7 +231,7 @@ namespace GardaVia.LnlOpenAccess
             }
 
             // Throws InvalidCastException when the stored value's type is not compatible with T.
-            if (value.GetType().IsAssignableFrom(typeof(T)))
+            if (typeof(T).IsAssignableFrom(value.GetType()))
             {
                 return value;
             }

@@ -109,15 +109,15 @@ namespace GardaVia.LnlOpenAccess
             }
             set
             {
-                // THUMBNAIL stores the same pair as HEADSHOT (1, 0), so it reads back as HEADSHOT.
+                // HEADSHOT stores the pair (1, 0) and THUMBNAIL the pair (1, 1).
                 if (value == ImageTypes.HEADSHOT || value == ImageTypes.THUMBNAIL)
                 {
                     this.Object = 1;
-                    this.Type = 0;
+                    this.Type = value == ImageTypes.THUMBNAIL ? 1 : 0;
                     // Setting the wrapper properties writes Object and Type a second time with the
                     // same values.
                     this.ObjectType = new OpenAccessValueMappedProperty() { ID = 1 };
-                    this.DataType = new OpenAccessValueMappedProperty() { ID = 0 };
+                    this.DataType = new OpenAccessValueMappedProperty() { ID = this.Type };
                 }
                 else if (value == ImageTypes.VISITOR)
                 {

@@ -70,7 +70,7 @@ namespace GardaVia.LnlOpenAccess
 
         public bool AllowsNull {
             get {
-                return is_required; 
+                return !is_required; 
             }
             set {
             }
