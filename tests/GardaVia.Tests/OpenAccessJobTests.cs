@@ -94,6 +94,7 @@ namespace GardaVia.Tests
         public void O3_Add_modify_delete_cardholder_badge_visitor_and_dropdown_value()
         {
             var context = Connected(_standIn);
+            Lnl_Cardholder early = new Lnl_Cardholder(), early2 = new Lnl_Cardholder();
 
             var cardholder = new Lnl_Cardholder { FirstName = "Zed", LastName = "Zulu", SSNO = "Z-O3" };
             context.AddInstance(cardholder);
@@ -101,18 +102,33 @@ namespace GardaVia.Tests
 
             cardholder.CITY = "Sligo";
             cardholder.SetUserDefinedProperty("DEPT", "Logistics");
+            Assert.True(OAContext.OaClassProperties["Lnl_Cardholder"].First(p => p.PropertyName == "DEPT").PossibleValues.ContainsValue("Logistics"));
             Assert.Equal("Sligo", context.ModifyInstance(cardholder).CITY);
             var back = context.ExecuteQuery<Lnl_Cardholder>(c => c.ID == cardholder.ID).First();
             Assert.Equal("Logistics", back.DEPT.Name);
             Assert.True(back.DEPT.ID > 0);
             Assert.True(context.AddInstance(new Lnl_Department { Name = "Facilities" }).ID > 0);
+            // A dropdown value added on the server after the objects read their field lists.
+            cardholder.SetUserDefinedProperty("DEPT", "Facilities");
+            var facilitiesId = context.ExecuteQuery<Lnl_Department>(d => d.Name == "Facilities").Single().ID;
+            early.SetUserDefinedProperty("DEPT", new Newtonsoft.Json.Linq.JValue(facilitiesId.Value));
+            early2.SetUserDefinedProperty("DEPT", new Newtonsoft.Json.Linq.JValue("Facilities"));
+            Assert.Equal((facilitiesId, "Facilities", facilitiesId), (cardholder.DEPT.ID, early.DEPT.Name, early2.DEPT.ID));
+            Assert.Throws<ArgumentOutOfRangeException>(() => early.SetUserDefinedProperty("DEPT", new Newtonsoft.Json.Linq.JValue("No Such Dept")));
+            Assert.Null(cardholder.GetUserDefinedProperty("NO_SUCH_FIELD"));
+            Assert.Equal(cardholder.ID, cardholder.GetPropertyValue<int?>("ID"));
 
             var badge = new Lnl_Badge { PERSONID = cardholder.ID.Value, TYPE = new OpenAccessValueMappedProperty { ID = 2 }, STATUS = new OpenAccessValueMappedProperty { ID = 1 } };
             context.AddInstance(badge);
             Assert.True(badge.BADGEKEY > 4);
             Assert.Equal("Contractor", context.ExecuteQuery<Lnl_Badge>(b => b.BADGEKEY == badge.BADGEKEY).First().TYPE.Name);
+            Assert.Null(Newtonsoft.Json.JsonConvert.DeserializeObject<Lnl_Badge>(Newtonsoft.Json.JsonConvert.SerializeObject(new Lnl_Badge())).BADGEKEY);
+            int personId = cardholder.ID.Value;
+            context.AddInstance(new Lnl_MultimediaObject { PersonID = personId, ImageType = GardaVia.LnlOpenAccess.ImageTypes.THUMBNAIL, Data = new byte[] { 1 } });
+            Assert.Equal(GardaVia.LnlOpenAccess.ImageTypes.THUMBNAIL, context.ExecuteQuery<Lnl_MultimediaObject>(m => m.PersonID == personId).First().ImageType);
 
             var visitor = new Lnl_Visitor { FirstName = "Val", LastName = "Vega", Organization = "Acme" };
+            Assert.Contains("Lnl_Visitor", visitor.ToString());
             context.AddInstance(visitor);
             Assert.Equal("Acme", context.ExecuteQuery<Lnl_Visitor>(v => v.ID == visitor.ID).First().Organization);
             context.DeleteInstance(visitor);
