@@ -278,6 +278,10 @@ namespace GardaVia.Tests
             Assert.Equal(7, (int)written["VisitorId"]);
             Assert.Null(written["Type"]);
             Assert.Null(Newtonsoft.Json.JsonConvert.DeserializeObject<Cardholder>("null", new CardholderQueryJsonConverter(context, new CardholderQueryJsonConverterOptions(), typeof(Cardholder))));
+            // A new badge, with no key, status or type, is written and read back.
+            var badge = Write(new Badge(), true);
+            Assert.Contains("\"IsActive\":false", badge);
+            Assert.Null(Newtonsoft.Json.JsonConvert.DeserializeObject<Badge>(badge, new CardholderQueryJsonConverter(context, new CardholderQueryJsonConverterOptions(), typeof(Badge))).BADGEKEY);
         }
 
         [Fact]

@@ -76,9 +76,8 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery.Models
         {
             // Yields an empty string while BADGEKEY is null.
             get => BADGEKEY.ToString();
-            // Convert.ToInt32 gives 0 for a null string and throws on non-numeric text, so a null
-            // id becomes key 0 rather than clearing the key.
-            set => BADGEKEY = Convert.ToInt32(value);
+            // A null or empty id clears the key; non-numeric text throws.
+            set => BADGEKEY = string.IsNullOrEmpty(value) ? (int?)null : Convert.ToInt32(value);
         }
 
         [JsonProperty("ACTIVATE")]
@@ -175,7 +174,7 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery.Models
         public OpenAccessValueMappedProperty STATUS { get; set; }
 
         [ApiDataQueryField(Name = "STATUS")]
-        public int StatusId => STATUS.ID.Value;
+        public int StatusId => STATUS?.ID ?? 0;
         
         [JsonIgnore]
         public IValueMappedProperty BadgeStatus
@@ -188,7 +187,7 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery.Models
         public OpenAccessValueMappedProperty TYPE { get; set; }
 
         [ApiDataQueryField(Name = "TYPE")]
-        public int TypeId => TYPE.ID.Value;
+        public int TypeId => TYPE?.ID ?? 0;
 
         [JsonIgnore]
         public IValueMappedProperty BadgeType
@@ -200,9 +199,8 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery.Models
 
         public bool IsActive
         {
-            // Status ID 1 counts as active; a missing ID counts as inactive, but a null STATUS
-            // throws.
-            get => STATUS.ID.GetValueOrDefault() == 1;
+            // Status ID 1 counts as active; a missing ID or a null STATUS counts as inactive.
+            get => STATUS?.ID.GetValueOrDefault() == 1;
             // The setter ignores its value, so activity can only change through STATUS.
             set { }
         }
