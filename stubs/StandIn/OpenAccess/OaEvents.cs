@@ -63,6 +63,11 @@ namespace StandIn
                 foreach (var c in _hub.Clients.ToList()) _hub.Drop(c);
                 return new JObject();
             });
+            Route(app, "POST", "standin/event_bridge_delay", 0, (h, b) =>
+            {
+                _hub.Delays[(string)b["method"]] = TimeSpan.FromSeconds((double)b["seconds"]);
+                return new JObject();
+            });
         }
 
         private object Invoke(HubClient c, string method, JToken[] args)

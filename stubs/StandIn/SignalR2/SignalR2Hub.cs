@@ -62,6 +62,9 @@ namespace StandIn
         public double DisconnectTimeout { get; set; } = 30;
         public double LongPollTimeout { get; set; } = 110;
 
+        /// <summary>Hub method name → how long its calls wait before they are answered, as a slow server would.</summary>
+        public ConcurrentDictionary<string, TimeSpan> Delays { get; } = new ConcurrentDictionary<string, TimeSpan>(StringComparer.OrdinalIgnoreCase);
+
         public void Map(WebApplication app, string prefix)
         {
             prefix = prefix.TrimEnd('/');
@@ -178,8 +181,10 @@ namespace StandIn
                 case "send":
                     // the client posts "data=<json>" form-encoded but without a Content-Type
                     var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
-                    var data = (string)QueryHelpers.ParseQuery(body)["data"];
-                    await Json(ctx, Invoke(client, JObject.Parse(data)));
+                    var call = JObject.Parse((string)QueryHelpers.ParseQuery(body)["data"]);
+                    if (Delays.TryGetValue((string)call["M"] ?? "", out var delay))
+                        await Task.Delay(delay, _stopping);
+                    await Json(ctx, Invoke(client, call));
                     break;
                 case "abort":
                     Disconnect(client, "abort");
