@@ -150,6 +150,7 @@ namespace GardaVia.LnlOpenAccess
             log.Debug($"[{ListenerName}] Start signalR Hub");
             await StartHubConnection();
 
+            Task modifying;
             try
             {
                 // Send the first payload to ensure the subscriber is up and running                
@@ -159,7 +160,8 @@ namespace GardaVia.LnlOpenAccess
                     SessionToken = _context.WebClient.SessionToken ,
                 };
                 log.Debug($"[{ListenerName}] Modify event subscription id [{ _subscription.id }] session [{ connInfo.SessionToken}]");
-                ModifySubscription(connInfo);
+                _subscriptionStarted = false;
+                modifying = ModifySubscription(connInfo);
             }
             catch (Exception e)
             {
@@ -169,10 +171,16 @@ namespace GardaVia.LnlOpenAccess
 
             var totalWaitTime = TimeSpan.Zero;
             var delayTime = TimeSpan.FromMilliseconds(250);
-            while (!_subscriptionStarted && totalWaitTime < TimeSpan.FromSeconds(15))
+            while (!_subscriptionStarted && !modifying.IsFaulted && totalWaitTime < TimeSpan.FromSeconds(15))
             {
                 await Task.Delay(delayTime);
                 totalWaitTime += delayTime;
+            }
+
+            if (modifying.IsFaulted)
+            {
+                log.Error($"[{ListenerName}] Exception caught initializing modify subscription", modifying.Exception);
+                await modifying;
             }
 
             if (!_subscriptionStarted)
@@ -194,6 +202,7 @@ namespace GardaVia.LnlOpenAccess
             System.Timers.Timer retVal;
             if (_connectionHeartbeatTimer != null)
             {
+                _connectionHeartbeatTimer.Start();
                 return _connectionHeartbeatTimer;
             }
             else
@@ -234,7 +243,10 @@ namespace GardaVia.LnlOpenAccess
             // Mechanism should look for a disconnect and try to reconnect
             var retVal = _keepSubAliveTimer;
             if (retVal != null)
+            {
+                retVal.Start();
                 return retVal;
+            }
 
             _keepSubAliveTimer = retVal = new Timer
             {
@@ -335,7 +347,7 @@ namespace GardaVia.LnlOpenAccess
                     ApplicationId = _context.ApplicationID ,
                     SessionToken = _context.WebClient.SessionToken ,
                 };
-                ModifySubscription(connInfo);
+                ModifySubscription(connInfo).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -344,9 +356,9 @@ namespace GardaVia.LnlOpenAccess
             }
         }
 
-        private void ModifySubscription(OaConnectionInfo connInfo)
+        private async Task ModifySubscription(OaConnectionInfo connInfo)
         {
-            _webEventBridgeProxy.Invoke<EventSubscription>("ModifySubscription", connInfo, _subscription).GetAwaiter().GetResult();
+            await _webEventBridgeProxy.Invoke<EventSubscription>("ModifySubscription", connInfo, _subscription);
             _subscriptionStarted = true;
             log.Info($"[{ListenerName}] Subscription to message bus modified successfully. Subscription details:{_subscription}");
         }
@@ -581,8 +593,9 @@ namespace GardaVia.LnlOpenAccess
             log.Error($"[{ListenerName}] Connection to message bus lost.");
             OnConnectionLost?.Invoke();
 
-            if (StopRequested)
+            if (StopRequested || !AutoReconnect)
             {
+                _reconnecting = false;
                 return;
             }
 
@@ -595,6 +608,8 @@ namespace GardaVia.LnlOpenAccess
                     {
                         log.Info($"[{ListenerName}] SignalR connection closed but stop has not been requested. Will try to re-connect in 15 seconds.");
                         await Task.Delay(TimeSpan.FromSeconds(15));
+                        if (StopRequested)
+                            break;
                         try
                         {
                             _hubConnection?.Stop();
@@ -631,6 +646,7 @@ namespace GardaVia.LnlOpenAccess
                             }
                         }
                     }
+                    _reconnecting = false;
                 });
             }
         }
@@ -658,6 +674,7 @@ namespace GardaVia.LnlOpenAccess
 
         public void Dispose()
         {
+            StopRequested = true;
             _connectionHeartbeatTimer?.Stop();
             _connectionHeartbeatTimer?.Dispose();
             _connectionHeartbeatTimer = null;

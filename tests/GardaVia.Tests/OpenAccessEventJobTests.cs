@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using GardaVia.Configuration;
 using GardaVia.LnlOpenAccess;
@@ -117,6 +118,61 @@ namespace GardaVia.Tests
             Assert.NotNull(await Got(got, e => e.associated_text == "after drop"));
             await query.StopListeningAsync();
             await context.DeleteSubscription(query.SubscriptionId.Value);
+        }
+
+        [Fact]
+        public async Task O7_Event_query_start_times_out_on_a_slow_subscription_and_can_start_again()
+        {
+            var context = Connected();
+            var query = new OaEventQuery<OaHardwareEvent>(context, "event_source_name eq 'EvtSlow'");
+            var lost = 0;
+            query.OnConnectionLost += () => Interlocked.Increment(ref lost);
+            Task Delay(int seconds) => new HttpClient().PostAsync(Api + "standin/event_bridge_delay", new StringContent($"{{\"method\":\"ModifySubscription\",\"seconds\":{seconds}}}"));
+            await Delay(20);
+            try
+            {
+                await Assert.ThrowsAsync<TimeoutException>(() => query.StartListeningAsync());
+            }
+            finally
+            {
+                await Delay(0);
+            }
+
+            // Started again after the lost connection: a later loss is reported too.
+            Assert.NotNull(await StandInFixture.WaitFor(() => lost == 1 ? "lost" : null));
+            await query.StartListeningAsync();
+            await query.StopListeningAsync();
+            Assert.NotNull(await StandInFixture.WaitFor(() => lost == 2 ? "lost" : null));
+        }
+
+        [Fact]
+        public async Task O7_Event_query_stopped_and_started_again_or_disposed_without_a_stop()
+        {
+            var context = Connected();
+            var lost = 0;
+            var again = new OaEventQuery<OaHardwareEvent>(context, "event_source_name eq 'EvtAgain'", isDurable: true);
+            again.OnConnectionLost += () => Interlocked.Increment(ref lost);
+            await again.StartListeningAsync();
+            await again.StopListeningAsync();
+            Assert.NotNull(await StandInFixture.WaitFor(() => lost == 1 ? "lost" : null));
+            await again.StartListeningAsync();
+
+            // Disposed without a stop: the listener does not connect again.
+            var disposed = new OaEventQuery<OaHardwareEvent>(context, "event_source_name eq 'EvtDisposed'", isDurable: true);
+            await disposed.StartListeningAsync();
+            disposed.Dispose();
+            var end = DateTime.UtcNow.AddSeconds(18);
+
+            // Started again: its heartbeat runs again, and a later loss is reported.
+            Func<bool> beat = () => _standIn.Log.Lines.Any(l => l.Contains("invoke ConnectionHeartbeat") && l.Contains($"\"id\":{again.SubscriptionId},"));
+            Assert.NotNull(await StandInFixture.WaitFor(() => beat() ? "beat" : null, 20));
+            await again.StopListeningAsync();
+            Assert.NotNull(await StandInFixture.WaitFor(() => lost == 2 ? "lost" : null));
+
+            await Task.Delay(end - DateTime.UtcNow);
+            Assert.Null(disposed.ConnectionStatus);
+            await context.DeleteSubscription(again.SubscriptionId.Value);
+            await context.DeleteSubscription(disposed.SubscriptionId.Value);
         }
 
         [Fact]
