@@ -915,13 +915,16 @@ namespace GardaVia.LnlOpenAccess
 
 
                 // The cached property list for this class is replaced. The dictionary is static,
-                // so every context shares it, and callers must not update it from several threads
-                // at once.
-                if (OaClassProperties.ContainsKey(className))
+                // so every context shares it, and it is updated under a lock, as Connect caches
+                // two classes at once.
+                lock (OaClassProperties)
                 {
-                    OaClassProperties.Remove(className);
+                    if (OaClassProperties.ContainsKey(className))
+                    {
+                        OaClassProperties.Remove(className);
+                    }
+                    OaClassProperties.Add(className, props);
                 }
-                OaClassProperties.Add(className, props);
             }
             catch (Exception ex)
             {
@@ -1088,8 +1091,7 @@ namespace GardaVia.LnlOpenAccess
                 .SetQueryParam("type_name", typeName);
 
 
-            // This blocks on the asynchronous call. Unlike ModifyInstanceAsync, this overload
-            // connects first if needed.
+            // This blocks on the asynchronous call.
             var respString = WebClient.Post(url, "PUT", json).GetAwaiter().GetResult();
 
             var respObj = OaDeserializer.Parse<T>(respString).item_list.First();
@@ -1103,6 +1105,10 @@ namespace GardaVia.LnlOpenAccess
         /// <param name="instance">The instance to modify.</param>
         public async override Task<T> ModifyInstanceAsync<T>(T instance)
         {
+            if (!ConnectCalled)
+            {
+                Connect();
+            }
             var oaInstance = CreateInstance(instance);
             string json = JsonConvert.SerializeObject(oaInstance, new JsonConverter[] { _jsonConverter });
 
@@ -1401,10 +1407,10 @@ namespace GardaVia.LnlOpenAccess
             var badges = ExecuteQuery<Lnl_Badge>(b => b.LASTCHANGED >= lastChangedTime).ToList();
             foreach (var badge in badges)
             {
-                // First throws when a badge has no cardholder. Every cardholder found is given the
-                // whole list of changed badges.
+                // First throws when a badge has no cardholder. Every cardholder found is given its
+                // own changed badges.
                 var ch = ExecuteQuery<Lnl_Cardholder>(c => c.ID == badge.PERSONID).First();
-                ch.Badges = badges; //set these badges just to populate them
+                ch.Badges = badges.Where(b => b.PERSONID == badge.PERSONID).ToList(); //set these badges just to populate them
                 if (!cardholders.Any(c => c.ID == ch.ID))
                 {
                     //need to make sure we didn't already pull this cardholder
@@ -1459,7 +1465,7 @@ namespace GardaVia.LnlOpenAccess
                     try
                     {
                         var cardholder = ExecuteQuery<Lnl_Cardholder>(c => c.ID == badge.PERSONID).First();
-                        cardholder.Badges = badges;
+                        cardholder.Badges = badges.Where(b => b.PERSONID == badge.PERSONID).ToList();
                         retList.Add(cardholder);
 
                     }
@@ -1514,9 +1520,12 @@ namespace GardaVia.LnlOpenAccess
 
                     try
                     {
-                        var cardholder = ExecuteQuery<Lnl_Cardholder>(c => c.ID == personId).First();
-                        cardholder.AccessAssignments = accAssigns;
-                        retList.Add(cardholder);
+                        // A cardholder is listed once, with the assignments of its own badges only.
+                        var cardholder = retList.OfType<Lnl_Cardholder>().FirstOrDefault(c => c.ID == personId) ?? ExecuteQuery<Lnl_Cardholder>(c => c.ID == personId).First();
+                        var badgeKeys = ExecuteQuery<Lnl_Badge>(b => b.PERSONID == personId && b.StatusId == 1).ToList().Select(b => b.BADGEKEY).ToList();
+                        cardholder.AccessAssignments = accAssigns.Where(a => badgeKeys.Contains(a.BadgeKey)).ToList();
+                        if (!retList.Contains(cardholder))
+                            retList.Add(cardholder);
 
                     }
                     catch (Exception ex)
@@ -1579,7 +1588,7 @@ namespace GardaVia.LnlOpenAccess
                         try
                         {
                             var cardholder = ExecuteQuery<Lnl_Cardholder>(c => c.ID == badge.PERSONID).First();
-                            cardholder.Badges = badges;
+                            cardholder.Badges = badges.Where(b => b.PERSONID == badge.PERSONID).ToList();
                             retList.Add(cardholder);
 
                         }
@@ -1634,9 +1643,12 @@ namespace GardaVia.LnlOpenAccess
 
                     try
                     {
-                        var cardholder = ExecuteQuery<Lnl_Cardholder>(c => c.ID == personId).First();
-                        cardholder.AccessAssignments = accAssigns;
-                        retList.Add(cardholder);
+                        // A cardholder is listed once, with the assignments of its own badges only.
+                        var cardholder = retList.OfType<Lnl_Cardholder>().FirstOrDefault(c => c.ID == personId) ?? ExecuteQuery<Lnl_Cardholder>(c => c.ID == personId).First();
+                        var badgeKeys = ExecuteQuery<Lnl_Badge>(b => b.PERSONID == personId).ToList().Select(b => b.BADGEKEY).ToList();
+                        cardholder.AccessAssignments = accAssigns.Where(a => badgeKeys.Contains(a.BadgeKey)).ToList();
+                        if (!retList.Contains(cardholder))
+                            retList.Add(cardholder);
 
                     }
                     catch (Exception ex)

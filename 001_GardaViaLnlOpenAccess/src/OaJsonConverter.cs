@@ -88,8 +88,8 @@ namespace GardaVia.LnlOpenAccess
         }
         /// <summary>
         /// Emits only fields known to the class property list, filtered by FieldsToSerialize when
-        /// that list is non-empty; any exception is logged and the writer may be left with nothing
-        /// written.
+        /// that list is non-empty; an exception outside a single field is logged and thrown to the
+        /// caller.
         /// </summary>
         public override void WriteJson(JsonWriter writer, object obj, JsonSerializer serializer)
         {
@@ -195,6 +195,7 @@ namespace GardaVia.LnlOpenAccess
             catch (Exception e)
             {
                 AccessControlContext.log.Error("Exception Occured.", e);
+                throw;
             }
         }
         /// <summary>

@@ -310,5 +310,32 @@ namespace GardaVia.Tests
             File.Delete(settings);
             Assert.IsType<SqlException>(LoggedWith("Error getting reader timezone information from the database."));
         }
+
+        [Fact]
+        public async Task O3_Cardholders_by_change_and_activation_carry_only_their_own_badges_and_assignments()
+        {
+            var context = Connected(_standIn);
+            DateTime from = new DateTime(2041, 3, 1), to = new DateTime(2041, 3, 31);
+            var people = new[] { "Una", "Tom" }.Select(n => context.AddInstance(new Lnl_Cardholder { FirstName = n, LastName = "Own" })).ToList();
+            await Task.Delay(1100);
+            var since = DateTime.Now;
+            var badges = people.Select(p => context.AddInstance(new Lnl_Badge { PERSONID = p.ID.Value, TYPE = new OpenAccessValueMappedProperty { ID = 1 }, STATUS = new OpenAccessValueMappedProperty { ID = 1 }, ACTIVATE = from.AddDays(1), DEACTIVATE = to.AddYears(1) })).ToList();
+            foreach (var b in badges)
+                context.AddInstance(new Lnl_AccessLevelAssignment { BadgeKey = b.BADGEKEY.Value, AccessLevelId = "1", Activate = from.AddDays(2) });
+
+            var changed = ((AccessControlContext)context).GetCardholdersByLastChanged(since);
+            Assert.All(people, p => Assert.Equal(new[] { p.ID.ToString() }, changed.Single(c => c.InternalId == p.InternalId).Badges.Select(b => b.CardholderID)));
+            var activated = ((AccessControlContext)context).GetCardholdersByActivate(from, to);
+            Assert.Equal(people.Select(p => p.InternalId), activated.Select(c => c.InternalId).OrderBy(i => int.Parse(i)));
+            Assert.All(activated, c => Assert.Equal(((Lnl_Badge)Assert.Single(c.Badges)).BADGEKEY, ((Lnl_AccessLevelAssignment)Assert.Single(c.AccessAssignments)).BadgeKey));
+
+            // A dropdown value that names no list fails with the server's answer, not with bad JSON.
+            Assert.Contains("invalidtypename", Assert.Throws<PacsException>(() => context.AddInstance(new OpenAccessValueMappedProperty { Name = "None" })).Message);
+
+            // A context not yet connected connects on the asynchronous modify.
+            people[0].CITY = "Tuam";
+            Assert.Equal("Tuam", (await ((AccessControlContext)new OAContext(Config(_standIn))).ModifyInstanceAsync(people[0])).CITY);
+            people.ForEach(p => context.DeleteInstance(p));
+        }
     }
 }
