@@ -158,9 +158,10 @@ namespace GardaVia.LnlOpenAccess
                                 else if (property.PropertyType.ToString() == "datetime (string)")
                                 {
                                     // Date fields are re-emitted with a UTC offset, e.g.
-                                    // 2024-03-01T08:00:00+02:00; an unparseable value throws and
-                                    // only this field is skipped by the catch below.
-                                    if (DateTime.TryParse(value.ToString(), out DateTime date))
+                                    // 2024-03-01T08:00:00+02:00 (a DateTime keeps its kind, so a UTC
+                                    // one gives +00:00); an unparseable value throws and only this
+                                    // field is skipped by the catch below.
+                                    if (value is DateTime date || DateTime.TryParse(value.ToString(), out date))
                                     {
                                         value = (date.ToString("yyyy-MM-ddTHH:mm:sszzz") ?? "");
                                     }
