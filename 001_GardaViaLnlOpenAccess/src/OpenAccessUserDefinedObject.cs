@@ -219,7 +219,7 @@ namespace GardaVia.LnlOpenAccess
                     if (!valFp.PossibleValues.ContainsKey(id))
                     {
                         OAContext.OaInstance.CacheClassProperties(GetType());
-                        FieldProperties = CloneFieldProperties(OAContext.OaClassProperties[className]);
+                        valFp.PossibleValues = new Dictionary<int, string>(OAContext.OaClassProperties[className].First(fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase)).PossibleValues);
                         valFp =
                             FieldProperties.Where(
                                     fp => fp.PropertyName.Equals(propName, StringComparison.InvariantCultureIgnoreCase))

@@ -98,7 +98,7 @@ namespace GardaVia.Tests
         public void O3_Add_modify_delete_cardholder_badge_visitor_and_dropdown_value()
         {
             var context = Connected(_standIn);
-            Lnl_Cardholder early = new Lnl_Cardholder(), early2 = new Lnl_Cardholder();
+            Lnl_Cardholder early = new Lnl_Cardholder(), early2 = new Lnl_Cardholder(), early3 = new Lnl_Cardholder();
 
             var cardholder = new Lnl_Cardholder { FirstName = "Zed", LastName = "Zulu", SSNO = "Z-O3" };
             context.AddInstance(cardholder);
@@ -118,6 +118,10 @@ namespace GardaVia.Tests
             early.SetUserDefinedProperty("DEPT", new Newtonsoft.Json.Linq.JValue(facilitiesId.Value));
             early2.SetUserDefinedProperty("DEPT", new Newtonsoft.Json.Linq.JValue("Facilities"));
             Assert.Equal((facilitiesId, "Facilities", facilitiesId), (cardholder.DEPT.ID, early.DEPT.Name, early2.DEPT.ID));
+            // A field with no property of its own keeps its value when a plain id recaches the dropdown.
+            early3.SetUserDefinedProperty("NOTE", "kept");
+            early3.SetUserDefinedProperty("DEPT", facilitiesId.Value);
+            Assert.Equal(("Facilities", "kept"), (early3.DEPT.Name, early3.GetUserDefinedProperty("NOTE")));
             Assert.Throws<ArgumentOutOfRangeException>(() => early.SetUserDefinedProperty("DEPT", new Newtonsoft.Json.Linq.JValue("No Such Dept")));
             Assert.Null(cardholder.GetUserDefinedProperty("NO_SUCH_FIELD"));
             Assert.Equal(cardholder.ID, cardholder.GetPropertyValue<int?>("ID"));
