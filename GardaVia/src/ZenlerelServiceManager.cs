@@ -226,7 +226,7 @@ namespace GardaVia
             // non-clustered wait.
             parameters["TimeOut"] = 60;
 
-            ManagementBaseObject outParams = service.InvokeMethod(CommandName, parameters, null);
+            service.InvokeMethod(CommandName, parameters, null);
             // Always true; a failure shows up only as a thrown ManagementException.
             return true;
         }

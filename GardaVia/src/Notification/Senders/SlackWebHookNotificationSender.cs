@@ -87,7 +87,7 @@ namespace GardaVia.Notification.Senders
             payload.Blocks.Add(new SlackMessageBlock(notification.Body));
             try
             {
-                var response = await webHookUrl.WithHeader("Content-Type", "application/json")
+                await webHookUrl.WithHeader("Content-Type", "application/json")
                     .PostJsonAsync(payload)
                     .ConfigureAwait(false);
             }

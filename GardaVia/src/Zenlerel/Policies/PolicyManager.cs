@@ -47,11 +47,9 @@ namespace Zenlerel.Policies
                 config = new GardaVia.Configuration.DefaultPolicyConfig();
             }
 
-            AsyncRetryPolicy policy;
-
             // Attempt 1 waits 3 s, attempt 2 waits 9 s, attempt 3 waits 27 s, then the last
             // exception is rethrown to the caller.
-            policy = Policy
+            return Policy
             .Handle<FlurlHttpException>(IsTransientError)
             .WaitAndRetryAsync(config.RetryCount,
                                 retryAttempt => TimeSpan.FromSeconds(Math.Pow(config.RetryProgressivePow, retryAttempt)),
@@ -59,9 +57,6 @@ namespace Zenlerel.Policies
                                 {
                                     log.Error($"Call failed. Next try in {timeSpan.TotalSeconds} seconds.", ex);
                                 });
-
-
-            return policy;
         }
         /// <summary>
         /// Check if SocketException or System.Net.HttpStatusCode equivalents are present.
@@ -96,9 +91,7 @@ namespace Zenlerel.Policies
         /// </summary>
         public static bool IsTransientError(FlurlHttpException exception)
         {
-            bool result = exception.StatusCode.HasValue && IsTransientStatusCode((HttpStatusCode)exception.StatusCode.Value);
-
-            return result;
+            return exception.StatusCode.HasValue && IsTransientStatusCode((HttpStatusCode)exception.StatusCode.Value);
         }
 
         public static bool IsTransientStatusCode(HttpStatusCode code)
@@ -143,16 +136,13 @@ namespace Zenlerel.Policies
             {
                 config = new GardaVia.Configuration.DefaultPolicyConfig();
             }
-            AsyncRetryPolicy policy;
-
-            policy = Policy.Handle<SqlException>(IsTransientSqlError)
+            return Policy.Handle<SqlException>(IsTransientSqlError)
                            .WaitAndRetryAsync(config.RetryCount,
                                               retryAttempt => TimeSpan.FromSeconds(Math.Pow(config.RetryProgressivePow, retryAttempt)),
                                               (ex, timeSpan) =>
                                               {
                                                   log.Error($"Database call failed. Next try in {timeSpan.TotalSeconds} seconds.", ex);
                                               });
-            return policy;
         }
 
         /// <summary>
@@ -181,8 +171,7 @@ namespace Zenlerel.Policies
                                                        {
                                                            log.Error($"SQL call failed with transient error. Next try in {timeSpan.TotalSeconds} seconds. Error: [{ex.GetType().Name} [{ex.Message}]]");
                                                        });
-            var policyWrapper = fallbackPolicy.WrapAsync(retryPolicy);
-            return policyWrapper;
+            return fallbackPolicy.WrapAsync(retryPolicy);
         }
 
         public static bool IsTransientSqlError(SqlException sqle)
