@@ -205,7 +205,7 @@ namespace GardaVia
         /// </summary>
         private bool ExecuteMsClusterSvcCommand(string svcName, MsClusterCommand cmd)
         {
-            string CommandName = cmd.ToString();
+            string commandName = cmd.ToString();
             
             ConnectionOptions connOptions = new ConnectionOptions();
             // The MSCluster namespace requires packet privacy authentication on the connection.
@@ -220,13 +220,13 @@ namespace GardaVia
    
             ManagementObject service = new ManagementObject(scope, path, new ObjectGetOptions());
    
-            ManagementBaseObject parameters = service.GetMethodParameters(CommandName);
+            ManagementBaseObject parameters = service.GetMethodParameters(commandName);
    
             // The cluster gets 60 seconds to finish the state change, the same as the one-minute
             // non-clustered wait.
             parameters["TimeOut"] = 60;
 
-            service.InvokeMethod(CommandName, parameters, null);
+            service.InvokeMethod(commandName, parameters, null);
             // Always true; a failure shows up only as a thrown ManagementException.
             return true;
         }

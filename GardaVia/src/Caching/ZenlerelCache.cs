@@ -63,9 +63,9 @@ namespace GardaVia.Caching
                 _itemExpiredDel.GetInvocationList().Length != 0)
             {
                 string key = arguments.CacheItem.Key;
-                CacheEntryRemovedReason value = arguments.RemovedReason;
+                CacheEntryRemovedReason reason = arguments.RemovedReason;
                 // Only expiry fires the callback; removals for other reasons are ignored.
-                if (value == CacheEntryRemovedReason.Expired)
+                if (reason == CacheEntryRemovedReason.Expired)
                     _itemExpiredDel.Invoke(key);
             }
         }

@@ -24,15 +24,15 @@ namespace GardaVia.FlurlCommon
 				// generic HTTP one.
 				if (ex.InnerException is JsonException)
 				{
-					msg = (ex.InnerException).Message;
+					msg = ex.InnerException.Message;
 				}
 
 				log.LogError(ex, "Http Error: [{prefix}] {msg}", prefix, msg);
 				log.LogError("Response: {response}", response);
 			}
-			catch (Exception eb)
+			catch (Exception readEx)
 			{
-				log.LogError(eb, "Http Error {msg}", msg);
+				log.LogError(readEx, "Http Error {msg}", msg);
 			}
 		}
 	}

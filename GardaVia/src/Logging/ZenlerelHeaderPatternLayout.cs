@@ -62,13 +62,12 @@ namespace GardaVia.Logging
             // This is the assembly containing this layout, so the version shown is this library's,
             // not the host application's.
             var asm = Assembly.GetExecutingAssembly();
-            var asmName = asm.FullName;
             var asmVersion = asm.GetName().Version;
             var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
             var di = new DirectoryInfo(baseDirectory);
             // Lists every DLL in the application base directory, ordered by name so the header is
             // the same on each run.
-            var di1 = di.GetFiles("*.dll").OrderBy(f => f.Name);
+            var dllFiles = di.GetFiles("*.dll").OrderBy(f => f.Name);
 
             var header = new StringBuilder();
             header.AppendLine(string.Format("VERSION: {0}", asmVersion));
@@ -79,7 +78,7 @@ namespace GardaVia.Logging
             header.AppendLine(string.Format("COMPUTER OS: {0}", Environment.OSVersion));
             header.AppendLine("USERNAME: " + Environment.UserDomainName + "\\" + Environment.UserName); // username: MYCOMPANY\MyUserName
             // A DLL without version resources prints an empty version.
-            foreach (var fi in di1)
+            foreach (var fi in dllFiles)
                 header.AppendLine("\t\tFILE: " + fi.Name + " VERSION: " + FileVersionInfo.GetVersionInfo(fi.FullName).FileVersion);
 
             return header.ToString();

@@ -29,7 +29,7 @@ namespace GardaVia.Notification
             // the insert throws.
             using (var conn = new SqlConnection(_ConnStr))
             {
-                var t = new NotificationTable
+                var row = new NotificationTable
                 {
                     TimestampUtc = DateTime.UtcNow,
                     Recipients = string.Join(";", client.Config.Recipients),
@@ -39,7 +39,7 @@ namespace GardaVia.Notification
                     Subject = client.Config.TemplateConfig.Subject,
                     TemplateName = client.Config.TemplateConfig.Name,
                 };
-                var d = new NotificationData
+                var data = new NotificationData
                 {
                     ClientSystem = client.Name,
                     Errors = client.GetMessages(),
@@ -48,9 +48,9 @@ namespace GardaVia.Notification
                 };
                 // Error details go into one JSON column, so the table shape stays fixed whatever
                 // the errors hold.
-                t.Data = JsonConvert.SerializeObject(d);
+                row.Data = JsonConvert.SerializeObject(data);
                 // Dapper.Contrib maps the row from the NotificationTable type.
-                await conn.InsertAsync(t).ConfigureAwait(false);
+                await conn.InsertAsync(row).ConfigureAwait(false);
             }
         }
     }

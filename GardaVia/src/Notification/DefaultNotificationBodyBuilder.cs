@@ -22,7 +22,7 @@ namespace GardaVia.Notification
 
         public Task<TemplateContainer> Build(NotifyingClientSystem client, NotificationStatus reason, string message)
         {
-            var d = new NotificationData
+            var data = new NotificationData
             {
                 ClientSystem = client.Name,
                 Status = reason,
@@ -31,7 +31,7 @@ namespace GardaVia.Notification
             };
             // Both overloads end in the object overload, so the token replacer always sees the
             // same NotificationData shape.
-            return Build(client, d);
+            return Build(client, data);
         }
 
         public Task<TemplateContainer> Build(NotifyingClientSystem client, NotificationData data)

@@ -23,7 +23,7 @@ namespace GardaVia.Notification
 
         public Task<TemplateContainer> Build(NotifyingClientSystem client, NotificationStatus reason, string message)
         {
-            var d = new NotificationData
+            var data = new NotificationData
             {
                 ClientSystem = client.Name,
                 Status = reason,
@@ -32,7 +32,7 @@ namespace GardaVia.Notification
             };
             // Reuses the same data shape as the default builder, so templates can use the same
             // tokens as the built-in body.
-            return Build(client, d);
+            return Build(client, data);
         }
 
         public Task<TemplateContainer> Build(NotifyingClientSystem client, NotificationData data)
