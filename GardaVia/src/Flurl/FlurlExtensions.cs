@@ -35,11 +35,11 @@ namespace GardaVia.FlurlCommon
 			// name wins over the member name.
 			return obj.GetType().GetProperties()
 				.Select(prop => new { prop, getter = prop.GetGetMethod(false) })
-				.Where(a => a.getter != null && !FlurlExtensions.HasJsonIgnoreAttribute(a.prop))
-				.Select(a => new { a, val = a.getter.Invoke(obj, null) })
+				.Where(a => a.getter != null && !HasJsonIgnoreAttribute(a.prop))
+				.Select(a => new { a.prop, val = a.getter.Invoke(obj, null) })
 				.Select(a => (
-					FlurlExtensions.GetJsonPropertyName(a.a.prop),
-					FlurlExtensions.GetDeclaredTypeValue(a.val, a.a.prop.PropertyType)));
+					GetJsonPropertyName(a.prop),
+					GetDeclaredTypeValue(a.val, a.prop.PropertyType)));
 		}
 
 		public static object GetDeclaredTypeValue(object value, Type declaredType)

@@ -43,10 +43,10 @@ namespace GardaVia.FlurlExtensions
 			return obj.GetType().GetProperties()
 				.Select(prop => new { prop, getter = prop.GetGetMethod(false) })
 				.Where(a => a.getter != null && !HasJsonIgnoreAttribute(a.prop))
-				.Select(a => new { a, val = a.getter.Invoke(obj, null) })
+				.Select(a => new { a.prop, val = a.getter.Invoke(obj, null) })
 				.Select(a => (
-					GetJsonPropertyName(a.a.prop),
-					GetDeclaredTypeValue(a.val, a.a.prop.PropertyType)));
+					GetJsonPropertyName(a.prop),
+					GetDeclaredTypeValue(a.val, a.prop.PropertyType)));
 		}
 		public static object GetDeclaredTypeValue(object value, Type declaredType)
 		{
