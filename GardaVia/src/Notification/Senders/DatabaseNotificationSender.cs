@@ -26,7 +26,7 @@ namespace GardaVia.Notification.Senders
 
         }
 
-        public async Task SendAsync(GardaVia.Notification.Models.NotificationData data, string message)
+        public async Task SendAsync(NotificationData data, string message)
         {
             if (!IsEnabled)
             {
@@ -52,7 +52,6 @@ namespace GardaVia.Notification.Senders
             // Dapper.Contrib inserts into the table named by the Table attribute and lets the
             // database generate the Key column.
             await conn.InsertAsync(entry).ConfigureAwait(false);
-            return;
         }
     }
 }
