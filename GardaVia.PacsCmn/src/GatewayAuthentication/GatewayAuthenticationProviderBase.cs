@@ -134,10 +134,8 @@ namespace GardaVia.PacsCmn.GatewayAuthentication
         /// </summary>
         protected static async Task<OAuthToken> ExtractOAuthToken(HttpResponseMessage response)
         {
-            var content = await response.Content.ReadAsStringAsync();
-            var json = content;
-            var token = JsonSerializer.Deserialize<OAuthToken>(json);
-            return token;
+            var json = await response.Content.ReadAsStringAsync();
+            return JsonSerializer.Deserialize<OAuthToken>(json);
         }
 
         protected abstract Task InternalAuthenticateAsync();

@@ -56,8 +56,7 @@ namespace GardaVia.PacsCmn.GatewayAuthentication.Apigee
         {
             if (response.StatusCode != HttpStatusCode.OK)
             {
-                var content = await response.Content.ReadAsStringAsync();
-                var body = content;
+                var body = await response.Content.ReadAsStringAsync();
                 var errorResponse = JsonSerializer.Deserialize<ErrorResponse>(body);
                 throw new AuthenticationException(errorResponse?.Description ?? response.StatusCode.ToString());
             }

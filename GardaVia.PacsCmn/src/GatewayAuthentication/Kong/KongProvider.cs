@@ -110,8 +110,7 @@ namespace GardaVia.PacsCmn.GatewayAuthentication.Kong
                     {
                         await ValidateResponse(response);
 
-                        var token = await ExtractOAuthToken(response);
-                        return token;
+                        return await ExtractOAuthToken(response);
                     }
                 }
             }
@@ -135,8 +134,7 @@ namespace GardaVia.PacsCmn.GatewayAuthentication.Kong
                 return;
             }
 
-            var content = await response.Content.ReadAsStringAsync();
-            var body = content;
+            var body = await response.Content.ReadAsStringAsync();
             if (!body.IsValidJson())
             {
                 throw new AuthenticationException("Response was not valid JSON:" + Environment.NewLine + body);
