@@ -54,8 +54,8 @@ namespace GardaVia.PacsCmn.GatewayAuthentication.Converters
             if (value != null)
             {
                 // The cast to int limits the result to whole seconds within the int range.
-                long key = (int)Math.Truncate(value.Value.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
-                writer.WriteNumberValue(key);
+                long seconds = (int)Math.Truncate(value.Value.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
+                writer.WriteNumberValue(seconds);
             }
             else
             {
