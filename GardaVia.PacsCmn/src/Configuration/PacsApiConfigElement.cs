@@ -3,7 +3,7 @@ using System.Configuration;
 namespace GardaVia.PacsCmn.Configuration
 {
     /// <summary>
-    /// Configuration element for the imaging archive API and database connection.
+    /// Configuration element for the access-control (PACS) server API and database connection.
     /// </summary>
     public class PacsApiConfigElement : ConfigurationElement
     {
