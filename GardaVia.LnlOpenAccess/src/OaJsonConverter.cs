@@ -32,59 +32,55 @@ namespace GardaVia.LnlOpenAccess
         public override object ReadJson(JsonReader reader, Type type, object existingValue, JsonSerializer serializer)
         {
             AccessControlContext.log.Debug("JSON ReadJson(): Type Name=" + type.Name);
-            object obj = Activator.CreateInstance(type, true);
+            object target = Activator.CreateInstance(type, true);
             PropertyInfo[] properties = type.GetProperties();
             // The indexer throws if the class has not been cached yet; unlike WriteJson, no
             // caching is attempted here.
             List<IFieldProperty> classPropertyList = OAContext.OaClassProperties[LnlClass.GetLnlClass(type)];
             OpenAccessUserDefinedObject userDefinedObject = null;
-            if (obj is OpenAccessUserDefinedObject)
+            if (target is OpenAccessUserDefinedObject)
             {
-                userDefinedObject = (OpenAccessUserDefinedObject)obj;
+                userDefinedObject = (OpenAccessUserDefinedObject)target;
                 userDefinedObject.FieldProperties = classPropertyList;
             }
-            JObject obj2 = JObject.Load(reader);
-            using (IEnumerator<JProperty> enumerator = obj2.Properties().GetEnumerator())
+            JObject jObject = JObject.Load(reader);
+            foreach (JProperty jProp in jObject.Properties())
             {
-                while (enumerator.MoveNext())
+                if (jProp != null)
                 {
-                    JProperty jProp = enumerator.Current;
-                    if (jProp != null)
+                    AccessControlContext.log.Debug($"JSON Deserialize(): jProp.Name={jProp.Name}, jProp.Value={jProp.Value}");
+                    PropertyInfo property = (from t in properties
+                                             where t.Name == jProp.Name
+                                             select t).FirstOrDefault();
+                    try
                     {
-                        AccessControlContext.log.Debug($"JSON Deserialize(): jProp.Name={jProp.Name}, jProp.Value={jProp.Value}");
-                        PropertyInfo property = (from t in properties
-                                                 where t.Name == jProp.Name
-                                                 select t).FirstOrDefault<PropertyInfo>();
-                        try
+                        if (property != null)
                         {
-                            if (property != null)
+                            // Value-mapped properties arrive as a bare integer ID, so they are
+                            // wrapped rather than converted directly.
+                            if (property.PropertyType == typeof(OpenAccessValueMappedProperty))
                             {
-                                // Value-mapped properties arrive as a bare integer ID, so they are
-                                // wrapped rather than converted directly.
-                                if (property.PropertyType == typeof(OpenAccessValueMappedProperty))
+                                property.SetValue(target, new OpenAccessValueMappedProperty
                                 {
-                                    property.SetValue(obj, new OpenAccessValueMappedProperty
-                                    {
-                                        ID = jProp.Value.ToObject<int>()
-                                    }, null);
-                                    continue;
-                                }
-                                property.SetValue(obj, jProp.Value.ToObject(property.PropertyType), null);
+                                    ID = jProp.Value.ToObject<int>()
+                                }, null);
                                 continue;
                             }
-                            else if (userDefinedObject != null)
-                            {
-                                userDefinedObject.SetUserDefinedProperty(jProp.Name, jProp.Value, new bool?(true));
-                            }
+                            property.SetValue(target, jProp.Value.ToObject(property.PropertyType), null);
+                            continue;
                         }
-                        catch (Exception e)
+                        else if (userDefinedObject != null)
                         {
-                            AccessControlContext.log.Error("Exception Occured", e);
+                            userDefinedObject.SetUserDefinedProperty(jProp.Name, jProp.Value, true);
                         }
+                    }
+                    catch (Exception e)
+                    {
+                        AccessControlContext.log.Error("Exception Occured", e);
                     }
                 }
             }
-            return obj;
+            return target;
         }
         /// <summary>
         /// Emits only fields known to the class property list, filtered by FieldsToSerialize when
@@ -95,7 +91,7 @@ namespace GardaVia.LnlOpenAccess
         {
             try
             {
-                JObject obj2 = new JObject();
+                JObject jObject = new JObject();
                 Type type = obj.GetType();
                 PropertyInfo[] properties = type.GetProperties();
                 List<IFieldProperty> classPropertyList = new List<IFieldProperty>();
@@ -119,24 +115,24 @@ namespace GardaVia.LnlOpenAccess
                 {
                     // Null or empty FieldsToSerialize means every field; otherwise names match
                     // case-insensitively.
-                    if (this.FieldsToSerialize == null || !this.FieldsToSerialize.Any<string>() || this.FieldsToSerialize.Any<string>((string f) => string.Equals(f, property.PropertyName, StringComparison.InvariantCultureIgnoreCase)))
+                    if (this.FieldsToSerialize == null || !this.FieldsToSerialize.Any() || this.FieldsToSerialize.Any(f => string.Equals(f, property.PropertyName, StringComparison.InvariantCultureIgnoreCase)))
                     {
                         object value = null;
-                        bool flag = false;
+                        bool isDropdown = false;
                         try
                         {
                             PropertyInfo propertyInfo = (from x in properties
                                                          where x.Name.Equals(property.PropertyName, StringComparison.InvariantCultureIgnoreCase)
-                                                         select x).FirstOrDefault<PropertyInfo>();
+                                                         select x).FirstOrDefault();
                             // Read-only fields are never sent back to the server.
-                            if (propertyInfo != null && propertyInfo.CustomAttributes.Any<CustomAttributeData>((CustomAttributeData c) => c.AttributeType == typeof(ReadOnlyField)))
+                            if (propertyInfo != null && propertyInfo.CustomAttributes.Any(c => c.AttributeType == typeof(ReadOnlyField)))
                             {
                                 continue;
                             }
                             if (null != propertyInfo)
                             {
                                 value = propertyInfo.GetValue(obj, null);
-                                flag = (propertyInfo.PropertyType == typeof(OpenAccessValueMappedProperty) || propertyInfo.PropertyType == typeof(IValueMappedProperty));
+                                isDropdown = (propertyInfo.PropertyType == typeof(OpenAccessValueMappedProperty) || propertyInfo.PropertyType == typeof(IValueMappedProperty));
                             }
                             else
                             {
@@ -145,15 +141,15 @@ namespace GardaVia.LnlOpenAccess
                                 {
                                     continue;
                                 }
-                                flag = userDefinedObject.IsPropertyDropdown(property.PropertyName);
+                                isDropdown = userDefinedObject.IsPropertyDropdown(property.PropertyName);
                                 value = userDefinedObject.GetUserDefinedProperty(property.PropertyName);
                             }
                             if (value != null)
                             {
-                                if (flag)
+                                if (isDropdown)
                                 {
                                     // Dropdown values go out as their integer ID only.
-                                    obj2.Add(property.PropertyName, JToken.FromObject(((OpenAccessValueMappedProperty)value).ID));
+                                    jObject.Add(property.PropertyName, JToken.FromObject(((OpenAccessValueMappedProperty)value).ID));
                                 }
                                 else if (property.PropertyType.ToString() == "datetime (string)")
                                 {
@@ -169,20 +165,20 @@ namespace GardaVia.LnlOpenAccess
                                     {
                                         throw new Exception("Error parsing '" + value.ToString() + "' to a DateTime");
                                     }
-                                    obj2.Add(property.PropertyName, JToken.FromObject(value));
+                                    jObject.Add(property.PropertyName, JToken.FromObject(value));
                                 }
                                 else
                                 {
-                                    obj2.Add(property.PropertyName, JToken.FromObject(value));
+                                    jObject.Add(property.PropertyName, JToken.FromObject(value));
                                 }
                             }
-                            else if (flag)
+                            else if (isDropdown)
                             {
-                                obj2.Add(property.PropertyName, 0);
+                                jObject.Add(property.PropertyName, 0);
                             }
                             else
                             {
-                                obj2.Add(property.PropertyName, JValue.CreateNull());
+                                jObject.Add(property.PropertyName, JValue.CreateNull());
                             }
                         }
                         catch (Exception e)
@@ -191,7 +187,7 @@ namespace GardaVia.LnlOpenAccess
                         }
                     }
                 }
-                obj2.WriteTo(writer, Array.Empty<JsonConverter>());
+                jObject.WriteTo(writer);
             }
             catch (Exception e)
             {
@@ -210,44 +206,43 @@ namespace GardaVia.LnlOpenAccess
 			{
 				return null;
 			}
-			object obj = paramValue;
+			object compliantValue = paramValue;
 			Type type = paramValue.GetType();
 			if (type.IsEnum)
 			{
-				obj = Convert.ToInt32(paramValue);
+				compliantValue = Convert.ToInt32(paramValue);
 			}
 			else if (type == typeof(DateTime?))
 			{
 				DateTime? dateTime = (DateTime?)paramValue;
-				obj = ((dateTime != null) ? JsonConvert.SerializeObject(dateTime.Value, Formatting.None, new JsonSerializerSettings
+				compliantValue = ((dateTime != null) ? JsonConvert.SerializeObject(dateTime.Value, Formatting.None, new JsonSerializerSettings
 				{
 					DateTimeZoneHandling = DateTimeZoneHandling.Utc
 				}) : null);
 			}
 			else if (type == typeof(DateTime))
 			{
-				obj = JsonConvert.SerializeObject((DateTime)paramValue, Formatting.None, new JsonSerializerSettings
+				compliantValue = JsonConvert.SerializeObject(paramValue, Formatting.None, new JsonSerializerSettings
 				{
 					DateTimeZoneHandling = DateTimeZoneHandling.Utc
 				});
 			}
 			else if (type == typeof(OpenAccessValueMappedProperty))
 			{
-				obj = ((OpenAccessValueMappedProperty)paramValue).ID;
+				compliantValue = ((OpenAccessValueMappedProperty)paramValue).ID;
 			}
 			else if (type == typeof(Dictionary<string, string>))
 			{
-				obj = JsonConvert.SerializeObject((Dictionary<string, string>)paramValue);
+				compliantValue = JsonConvert.SerializeObject(paramValue);
 			}
-			return obj;
+			return compliantValue;
 		}
 
 		public override bool CanConvert(Type objectType)
 		{
 			// Matches the exact type or any subclass; interfaces listed in _types never match a
 			// class.
-			bool flag = _types.Any((Type t) => objectType.IsSubclassOf(t) || t == objectType);
-			return flag;
+			return _types.Any(t => objectType.IsSubclassOf(t) || t == objectType);
 		}
 	}
 }
