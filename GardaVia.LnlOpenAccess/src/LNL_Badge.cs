@@ -254,7 +254,7 @@ namespace GardaVia.LnlOpenAccess
         /// has no DataMember, so it is not part of the data contract.
         /// </summary>
         [ApiDataQueryField(Name = "STATUS")]
-        public int StatusId { get { return (int)STATUS.ID.Value; } }
+        public int StatusId { get { return STATUS.ID.Value; } }
 
         /// <summary>
         /// Gets or sets the type.

@@ -183,17 +183,13 @@ namespace GardaVia.LnlOpenAccess
                        this._accessAssignments.AddRange(assignments);
                     }
 
-                    using (var enumerator = this._accessAssignments.OfType<Lnl_AccessLevelAssignment>().GetEnumerator())
+                    foreach (Lnl_AccessLevelAssignment access in this._accessAssignments.OfType<Lnl_AccessLevelAssignment>())
                     {
-                        while (enumerator.MoveNext())
-                        {
-                            Lnl_AccessLevelAssignment access = enumerator.Current;
-                            // Fills in the level name with one more query per assignment; First
-                            // throws when no access level matches, and int.Parse throws on a
-                            // non-numeric id.
-                            string name = new OAQuery<Lnl_AccessLevel>(OAContext.OaInstance).AsQueryable().Where(a => a.AccessLevelId == int.Parse(access.AccessLevelId)).First().Name;
-                            access.AccessLevelName = name;
-                        }
+                        // Fills in the level name with one more query per assignment; First
+                        // throws when no access level matches, and int.Parse throws on a
+                        // non-numeric id.
+                        string name = new OAQuery<Lnl_AccessLevel>(OAContext.OaInstance).AsQueryable().Where(a => a.AccessLevelId == int.Parse(access.AccessLevelId)).First().Name;
+                        access.AccessLevelName = name;
                     }
                 }
 

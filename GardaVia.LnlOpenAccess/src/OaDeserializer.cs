@@ -312,11 +312,11 @@ namespace GardaVia.LnlOpenAccess
                                 case TypeCode.DateTime:
                                     // Text is HTML-decoded before parsing. DateTime.Parse uses the
                                     // current culture.
-                                    string dateStr = System.Web.HttpUtility.HtmlDecode(((object)propVal).ToString());
+                                    string dateStr = System.Web.HttpUtility.HtmlDecode(propVal.ToString());
                                     propInfo.SetValue(item, DateTime.Parse(dateStr), null);
                                     break;
                                 case TypeCode.String:
-                                    propInfo.SetValue(item, System.Web.HttpUtility.HtmlDecode(((object)propVal).ToString()));
+                                    propInfo.SetValue(item, System.Web.HttpUtility.HtmlDecode(propVal.ToString()));
                                     break;
                                 default:
                                     // Anything else is converted by type code, so a nullable

@@ -162,7 +162,7 @@ namespace GardaVia.LnlOpenAccess
 
             set
             {
-                subdevice_id = (int)value;
+                subdevice_id = value;
             }
         }
 
@@ -197,7 +197,7 @@ namespace GardaVia.LnlOpenAccess
         {
             get
             {
-                return (int)event_type;
+                return event_type;
             }
 
             private set
@@ -210,12 +210,12 @@ namespace GardaVia.LnlOpenAccess
         {
             get
             {
-                return (int)event_subtype;
+                return event_subtype;
             }
 
             private set
             {
-                event_subtype = (int)value;
+                event_subtype = value;
             }
         }
 

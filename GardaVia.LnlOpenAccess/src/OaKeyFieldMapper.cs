@@ -17,8 +17,7 @@ namespace GardaVia.LnlOpenAccess
 			PropertyInfo[] properties = instance.GetType().GetProperties();
 			foreach (PropertyInfo propertyInfo in properties)
 			{
-				bool flag = propertyInfo.CustomAttributes.Any((CustomAttributeData ca) => ca.AttributeType == typeof(OaKeyField));
-				if (flag)
+				if (propertyInfo.CustomAttributes.Any(ca => ca.AttributeType == typeof(OaKeyField)))
 				{
 					dictionary.Add(propertyInfo.Name, Convert.ToString(propertyInfo.GetValue(instance)));
 				}
