@@ -119,12 +119,12 @@ namespace GardaVia.LnlOpenAccess
 
 
 					_log.Debug($"Requesting page [{nextQueryOptions.PageNumber}] of [{totalPages}] for type [{className}]");
-					var apiUrl1 = context.ApiAddress.AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.INSTANCES))
+					var pageApiUrl = context.ApiAddress.AppendPathSegment(OAUriConstants.GetFlurlUrl(OAUriConstants.INSTANCES))
 						.SetQueryParam("type_name", className);
-					var uri1 = OaConverters.AddQueryOptions(apiUrl1, nextQueryOptions);
-					var json1 = context.WebClient.Get(uri1).Result;
+					var pageUri = OaConverters.AddQueryOptions(pageApiUrl, nextQueryOptions);
+					var pageJson = context.WebClient.Get(pageUri).Result;
 
-					var innerRes = genMethod.Invoke(null, new[] { json1 });
+					var innerRes = genMethod.Invoke(null, new[] { pageJson });
 
 					var innerVals = resType.GetProperty("item_list").GetValue(innerRes);
 
@@ -197,10 +197,10 @@ namespace GardaVia.LnlOpenAccess
 				{
 					// Cancellation is checked only before each page request, so items already
 					// yielded from the current page are not withdrawn.
-					string j = await GetNextPageAsync(qryLock, className, context, queryOptions, p, cancellationToken);
+					string pageJson = await GetNextPageAsync(qryLock, className, context, queryOptions, p, cancellationToken);
 
 
-					var innerRes = genMethod.Invoke(null, new[] { j });
+					var innerRes = genMethod.Invoke(null, new[] { pageJson });
 
 					var rets = resType.GetProperty("item_list").GetValue(innerRes) as IReadOnlyList<T>;
 

@@ -130,7 +130,7 @@ namespace GardaVia.LnlOpenAccess
                 _qOpts.ReturnSingle = true; //first and firstordefault causes a result of a single item and not an enumerable
                 // AllowNullReturn is true only for the OrDefault forms, so plain First with no match
                 // can be reported as an error.
-                _qOpts.AllowNullReturn = m.Method.Name.EndsWith("OrDefault") ? true : false;
+                _qOpts.AllowNullReturn = m.Method.Name.EndsWith("OrDefault");
                 this.Visit(lambda);
                 return m;
             }
@@ -267,11 +267,11 @@ namespace GardaVia.LnlOpenAccess
             {
                 // Calls such as DateTime.Now are evaluated here, while the query is translated,
                 // not later on the server.
-                var comileTimeDateTime = (DateTime)Expression.Lambda((MethodCallExpression)m).Compile().DynamicInvoke();
+                var compileTimeDateTime = (DateTime)Expression.Lambda(m).Compile().DynamicInvoke();
                 // Fractional seconds are cut off and Kind is kept. For example, 10:15:30.789 UTC
                 // becomes "2024-01-02T10:15:30Z"-style ISO text.
-                var roundedComileTimeDateTime = new DateTime(comileTimeDateTime.Year, comileTimeDateTime.Month, comileTimeDateTime.Day, comileTimeDateTime.Hour, comileTimeDateTime.Minute, comileTimeDateTime.Second, comileTimeDateTime.Kind);
-                var dateString = JsonConvert.SerializeObject(roundedComileTimeDateTime, new JsonSerializerSettings
+                var roundedCompileTimeDateTime = new DateTime(compileTimeDateTime.Year, compileTimeDateTime.Month, compileTimeDateTime.Day, compileTimeDateTime.Hour, compileTimeDateTime.Minute, compileTimeDateTime.Second, compileTimeDateTime.Kind);
+                var dateString = JsonConvert.SerializeObject(roundedCompileTimeDateTime, new JsonSerializerSettings
                 {
                     DateTimeZoneHandling = DateTimeZoneHandling.RoundtripKind,
                     DateFormatHandling = DateFormatHandling.IsoDateFormat
@@ -459,11 +459,11 @@ namespace GardaVia.LnlOpenAccess
                     if (m.Expression != null)
                     {
                         // Can no longer work on an interface, have to work on the implementation.
-                        Type ActualObject = OaClassMapper.GetPacsInterfaceImplementationType(m.Member.ReflectedType);
+                        Type implementationType = OaClassMapper.GetPacsInterfaceImplementationType(m.Member.ReflectedType);
 
                         // Find the object that contains the actual get property - likely PacsFieldsBasic
                         // Grab the ApiDataQueryField property so that the difference fields can be correctly reported and filtered.
-                        var prop = ActualObject.GetProperty(m.Member.Name, BindingFlags.FlattenHierarchy | BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
+                        var prop = implementationType.GetProperty(m.Member.Name, BindingFlags.FlattenHierarchy | BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
                         // prop is null when the implementation has no public instance property of
                         // that name, which causes a NullReferenceException.
                         var ApiDataQueryFieldAttr = (ApiDataQueryFieldAttribute)prop.GetCustomAttribute(typeof(ApiDataQueryFieldAttribute), true);

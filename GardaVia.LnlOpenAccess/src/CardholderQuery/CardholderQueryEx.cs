@@ -285,7 +285,7 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery {
         }
 
         public IQueryable<T> ExecuteAsync(Expression<Func<T, bool>> predicate) {
-            return Queryable.Where<T>(this, predicate);
+            return Queryable.Where(this, predicate);
         }
 
         ///////////////////// 

@@ -126,17 +126,17 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
             var genMethod = mi.MakeGenericMethod(elementType);
             var parseRes = genMethod.Invoke(null, new object[] {resultStr});
             var resType = parseRes.GetType();
-            var itemLstType = resType.GetProperty("item_list").GetValue(parseRes);
+            var firstPageItems = resType.GetProperty("item_list").GetValue(parseRes);
             if (!isEnumerable)
             {
                 if (baseOptions.AllowNullReturn)
                 {
                     // Returns null or default when the first page is empty; First below throws
                     // instead.
-                    return ((IEnumerable<T>) itemLstType).FirstOrDefault();
+                    return ((IEnumerable<T>) firstPageItems).FirstOrDefault();
                 }
 
-                return ((IEnumerable<T>) itemLstType).First();
+                return ((IEnumerable<T>) firstPageItems).First();
             }
 
 
@@ -149,7 +149,7 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
             //Create a collection to aggregate the results
             var listType = typeof(List<>).MakeGenericType(elementType);
             // The first page's items seed the list, so the parallel loop starts at the next page.
-            var destLst = Activator.CreateInstance(listType, new object[] {itemLstType});
+            var destLst = Activator.CreateInstance(listType, new object[] {firstPageItems});
             var addRangeMethod = listType.GetMethod("AddRange");
             // Each later page's items are kept by page number and appended in page order below.
             var pageItemLists = new object[totalPages + 1];
@@ -171,9 +171,9 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery
                     // as the first page.
                     var queryUrl = GetQueryUri(context.ApiAddress, pageOptions, queryOptions);
                     var res = context.WebClient.Get(queryUrl).Result;
-                    var parsedPage2 = genMethod.Invoke(null, new object[] {res});
-                    var page2ItemList = resType.GetProperty("item_list").GetValue(parsedPage2);
-                    pageItemLists[p] = page2ItemList;
+                    var parsedPage = genMethod.Invoke(null, new object[] {res});
+                    var pageItemList = resType.GetProperty("item_list").GetValue(parsedPage);
+                    pageItemLists[p] = pageItemList;
                 });
             for (var p = currentPageNum + 1; p <= totalPages; p++)
             {
