@@ -219,7 +219,7 @@ namespace GardaVia.LnlOpenAccess
             // 10:01:00. The cache is keyed by PanelID, so all readers on one panel share a single
             // refresh.
             if (forceUpdate || OAContext.LastPanelStatusUpdateTimeMap.ContainsKey(this.PanelID) == false ||
-                OAContext.LastPanelStatusUpdateTimeMap[this.PanelID].AddMinutes(1.0).Subtract(DateTime.UtcNow) <= TimeSpan.Zero)
+                OAContext.LastPanelStatusUpdateTimeMap[this.PanelID].AddMinutes(OAContext.PANEL_STATUS_UPDATE_GRANULARITY).Subtract(DateTime.UtcNow) <= TimeSpan.Zero)
             {
                 if (forceUpdate)
                 {

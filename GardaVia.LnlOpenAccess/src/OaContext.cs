@@ -635,7 +635,7 @@ namespace GardaVia.LnlOpenAccess
 
             // Caps the page size at 100. Larger values are lowered to 100, while zero or negative
             // values are passed to the server unchanged.
-            page_size = page_size <= 100 ? page_size : 100;
+            page_size = page_size <= MAX_PAGE_SIZE ? page_size : MAX_PAGE_SIZE;
 
             var result = new OpenAccessResultSet<LoggedEvents>();
             // Runs until the page just read is the last one. A fresh result set has page_number 0,
@@ -1797,12 +1797,7 @@ namespace GardaVia.LnlOpenAccess
             {
                 // Each row is one reader in a group, sorted by group id. Rows are folded so that
                 // each group appears once, holding all of its readers.
-                var results = conn.Query<DbReaderGroup>(@"SELECT CAST(dg.DEVICEGROUPID AS nvarchar(64)) AS [ID], dg.NAME AS [GROUPNAME], dgl.PANELID, DGL.DEVICEID AS READERID, r.READERDESC AS READERNAME
-			FROM DEVICE_GROUP dg
-			INNER JOIN DEVICE_GROUP_LINK dgl on dg.DEVICEGROUPID = dgl.DEVICEGROUPID
-			INNER JOIN READER r on r.PANELID = dgl.PANELID and r.READERID = dgl.DEVICEID
-			WHERE dg.TYPE = 0
-			ORDER BY dg.DEVICEGROUPID").ToList();
+                var results = conn.Query<DbReaderGroup>(DbReaderGroup.SQL_QUERY).ToList();
 
                 log.Debug($"Returned {results.Count} Reader Groups from PACS.");
                 foreach (var dbg in results)
@@ -1903,7 +1898,7 @@ namespace GardaVia.LnlOpenAccess
             bool monitorRtz = false;
             // If the setting is missing, monitoring stays off. When it is present, the polling
             // interval defaults to 5 minutes.
-            if (!ZenlerelSettings.TryGet("rtzmEnabled", out monitorRtz))
+            if (!ZenlerelSettings.TryGet(OaReaderTzModeMonitor.SETTINGS_ENABLED_KEY, out monitorRtz))
             {
                 log.Debug("Reader/timezone database monitoring not configured.");
                 return;
@@ -1924,7 +1919,7 @@ namespace GardaVia.LnlOpenAccess
             log.Info("reader/timezone database monitoring enabled.");
 
             int pollingMinutes = 5;
-            if (!ZenlerelSettings.TryGet("rtzmPollingMinutes", out pollingMinutes))
+            if (!ZenlerelSettings.TryGet(OaReaderTzModeMonitor.SETTINGS_POLLING_TIME_KEY, out pollingMinutes))
             {
                 log.Info("Reader/Timezone monitor polling minutes not set. Defaulting to 5 minutes.");
                 pollingMinutes = 5;
@@ -2115,7 +2110,7 @@ namespace GardaVia.LnlOpenAccess
             // The timezone monitor marks the mode changes it forces by using this text as the
             // serial number. Those events skip the stored procedure and take their function name
             // from the monitor worker.
-            if (serialNum.Equals("OaReaderTzModeMonitor"))
+            if (serialNum.Equals(OaReaderTzModeMonitor.SIMULATED_SERIALNUM))
             {
                 retVal.Initiator = ReaderModeChangeInitiator.ReaderTimezoneMonitorService;
                 retVal.FunctionName = _readerTzMonitorWorker.GetTimezoneForEvent(panelId, readerId, eventUtcTime);
@@ -2418,7 +2413,7 @@ namespace GardaVia.LnlOpenAccess
             }
 
             //determine type name
-            string theOutputType = idParts[0];
+            string theOutputType = idParts[OUTPUT_ID_TYPE];
             if (theOutputType.Equals("Lnl_ReaderOutput1"))
             {
                 outputTypeId = (int)OutputType.ReaderOutput1;
@@ -2441,15 +2436,15 @@ namespace GardaVia.LnlOpenAccess
             }
 
             //determine panel-id
-            if (!Int32.TryParse(idParts[1], out outputPanelId))
+            if (!Int32.TryParse(idParts[OUTPUT_ID_PANELID], out outputPanelId))
             {
-                throw new Exception("Error converting " + idParts[1] + " to an integer.");
+                throw new Exception("Error converting " + idParts[OUTPUT_ID_PANELID] + " to an integer.");
             }
 
             //determine device-id; to an Onguard Socket driver, a 'device' is either a reader or an output
-            if (!Int32.TryParse(idParts[2], out outputDeviceId))
+            if (!Int32.TryParse(idParts[OUTPUT_ID_DEVICEID], out outputDeviceId))
             {
-                throw new Exception("Error converting " + idParts[2] + " to an integer.");
+                throw new Exception("Error converting " + idParts[OUTPUT_ID_DEVICEID] + " to an integer.");
             }
 
             // Only the Lnl_AlarmOutput form requires a fourth sub-device part. The plain
@@ -2464,9 +2459,9 @@ namespace GardaVia.LnlOpenAccess
 
                 //determine sub-device-id
                 int subDeviceId;
-                if (!Int32.TryParse(idParts[3], out subDeviceId))
+                if (!Int32.TryParse(idParts[OUTPUT_ID_SUBDEVICEID], out subDeviceId))
                 {
-                    throw new Exception("Error converting " + idParts[3] + " to an integer.");
+                    throw new Exception("Error converting " + idParts[OUTPUT_ID_SUBDEVICEID] + " to an integer.");
                 }
                 outputSubDeviceId = subDeviceId;
             }

@@ -15,8 +15,8 @@ namespace GardaVia.LnlOpenAccess
 			set {
 				// Values above 100 are capped at 100; zero and negative values are stored
 				// unchanged.
-				if (value > 100)
-					_pageSize = 100;
+				if (value > OAContext.MAX_PAGE_SIZE)
+					_pageSize = OAContext.MAX_PAGE_SIZE;
 				else
 					_pageSize = value;
 				}

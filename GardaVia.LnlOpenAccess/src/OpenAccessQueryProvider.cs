@@ -19,7 +19,7 @@ namespace GardaVia.LnlOpenAccess
         {
             this._context = context;
             // Default page size, also the upper bound the other constructor enforces.
-            this._pageSize = 100;
+            this._pageSize = OAContext.DEFAULT_PAGE_SIZE;
         }
 
         internal OpenAccessQueryProvider(OAContext context, int page_size)
@@ -27,7 +27,7 @@ namespace GardaVia.LnlOpenAccess
             this._context = context;
             // Requests larger than 100 are clamped to 100; zero or negative sizes pass through
             // unchanged.
-            this._pageSize = page_size <= 100 ? page_size : 100;
+            this._pageSize = page_size <= OAContext.MAX_PAGE_SIZE ? page_size : OAContext.MAX_PAGE_SIZE;
         }
 
         public IQueryable CreateQuery(Expression expression)

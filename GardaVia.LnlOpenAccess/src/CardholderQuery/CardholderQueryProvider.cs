@@ -23,14 +23,14 @@ namespace GardaVia.LnlOpenAccess.CardholderQuery {
 
         internal CardholderQueryProvider(OAContext context) {
             _Context = context;
-            _PageSize = 100;
+            _PageSize = OAContext.DEFAULT_PAGE_SIZE;
         }
 
         internal CardholderQueryProvider(OAContext context, int pageSize) {
             _Context = context;
             // Page size is capped at 100, so 250 becomes 100. Values of zero or below pass through
             // unchanged.
-            _PageSize = (pageSize <= 100 ? pageSize : 100);
+            _PageSize = (pageSize <= OAContext.MAX_PAGE_SIZE ? pageSize : OAContext.MAX_PAGE_SIZE);
         }
 
         internal void SetOptions(CardholderQueryOptions opts) {
