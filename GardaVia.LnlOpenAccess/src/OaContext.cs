@@ -898,17 +898,17 @@ namespace GardaVia.LnlOpenAccess
                     // the error is logged by the catch below, which leaves the cache unchanged.
                     var propTypes = props.First(p => string.Equals("TYPE", p.PropertyName, StringComparison.InvariantCultureIgnoreCase));
                     propTypes.PossibleValues = new Dictionary<int, string>();
-                    foreach (var type1 in badgeTypes)
+                    foreach (var badgeType in badgeTypes)
                     {
                         try
                         {
                             // A badge type id that appears twice keeps its first name, and the
                             // duplicate is logged.
-                            propTypes.PossibleValues.Add(type1.Id, type1.Name);
+                            propTypes.PossibleValues.Add(badgeType.Id, badgeType.Name);
                         }
                         catch (Exception)
                         {
-                            log.Warn($"Item with ID {type1.Id} already exists. New: {type1.Name}");
+                            log.Warn($"Item with ID {badgeType.Id} already exists. New: {badgeType.Name}");
                         }
                     }
                 }
@@ -1322,9 +1322,7 @@ namespace GardaVia.LnlOpenAccess
         {
             var type = OaClassMapper.GetPacsInterfaceImplementationType(typeof(T));
 
-            var obj = Activator.CreateInstance(type);
-
-            return (T)obj;
+            return (T)Activator.CreateInstance(type);
         }
         #endregion
 
@@ -2209,8 +2207,8 @@ namespace GardaVia.LnlOpenAccess
         /// Handles panel online/offline events and calls the
         /// OnDeviceStatusChange event with the new status of the panel.
         /// </summary>
-        /// <param name="obj"></param>
-        private async void DeviceStatusChange_OnEvent(OaHardwareEvent obj)
+        /// <param name="statusEvent"></param>
+        private async void DeviceStatusChange_OnEvent(OaHardwareEvent statusEvent)
         {
             try
             {
@@ -2222,29 +2220,29 @@ namespace GardaVia.LnlOpenAccess
                 }
 
                 // Events without a panel id above zero are dropped without raising anything.
-                if (Convert.ToInt32(obj.PanelId) > 0)
+                if (Convert.ToInt32(statusEvent.PanelId) > 0)
                 {
                     DeviceStatusChangeEvent evt = new DeviceStatusChangeEvent
                     {
-                        EventLocalTime = obj.Time
+                        EventLocalTime = statusEvent.Time
                     };
 
-                    if (obj.Type == 4 && obj.SubType == 76)
+                    if (statusEvent.Type == 4 && statusEvent.SubType == 76)
                     {
                         evt.NewStatus = DeviceStatus.Online;
                     }
-                    else if (obj.Type == 4 && obj.SubType == 77)
+                    else if (statusEvent.Type == 4 && statusEvent.SubType == 77)
                     {
                         evt.NewStatus = DeviceStatus.Offline;
                     }
                     else
                     {
-                        log.Debug($"Status Change event received but not online/offline. No event will be sent. Type: {obj.Type}. Subtype: {obj.SubType}.");
+                        log.Debug($"Status Change event received but not online/offline. No event will be sent. Type: {statusEvent.Type}. Subtype: {statusEvent.SubType}.");
                         return;
                     }
                     // First throws if the panel is not found, and that exception is caught and
                     // logged below.
-                    evt.Device = ExecuteQuery<Lnl_Panel>(p => p.PanelID == obj.PanelId).First();
+                    evt.Device = ExecuteQuery<Lnl_Panel>(p => p.PanelID == statusEvent.PanelId).First();
 
                     await Task.Run(() => OnDeviceStatusChange?.Invoke(evt));
                 }
@@ -2620,26 +2618,26 @@ namespace GardaVia.LnlOpenAccess
             this.genEventQuery.StartListening();
         }
 
-        private async void GenEventQuery_OnBusinessEventReceived(OaHardwareEvent obj)
+        private async void GenEventQuery_OnBusinessEventReceived(OaHardwareEvent genericEvent)
         {
             try
             {
-                if (obj == null)
+                if (genericEvent == null)
                 {
                     return;
                 }
-                if (string.IsNullOrEmpty(obj.associated_text))
+                if (string.IsNullOrEmpty(genericEvent.associated_text))
                 {
                     return;
                 }
                 // Only events whose associated text exactly matches one of the entries in the
                 // filter list are raised.
-                if (!this.genericEventFilter.Contains(obj.associated_text))
+                if (!this.genericEventFilter.Contains(genericEvent.associated_text))
                 {
-                    log.Debug("Generic event received but text does not match filter. Event Text: " + obj.associated_text);
+                    log.Debug("Generic event received but text does not match filter. Event Text: " + genericEvent.associated_text);
                     return;
                 }
-                await Task.Run(() => OnGenericEvent?.Invoke(obj));
+                await Task.Run(() => OnGenericEvent?.Invoke(genericEvent));
             }
             catch (Exception ex)
             {

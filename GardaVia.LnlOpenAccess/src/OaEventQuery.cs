@@ -403,12 +403,12 @@ namespace GardaVia.LnlOpenAccess
             }
         }
 
-        private void HubConnection_StateChanged(StateChange obj)
+        private void HubConnection_StateChanged(StateChange stateChange)
         {
-            log.Info($"[{ListenerName}] Hub connection state changed [{obj.NewState}] on subscription ID [{SubscriptionId}]");
+            log.Info($"[{ListenerName}] Hub connection state changed [{stateChange.NewState}] on subscription ID [{SubscriptionId}]");
 
             // we now directly create subscription after StartHubConnection so connection is initially in state Connecting
-            if (obj.NewState == ConnectionState.Disconnected && obj.OldState != ConnectionState.Connecting)
+            if (stateChange.NewState == ConnectionState.Disconnected && stateChange.OldState != ConnectionState.Connecting)
             {
                 Task.Run(() => OnConnectionFromMessageBusLost());
             }

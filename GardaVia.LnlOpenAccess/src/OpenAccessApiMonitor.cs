@@ -470,12 +470,12 @@ namespace GardaVia.LnlOpenAccess
 			return retVal; 
 		}
 
-		private void PacsMonitorQry_HardwareEventReceived(OaHardwareEvent obj)
+		private void PacsMonitorQry_HardwareEventReceived(OaHardwareEvent hardwareEvent)
 		{
-			log.Debug($"Received heartbeat from PACS. Event Time: [{obj.Time}]. ID: [{obj.SerialNumber}]");
+			log.Debug($"Received heartbeat from PACS. Event Time: [{hardwareEvent.Time}]. ID: [{hardwareEvent.SerialNumber}]");
 			// Other events from the same source are ignored; only text matching the heartbeat
 			// message counts.
-			if (obj.associated_text == Config.HeartbeatMessage)
+			if (hardwareEvent.associated_text == Config.HeartbeatMessage)
 			{
 				HardwareHeartbeatReceived = true;
 				this.LastSuccess = DateTime.UtcNow;
