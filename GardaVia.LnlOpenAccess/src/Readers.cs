@@ -1,3 +1,0 @@
-namespace GardaVia.LnlOpenAccess
-{
-}
