@@ -471,7 +471,7 @@ namespace GardaVia.LnlOpenAccess
         /// </summary>
         public IAccessAssignment AssignAccess(IAccessAssignment accessAssignment, bool replace = true)
         {
-            var _obj = new Lnl_AccessLevelAssignment()
+            var assignment = new Lnl_AccessLevelAssignment()
             {
                 BadgeKey = BADGEKEY.Value,
                 AccessLevelId = accessAssignment.AccessLevelId,
@@ -495,7 +495,7 @@ namespace GardaVia.LnlOpenAccess
                 }
             }
             // This always uses OaInstance, since there is no context parameter.
-            OAContext.OaInstance.AddInstance(_obj);
+            OAContext.OaInstance.AddInstance(assignment);
             return accessAssignment;
         }
 
@@ -534,7 +534,7 @@ namespace GardaVia.LnlOpenAccess
         /// </summary>
         public void RemoveAccess(IAccessAssignment accessAssignment)
         {
-            Lnl_AccessLevelAssignment _obj = new Lnl_AccessLevelAssignment()
+            Lnl_AccessLevelAssignment assignment = new Lnl_AccessLevelAssignment()
             {
                 BadgeKey = BADGEKEY.Value,
                 AccessLevelId = accessAssignment.AccessLevelId,
@@ -542,7 +542,7 @@ namespace GardaVia.LnlOpenAccess
                 Deactivate = accessAssignment.DeactivateDate
             };
 
-            OAContext.OaInstance.DeleteInstance<Lnl_AccessLevelAssignment>(_obj);
+            OAContext.OaInstance.DeleteInstance(assignment);
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace GardaVia.LnlOpenAccess
         /// </summary>
         public Task RemoveAccessAsync(IAccessAssignment accessAssignment)
         {
-            Lnl_AccessLevelAssignment _obj = new Lnl_AccessLevelAssignment()
+            Lnl_AccessLevelAssignment assignment = new Lnl_AccessLevelAssignment()
             {
                 BadgeKey = BADGEKEY.Value,
                 AccessLevelId = accessAssignment.AccessLevelId,
@@ -558,7 +558,7 @@ namespace GardaVia.LnlOpenAccess
                 Deactivate = accessAssignment.DeactivateDate
             };
 
-            return OAContext.OaInstance.DeleteInstanceAsync(_obj);
+            return OAContext.OaInstance.DeleteInstanceAsync(assignment);
         }
 
         /// <summary>
