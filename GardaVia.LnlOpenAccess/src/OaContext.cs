@@ -1795,7 +1795,12 @@ namespace GardaVia.LnlOpenAccess
             {
                 // Each row is one reader in a group, sorted by group id. Rows are folded so that
                 // each group appears once, holding all of its readers.
-                var results = conn.Query<DbReaderGroup>(DbReaderGroup.SQL_QUERY).ToList();
+                var results = conn.Query<DbReaderGroup>(@"SELECT CAST(dg.DEVICEGROUPID AS nvarchar(64)) AS [ID], dg.NAME AS [GROUPNAME], dgl.PANELID, DGL.DEVICEID AS READERID, r.READERDESC AS READERNAME
+			FROM DEVICE_GROUP dg
+			INNER JOIN DEVICE_GROUP_LINK dgl on dg.DEVICEGROUPID = dgl.DEVICEGROUPID
+			INNER JOIN READER r on r.PANELID = dgl.PANELID and r.READERID = dgl.DEVICEID
+			WHERE dg.TYPE = 0
+			ORDER BY dg.DEVICEGROUPID").ToList();
 
                 log.Debug($"Returned {results.Count} Reader Groups from PACS.");
                 foreach (var dbg in results)
@@ -1896,7 +1901,7 @@ namespace GardaVia.LnlOpenAccess
             bool monitorRtz = false;
             // If the setting is missing, monitoring stays off. When it is present, the polling
             // interval defaults to 5 minutes.
-            if (!ZenlerelSettings.TryGet(OaReaderTzModeMonitor.SETTINGS_ENABLED_KEY, out monitorRtz))
+            if (!ZenlerelSettings.TryGet("rtzmEnabled", out monitorRtz))
             {
                 log.Debug("Reader/timezone database monitoring not configured.");
                 return;
@@ -1917,7 +1922,7 @@ namespace GardaVia.LnlOpenAccess
             log.Info("reader/timezone database monitoring enabled.");
 
             int pollingMinutes = 5;
-            if (!ZenlerelSettings.TryGet(OaReaderTzModeMonitor.SETTINGS_POLLING_TIME_KEY, out pollingMinutes))
+            if (!ZenlerelSettings.TryGet("rtzmPollingMinutes", out pollingMinutes))
             {
                 log.Info("Reader/Timezone monitor polling minutes not set. Defaulting to 5 minutes.");
                 pollingMinutes = 5;
@@ -2108,7 +2113,7 @@ namespace GardaVia.LnlOpenAccess
             // The timezone monitor marks the mode changes it forces by using this text as the
             // serial number. Those events skip the stored procedure and take their function name
             // from the monitor worker.
-            if (serialNum.Equals(OaReaderTzModeMonitor.SIMULATED_SERIALNUM))
+            if (serialNum.Equals("OaReaderTzModeMonitor"))
             {
                 retVal.Initiator = ReaderModeChangeInitiator.ReaderTimezoneMonitorService;
                 retVal.FunctionName = _readerTzMonitorWorker.GetTimezoneForEvent(panelId, readerId, eventUtcTime);
