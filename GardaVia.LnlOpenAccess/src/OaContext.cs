@@ -635,7 +635,7 @@ namespace GardaVia.LnlOpenAccess
 
             // Caps the page size at 100. Larger values are lowered to 100, while zero or negative
             // values are passed to the server unchanged.
-            page_size = page_size <= 100 ? page_size : 100;
+            page_size = page_size <= MAX_PAGE_SIZE ? page_size : MAX_PAGE_SIZE;
 
             var result = new OpenAccessResultSet<LoggedEvents>();
             // Runs until the page just read is the last one. A fresh result set has page_number 0,
@@ -898,17 +898,17 @@ namespace GardaVia.LnlOpenAccess
                     // the error is logged by the catch below, which leaves the cache unchanged.
                     var propTypes = props.First(p => string.Equals("TYPE", p.PropertyName, StringComparison.InvariantCultureIgnoreCase));
                     propTypes.PossibleValues = new Dictionary<int, string>();
-                    foreach (var type1 in badgeTypes)
+                    foreach (var badgeType in badgeTypes)
                     {
                         try
                         {
                             // A badge type id that appears twice keeps its first name, and the
                             // duplicate is logged.
-                            propTypes.PossibleValues.Add(type1.Id, type1.Name);
+                            propTypes.PossibleValues.Add(badgeType.Id, badgeType.Name);
                         }
                         catch (Exception)
                         {
-                            log.Warn($"Item with ID {type1.Id} already exists. New: {type1.Name}");
+                            log.Warn($"Item with ID {badgeType.Id} already exists. New: {badgeType.Name}");
                         }
                     }
                 }
@@ -1322,9 +1322,7 @@ namespace GardaVia.LnlOpenAccess
         {
             var type = OaClassMapper.GetPacsInterfaceImplementationType(typeof(T));
 
-            var obj = Activator.CreateInstance(type);
-
-            return (T)obj;
+            return (T)Activator.CreateInstance(type);
         }
         #endregion
 
@@ -2214,8 +2212,8 @@ namespace GardaVia.LnlOpenAccess
         /// Handles panel online/offline events and calls the
         /// OnDeviceStatusChange event with the new status of the panel.
         /// </summary>
-        /// <param name="obj"></param>
-        private async void DeviceStatusChange_OnEvent(OaHardwareEvent obj)
+        /// <param name="statusEvent"></param>
+        private async void DeviceStatusChange_OnEvent(OaHardwareEvent statusEvent)
         {
             try
             {
@@ -2227,29 +2225,29 @@ namespace GardaVia.LnlOpenAccess
                 }
 
                 // Events without a panel id above zero are dropped without raising anything.
-                if (Convert.ToInt32(obj.PanelId) > 0)
+                if (Convert.ToInt32(statusEvent.PanelId) > 0)
                 {
                     DeviceStatusChangeEvent evt = new DeviceStatusChangeEvent
                     {
-                        EventLocalTime = obj.Time
+                        EventLocalTime = statusEvent.Time
                     };
 
-                    if (obj.Type == 4 && obj.SubType == 76)
+                    if (statusEvent.Type == 4 && statusEvent.SubType == 76)
                     {
                         evt.NewStatus = DeviceStatus.Online;
                     }
-                    else if (obj.Type == 4 && obj.SubType == 77)
+                    else if (statusEvent.Type == 4 && statusEvent.SubType == 77)
                     {
                         evt.NewStatus = DeviceStatus.Offline;
                     }
                     else
                     {
-                        log.Debug($"Status Change event received but not online/offline. No event will be sent. Type: {obj.Type}. Subtype: {obj.SubType}.");
+                        log.Debug($"Status Change event received but not online/offline. No event will be sent. Type: {statusEvent.Type}. Subtype: {statusEvent.SubType}.");
                         return;
                     }
                     // First throws if the panel is not found, and that exception is caught and
                     // logged below.
-                    evt.Device = ExecuteQuery<Lnl_Panel>(p => p.PanelID == obj.PanelId).First();
+                    evt.Device = ExecuteQuery<Lnl_Panel>(p => p.PanelID == statusEvent.PanelId).First();
 
                     await Task.Run(() => OnDeviceStatusChange?.Invoke(evt));
                 }
@@ -2418,7 +2416,7 @@ namespace GardaVia.LnlOpenAccess
             }
 
             //determine type name
-            string theOutputType = idParts[0];
+            string theOutputType = idParts[OUTPUT_ID_TYPE];
             if (theOutputType.Equals("Lnl_ReaderOutput1"))
             {
                 outputTypeId = (int)OutputType.ReaderOutput1;
@@ -2441,15 +2439,15 @@ namespace GardaVia.LnlOpenAccess
             }
 
             //determine panel-id
-            if (!Int32.TryParse(idParts[1], out outputPanelId))
+            if (!Int32.TryParse(idParts[OUTPUT_ID_PANELID], out outputPanelId))
             {
-                throw new Exception("Error converting " + idParts[1] + " to an integer.");
+                throw new Exception("Error converting " + idParts[OUTPUT_ID_PANELID] + " to an integer.");
             }
 
             //determine device-id; to an Onguard Socket driver, a 'device' is either a reader or an output
-            if (!Int32.TryParse(idParts[2], out outputDeviceId))
+            if (!Int32.TryParse(idParts[OUTPUT_ID_DEVICEID], out outputDeviceId))
             {
-                throw new Exception("Error converting " + idParts[2] + " to an integer.");
+                throw new Exception("Error converting " + idParts[OUTPUT_ID_DEVICEID] + " to an integer.");
             }
 
             // Only the Lnl_AlarmOutput form requires a fourth sub-device part. The plain
@@ -2464,9 +2462,9 @@ namespace GardaVia.LnlOpenAccess
 
                 //determine sub-device-id
                 int subDeviceId;
-                if (!Int32.TryParse(idParts[3], out subDeviceId))
+                if (!Int32.TryParse(idParts[OUTPUT_ID_SUBDEVICEID], out subDeviceId))
                 {
-                    throw new Exception("Error converting " + idParts[3] + " to an integer.");
+                    throw new Exception("Error converting " + idParts[OUTPUT_ID_SUBDEVICEID] + " to an integer.");
                 }
                 outputSubDeviceId = subDeviceId;
             }
@@ -2625,26 +2623,26 @@ namespace GardaVia.LnlOpenAccess
             this.genEventQuery.StartListening();
         }
 
-        private async void GenEventQuery_OnBusinessEventReceived(OaHardwareEvent obj)
+        private async void GenEventQuery_OnBusinessEventReceived(OaHardwareEvent genericEvent)
         {
             try
             {
-                if (obj == null)
+                if (genericEvent == null)
                 {
                     return;
                 }
-                if (string.IsNullOrEmpty(obj.associated_text))
+                if (string.IsNullOrEmpty(genericEvent.associated_text))
                 {
                     return;
                 }
                 // Only events whose associated text exactly matches one of the entries in the
                 // filter list are raised.
-                if (!this.genericEventFilter.Contains(obj.associated_text))
+                if (!this.genericEventFilter.Contains(genericEvent.associated_text))
                 {
-                    log.Debug("Generic event received but text does not match filter. Event Text: " + obj.associated_text);
+                    log.Debug("Generic event received but text does not match filter. Event Text: " + genericEvent.associated_text);
                     return;
                 }
-                await Task.Run(() => OnGenericEvent?.Invoke(obj));
+                await Task.Run(() => OnGenericEvent?.Invoke(genericEvent));
             }
             catch (Exception ex)
             {
