@@ -270,10 +270,10 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (Exception aex) when (GetHttpError(aex) != null)
+            catch (Exception ex) when (GetHttpError(ex) != null)
             {
-                log.Error("Error received in web request.", aex);
-                var fex = GetHttpError(aex);
+                log.Error("Error received in web request.", ex);
+                var fex = GetHttpError(ex);
 
                 // Strip the token from the exception message to prevent logging it (prevents token sniffing)
                 RemoveTokenFromException(fex);
@@ -315,7 +315,7 @@ namespace GardaVia.CCure
             {
                 log.Debug("No session to logout.");
 
-                return await Task.FromResult(true);
+                return true;
             }
             var req = _baseUrl.AppendPathSegments("Authenticate", "Logout")
                     .WithHeader("session-id", SessionId)
@@ -354,7 +354,7 @@ namespace GardaVia.CCure
                 return false;
 
             }
-            catch (Exception aex) when (GetHttpError(aex)?.StatusCode == (int)HttpStatusCode.Unauthorized)
+            catch (Exception ex) when (GetHttpError(ex)?.StatusCode == (int)HttpStatusCode.Unauthorized)
             {
                 log.Debug("Unauthorized on logout - not logged in.");
                 return true;
@@ -549,7 +549,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == (int)HttpStatusCode.Unauthorized && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -645,7 +645,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == (int)HttpStatusCode.Unauthorized && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -761,7 +761,7 @@ namespace GardaVia.CCure
                 return GenericClassConverter.ConvertJsonToClass(commandAttribute?.ReturnType != null ? typeof(List<>).MakeGenericType(commandAttribute.ReturnType) : typeof(T), respString);
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == (int)HttpStatusCode.Unauthorized && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -890,7 +890,7 @@ namespace GardaVia.CCure
                 throw new Exception("Unexpected value as object ID. Expected Int32, got [" + objectId + "]");
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == (int)HttpStatusCode.Unauthorized && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -985,7 +985,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == (int)HttpStatusCode.Unauthorized && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -1082,7 +1082,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == (int)HttpStatusCode.Unauthorized && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
@@ -1196,7 +1196,7 @@ namespace GardaVia.CCure
                 return true;
 
             }
-            catch (FlurlHttpException fhe) when (fhe.StatusCode == 401 && !isRetry)
+            catch (FlurlHttpException fhe) when (fhe.StatusCode == (int)HttpStatusCode.Unauthorized && !isRetry)
             {
                 log.Info("Error received was Unauthorized. Will try to login then try again.");
                 bool isLoggedIn = await Login();
