@@ -191,8 +191,7 @@ namespace GardaVia.CCure
             }
             else
             {
-                object _result = Activator.CreateInstance(_instType);
-                return (T)_result;
+                return (T)Activator.CreateInstance(_instType);
             }
         }
 
@@ -309,8 +308,7 @@ namespace GardaVia.CCure
                 _request.StartTime = e.StartTime.Value;
             if (e.EndTime.HasValue)
                 _request.EndTime = e.EndTime.Value;
-            bool _requestResult = await WebClient.Post<ExecuteActionRequest>(_request);
-            return _requestResult;
+            return await WebClient.Post(_request);
         }
 
         public async Task<bool> ActivateEventAsync(CCure.ObjectModel.EventActionArgs e)
@@ -325,8 +323,7 @@ namespace GardaVia.CCure
                 _request.StartTime = e.StartTime.Value;
             if (e.EndTime.HasValue)
                 _request.EndTime = e.EndTime.Value;
-            bool _requestResult = await WebClient.Post<ExecuteActionRequest>(_request);
-            return _requestResult;
+            return await WebClient.Post(_request);
         }
 
         public async Task<bool> DeactivateEventAsync(CCure.ObjectModel.EventActionArgs e)
@@ -341,8 +338,7 @@ namespace GardaVia.CCure
                 _request.StartTime = e.StartTime.Value;
             if (e.EndTime.HasValue)
                 _request.EndTime = e.EndTime.Value;
-            bool _requestResult = await WebClient.Post<ExecuteActionRequest>(_request);
-            return _requestResult;
+            return await WebClient.Post(_request);
         }
 
         public async Task<bool> LatchEventAsync(CCure.ObjectModel.EventActionArgs e)
@@ -357,8 +353,7 @@ namespace GardaVia.CCure
                 _request.StartTime = e.StartTime.Value;
             if (e.EndTime.HasValue)
                 _request.EndTime = e.EndTime.Value;
-            bool _requestResult = await WebClient.Post<ExecuteActionRequest>(_request);
-            return _requestResult;
+            return await WebClient.Post(_request);
         }
 
         public async Task<bool> UnLatchEventAsync(CCure.ObjectModel.EventActionArgs e)
@@ -373,8 +368,7 @@ namespace GardaVia.CCure
                 _request.StartTime = e.StartTime.Value;
             if (e.EndTime.HasValue)
                 _request.EndTime = e.EndTime.Value;
-            bool _requestResult = await WebClient.Post<ExecuteActionRequest>(_request);
-            return _requestResult;
+            return await WebClient.Post(_request);
         }
 
         public void AttachEventLogMessage(CCure.ObjectModel.PersistEventLogMessage msg)
@@ -432,9 +426,7 @@ namespace GardaVia.CCure
                 FromDate = fromTime,
                 ToDate = toTime
             };
-            var _result = await WebClient.PostWithReturn<HistoricEventRequest>(_request);
-            List<JournalEvent> _historicEvents = _result as List<JournalEvent>;
-            return _historicEvents;
+            return await WebClient.PostWithReturn(_request) as List<JournalEvent>;
         }
 
         #region ReaderModes
@@ -678,29 +670,24 @@ namespace GardaVia.CCure
 
         public async Task<bool> AssignAccessAsync(AssignAccessRequest request)
         {
-            var _response = await WebClient.Post<AssignAccessRequest>(request);
-            return _response;
+            return await WebClient.Post(request);
         }
 
         public async Task<bool> RemoveAccessAsync(UnassignAccessRequest request)
         {
-            var _response = await WebClient.Post<UnassignAccessRequest>(request);
-            return _response;
+            return await WebClient.Post(request);
         }
 
 
 
         public async Task<bool> AddCardholderPhotoAsync(AddPersonnelImageRequest request)
         {
-            var _response = await WebClient.Post<AddPersonnelImageRequest>(request);
-            return _response;
+            return await WebClient.Post(request);
         }
 
         public async Task<List<JournalEvent>> GetHistoricEventsAsync(HistoricEventRequest request)
         {
-            var _result = await WebClient.PostWithReturn<HistoricEventRequest>(request);
-            List<JournalEvent> _historicEvents = _result as List<JournalEvent>;
-            return _historicEvents;
+            return await WebClient.PostWithReturn(request) as List<JournalEvent>;
         }
 
         #region Non-Implemented Methods
