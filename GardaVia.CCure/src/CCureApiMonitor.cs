@@ -67,11 +67,11 @@ namespace GardaVia.CCure
         /// Only a faulted run is restarted, and only when no stop was asked for; a normal exit
         /// after StopMonitoring ends here.
         /// </summary>
-        private async Task StartMonitoringCompleted(Task obj)
+        private async Task StartMonitoringCompleted(Task monitorTask)
         {
-            if (obj.IsFaulted)
+            if (monitorTask.IsFaulted)
             {
-                log.Error("Error running CCure API Monitoring task.", obj.Exception);
+                log.Error("Error running CCure API Monitoring task.", monitorTask.Exception);
                 if (!CancelRequested)
                 {
                     try
@@ -257,7 +257,7 @@ namespace GardaVia.CCure
             {
                 if (_pacsMonitorQry == null)
                 {
-                    _pacsMonitorQry = new CCureHardwareEventQuery<JournalGenericEvent>((AccessControlContext)_context,
+                    _pacsMonitorQry = new CCureHardwareEventQuery<JournalGenericEvent>(_context,
                         j => j.Description == this.Config.HeartbeatMessage);
                     _pacsMonitorQry.ListenerName = "CCureApiMonitor";
                     _pacsMonitorQry.HardwareEventReceived += PacsMonitorQry_HardwareEventReceived;

@@ -475,14 +475,14 @@ namespace GardaVia.CCure
         /// This is an event handler, so it is async void. The try/catch keeps a failure here from
         /// escaping as an unobserved exception on the listener's thread.
         /// </summary>
-        private async void ReaderStatusChangeEventReceived(CCureReaderModeChangeEvent obj)
+        private async void ReaderStatusChangeEventReceived(CCureReaderModeChangeEvent modeChangeEvent)
         {
             try
             {
                 ReaderModeChangeEvent args = new ReaderModeChangeEvent();
-                args.Reader = obj.Reader;
-                args.Time = obj.UtcTime;
-                args.ReaderMode = obj.ReaderMode;
+                args.Reader = modeChangeEvent.Reader;
+                args.Time = modeChangeEvent.UtcTime;
+                args.ReaderMode = modeChangeEvent.ReaderMode;
                 // Subscribers run on the thread pool, so a slow handler does not hold up the
                 // listener delivering the next event. An exception thrown by a subscriber is
                 // awaited here and is logged by the catch below.
