@@ -8,24 +8,24 @@ namespace GardaVia.CCure
     {
         internal static Type GetPacsInterfaceImplementationType(Type interfaceType)
         {
-            Assembly me = Assembly.GetExecutingAssembly();
-            Type[] asTypes = me.GetExportedTypes();
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            Type[] exportedTypes = assembly.GetExportedTypes();
 
             // Picks the first exported type of this assembly that can be assigned to the
             // interface, which may be the interface itself if it comes first.
-            var asType = asTypes.FirstOrDefault(interfaceType.IsAssignableFrom);
+            var implementationType = exportedTypes.FirstOrDefault(interfaceType.IsAssignableFrom);
 
             // With no match, the interface type itself is returned, never null.
-            return asType ?? interfaceType;
+            return implementationType ?? interfaceType;
         }
 
-        internal static object[] GetCustomAttributes(Type objType, Type attribTybe = null)
+        internal static object[] GetCustomAttributes(Type objType, Type attribType = null)
         {
             // With no attribute type given the result is null rather than an empty array.
-            if (attribTybe == null)
+            if (attribType == null)
                 return null;
             else
-                return objType.GetCustomAttributes(attribTybe, false);
+                return objType.GetCustomAttributes(attribType, false);
         }
     }
 }

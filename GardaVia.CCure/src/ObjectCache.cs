@@ -65,7 +65,7 @@ internal static class ObjectCache
 	/// Values of any type share one map keyed by GUID string, so a later set under the same GUID
 	/// replaces an object of another type.
 	/// </summary>
-	private static readonly ConcurrentDictionary<string, object> _keyValuePairs = new ConcurrentDictionary<string, object>();
+	private static readonly ConcurrentDictionary<string, object> _guidToObjectMap = new ConcurrentDictionary<string, object>();
 
 	internal static Reader? GetCachedReader(string doorGuid, AccessDirection direction)
 	{
@@ -145,7 +145,7 @@ internal static class ObjectCache
 	{
 		// Last write wins; a null value can be stored, and a later get then returns null just as
 		// for a miss.
-		_keyValuePairs.AddOrUpdate(key, obj, (k, oldValue) => obj);
+		_guidToObjectMap.AddOrUpdate(key, obj, (k, oldValue) => obj);
 	}
 
 	/// <summary>
@@ -158,7 +158,7 @@ internal static class ObjectCache
 	{
 		// A stored value of another type also yields null through the "as" cast, so callers cannot
 		// tell a type mismatch from a miss.
-		if (_keyValuePairs.TryGetValue(key, out var value))
+		if (_guidToObjectMap.TryGetValue(key, out var value))
 			return value as T;
 		return null;
 	}
