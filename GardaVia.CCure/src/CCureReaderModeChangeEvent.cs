@@ -39,8 +39,7 @@ namespace GardaVia.CCure
             {
                 // The state code text must match a DoorAccessModes member name or a numeric value,
                 // or Enum.Parse throws.
-                string modeString = this.XmlMessage.StateCode.Value;
-                return (DoorAccessModes)Enum.Parse(typeof(DoorAccessModes), modeString); 
+                return (DoorAccessModes)Enum.Parse(typeof(DoorAccessModes), this.XmlMessage.StateCode.Value); 
             }
             set
             {

@@ -34,8 +34,7 @@ namespace GardaVia.CCure
         /// </summary>
         public List<CardFormatField> GetCardFormatFields()
         {
-            List<CardFormatField> lst = AccessControlContext.Instance.ExecuteQuery<CardFormatField>(f => f.CardFormatID == ObjectID).ToList();
-            return lst;
+            return AccessControlContext.Instance.ExecuteQuery<CardFormatField>(f => f.CardFormatID == ObjectID).ToList();
         }
     }
 }

@@ -101,15 +101,15 @@ namespace GardaVia.CCure
                 {
                     // The offset is taken for the current moment, so it follows whatever daylight
                     // saving is in force now.
-                    var time = zone.GetUtcOffset(DateTime.Now);
-                    return time.TotalMinutes.ToString();
+                    var offset = zone.GetUtcOffset(DateTime.Now);
+                    return offset.TotalMinutes.ToString();
                 }
             }
 
             // Used when the timezone record is missing or its zone is unknown on this host.
-            var localTime = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+            var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
 
-            return localTime.TotalMinutes.ToString();
+            return localOffset.TotalMinutes.ToString();
         }
 
         /// <summary>
@@ -150,8 +150,7 @@ namespace GardaVia.CCure
         public async Task<IEnumerable<IReader>> GetReadersAsync()
         {
             // Materialised into a list here, unlike the synchronous GetReaders.
-            var readers = await AccessControlContext.Instance.ExecuteQuery<Reader>(r => r.ControllerID == this.ObjectID).ToListAsync();
-            return readers;
+            return await AccessControlContext.Instance.ExecuteQuery<Reader>(r => r.ControllerID == this.ObjectID).ToListAsync();
         }
         void IPanel.UpdateHardwareStatus()
         {

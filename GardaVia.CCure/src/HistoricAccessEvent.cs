@@ -93,7 +93,7 @@ namespace GardaVia.CCure
         /// <summary>
         /// Null when no cardholder can be resolved, because GetPersonnel can return null.
         /// </summary>
-        public string CardholderInternalId { get { var p = GetPersonnel(true);  return p?.ObjectID.ToString(); } set => throw new NotSupportedException(); }
+        public string CardholderInternalId { get { return GetPersonnel(true)?.ObjectID.ToString(); } set => throw new NotSupportedException(); }
 
         public IBadge GetBadge()
         {
@@ -184,7 +184,7 @@ namespace GardaVia.CCure
                     _panel = r.GetPanel() as Controller;
                     if (_panel!=null)
                     {
-                        ObjectCache.SetCacheObjectByObjectId<Controller>(_panel.ObjectID, _panel);
+                        ObjectCache.SetCacheObjectByObjectId(_panel.ObjectID, _panel);
                     }
                 }
                 return _panel;
@@ -210,10 +210,10 @@ namespace GardaVia.CCure
                 }
                 // The cache is keyed by door GUID plus direction, because a door's In and Out
                 // readers differ.
-                var readerX=ObjectCache.GetCachedReader(doorId, direction);
-                if (readerX != null)
+                var cachedReader=ObjectCache.GetCachedReader(doorId, direction);
+                if (cachedReader != null)
                 {
-                    _reader = readerX;
+                    _reader = cachedReader;
                     return _reader;
                 }
 
@@ -224,7 +224,7 @@ namespace GardaVia.CCure
                     door = AccessControlContext.Instance.ExecuteQuery<Door>(d => d.GUID == doorId).FirstOrDefault();
                     // A miss is cached too (door may be null), so a later event at the same
                     // unknown door may skip the query.
-                    ObjectCache.SetCacheObjectByGuid<Door>(doorId, door);
+                    ObjectCache.SetCacheObjectByGuid(doorId, door);
                 }
 
                 if (door == null)
@@ -273,8 +273,8 @@ namespace GardaVia.CCure
                 if (_reader!=null)
                 {
                     ObjectCache.SetCachedReader(doorId, direction, _reader);
-                    ObjectCache.SetCacheObjectByObjectId<Reader>(_reader.ObjectID, _reader);
-                    ObjectCache.SetCacheObjectByGuid<Reader>(_reader.ReaderID, _reader);
+                    ObjectCache.SetCacheObjectByObjectId(_reader.ObjectID, _reader);
+                    ObjectCache.SetCacheObjectByGuid(_reader.ReaderID, _reader);
                 }
             }
             catch (Exception ex)

@@ -71,8 +71,7 @@ namespace GardaVia.CCure
             // of -120 turns 10:00 UTC into 12:00. Throws if the offset is null.
             get
             {
-                DateTime fromTime = this.MessageUTC;
-                return fromTime.AddMinutes((-1) * this.MessageLocaleOffset.Value);
+                return this.MessageUTC.AddMinutes((-1) * this.MessageLocaleOffset.Value);
             }
             set => throw new NotImplementedException();
         }

@@ -86,9 +86,9 @@ namespace GardaVia.CCure
 
         public IEnumerable<IBadge> GetBadges()
         {
-            var card = GetCardholder();
+            var cardholder = GetCardholder();
             // Each call runs a fresh cardholder query before reading its badges.
-            return card.Badges;
+            return cardholder.Badges;
         }
     }
 }
