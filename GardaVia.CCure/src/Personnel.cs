@@ -373,11 +373,11 @@ namespace GardaVia.CCure
                 throw new ArgumentNullException(nameof(credential));
             }
 
-            List<string> objFields = new List<string>();
-            List<string> cObjVals = new List<string>();
+            List<string> childFieldNames = new List<string>();
+            List<string> childFieldValues = new List<string>();
             // Properties marked ChildPersistRequired are always sent, even when the caller did not
             // list them; a null value goes out as an empty string.
-            System.Collections.Generic.IEnumerable<System.Reflection.PropertyInfo> requiredProps = typeof(Credential).GetProperties().Where(p => p.GetCustomAttributes(typeof(ChildPersistRequiredAttribute), false).Any());
+            IEnumerable<PropertyInfo> requiredProps = typeof(Credential).GetProperties().Where(p => p.GetCustomAttributes(typeof(ChildPersistRequiredAttribute), false).Any());
             foreach (PropertyInfo propInfo in requiredProps)
             {
                 object propVal = propInfo.GetValue(credential);
@@ -389,8 +389,8 @@ namespace GardaVia.CCure
                 {
                     srvPropName = ((ApiField)apiFieldAttr).Name;
                 }
-                objFields.Add(srvPropName);
-                cObjVals.Add(strPropVal);
+                childFieldNames.Add(srvPropName);
+                childFieldValues.Add(strPropVal);
             }
 
             foreach (var fldToSetStr in fieldsToSet)
@@ -414,7 +414,7 @@ namespace GardaVia.CCure
                 }
                 // API names are compared case-insensitively, so a field already added as required,
                 // or named twice in fieldsToSet, is sent once with its first value.
-                if (!objFields.Any(f => f.Equals(apiFieldName, StringComparison.OrdinalIgnoreCase)))
+                if (!childFieldNames.Any(f => f.Equals(apiFieldName, StringComparison.OrdinalIgnoreCase)))
                 {
                     object fldVal = fldToSet.GetValue(credential);
                     string strPropVal = string.Empty;
@@ -432,17 +432,16 @@ namespace GardaVia.CCure
                             strPropVal = fldVal.ToString();
                         }
                     }
-                    objFields.Add(apiFieldName);
-                    cObjVals.Add(strPropVal);
+                    childFieldNames.Add(apiFieldName);
+                    childFieldValues.Add(strPropVal);
                 }
             }
 
             var webClient = CCureContext.CCureInstance.WebClient;
-            // objFields and cObjVals are parallel arrays: index i of one names the value at index
-            // i of the other. The task is returned unawaited, so server errors surface only when
-            // the caller awaits it.
-            var assignTask = webClient.PersistToContainer<Personnel>(ObjectID, typeof(Credential), objFields.ToArray(), cObjVals.ToArray(), false);
-            return assignTask;
+            // childFieldNames and childFieldValues are parallel arrays: index i of one names the
+            // value at index i of the other. The task is returned unawaited, so server errors
+            // surface only when the caller awaits it.
+            return webClient.PersistToContainer<Personnel>(ObjectID, typeof(Credential), childFieldNames.ToArray(), childFieldValues.ToArray(), false);
         }
 
         public async Task<bool> AssignPhotoAsync(string photoBase64, bool removeExisting)
@@ -488,8 +487,7 @@ namespace GardaVia.CCure
             childFieldNames.Add("Image");
             childFieldValues.Add(photoBase64);
 
-            var rslt = await CCureContext.CCureInstance.WebClient.PersistToContainer<Personnel>(ObjectID, typeof(Image), childFieldNames.ToArray(), childFieldValues.ToArray(), false);
-            return rslt;
+            return await CCureContext.CCureInstance.WebClient.PersistToContainer<Personnel>(ObjectID, typeof(Image), childFieldNames.ToArray(), childFieldValues.ToArray(), false);
         }
 
         public async Task RemovePrimaryPhotoAsync(bool allowDeleteMultiple = false)
