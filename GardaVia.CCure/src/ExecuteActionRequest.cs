@@ -51,38 +51,38 @@ namespace GardaVia.CCure
         /// </summary>
         public List<KeyValuePair<string, string>> GetFormData()
         {
-            var arr = new List<KeyValuePair<string, string>>();
-            arr.Add(new KeyValuePair<string, string>("SourceName", SourceName));
-            arr.Add(new KeyValuePair<string, string>("PropertyNames[]", "TargetType"));
-            arr.Add(new KeyValuePair<string, string>("PropertyNames[]", "TargetID"));
-            arr.Add(new KeyValuePair<string, string>("PropertyNames[]", "Priority"));
+            var formData = new List<KeyValuePair<string, string>>();
+            formData.Add(new KeyValuePair<string, string>("SourceName", SourceName));
+            formData.Add(new KeyValuePair<string, string>("PropertyNames[]", "TargetType"));
+            formData.Add(new KeyValuePair<string, string>("PropertyNames[]", "TargetID"));
+            formData.Add(new KeyValuePair<string, string>("PropertyNames[]", "Priority"));
             // StartTime and EndTime are sent only when they have a value, in both arrays, which
             // keeps the two arrays the same length.
             if (StartTime.HasValue)
             {
-                arr.Add(new KeyValuePair<string, string>("PropertyNames[]", "StartTime"));
+                formData.Add(new KeyValuePair<string, string>("PropertyNames[]", "StartTime"));
             }
             if (EndTime.HasValue)
             {
-                arr.Add(new KeyValuePair<string, string>("PropertyNames[]", "EndTime"));
+                formData.Add(new KeyValuePair<string, string>("PropertyNames[]", "EndTime"));
             }
-            arr.Add(new KeyValuePair<string, string>("PropertyNames[]", "Instructions"));
-            arr.Add(new KeyValuePair<string, string>("PropertyValues[]", TargetType));
-            arr.Add(new KeyValuePair<string, string>("PropertyValues[]", TargetID));
-            arr.Add(new KeyValuePair<string, string>("PropertyValues[]", Priority.ToString()));
+            formData.Add(new KeyValuePair<string, string>("PropertyNames[]", "Instructions"));
+            formData.Add(new KeyValuePair<string, string>("PropertyValues[]", TargetType));
+            formData.Add(new KeyValuePair<string, string>("PropertyValues[]", TargetID));
+            formData.Add(new KeyValuePair<string, string>("PropertyValues[]", Priority.ToString()));
 
             if (StartTime.HasValue)
             {
                 // The date is written month first with a 24-hour clock, for example 03/07/2024
                 // 14:05:00, with slashes whatever the current culture; no time zone is added.
-                arr.Add(new KeyValuePair<string, string>("PropertyValues[]", StartTime.Value.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)));
+                formData.Add(new KeyValuePair<string, string>("PropertyValues[]", StartTime.Value.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)));
             }
             if (EndTime.HasValue)
             {
-                arr.Add(new KeyValuePair<string, string>("PropertyValues[]", EndTime.Value.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)));
+                formData.Add(new KeyValuePair<string, string>("PropertyValues[]", EndTime.Value.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)));
             }
-            arr.Add(new KeyValuePair<string, string>("PropertyValues[]", Instructions));
-            return arr;
+            formData.Add(new KeyValuePair<string, string>("PropertyValues[]", Instructions));
+            return formData;
         }
 
         public Dictionary<string, string> GetQueryParams()

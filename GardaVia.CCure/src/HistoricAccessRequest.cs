@@ -24,16 +24,16 @@ namespace GardaVia.CCure
 
         public List<KeyValuePair<string, string>> GetFormData()
         {
-            var arr = new List<KeyValuePair<string, string>>();
-            arr.Add(new KeyValuePair<string, string>("MessageType", MessageType));
+            var formData = new List<KeyValuePair<string, string>>();
+            formData.Add(new KeyValuePair<string, string>("MessageType", MessageType));
             // The dates are formatted as they are, with a literal Z appended, and are not
             // converted first. Pass UTC values or the window will be shifted.
-            arr.Add(new KeyValuePair<string, string>("fromDate", FromDate.ToString("yyyy-MM-ddTHH:mm:ssZ")));
-            arr.Add(new KeyValuePair<string, string>("toDate", ToDate.ToString("yyyy-MM-ddTHH:mm:ssZ")));
-            arr.Add(new KeyValuePair<string, string>("PageSize", PageSize.ToString()));
-            arr.Add(new KeyValuePair<string, string>("PageNumber", PageNumber.ToString()));
-            arr.Add(new KeyValuePair<string, string>("SearchType", SearchType));
-            return arr;
+            formData.Add(new KeyValuePair<string, string>("fromDate", FromDate.ToString("yyyy-MM-ddTHH:mm:ssZ")));
+            formData.Add(new KeyValuePair<string, string>("toDate", ToDate.ToString("yyyy-MM-ddTHH:mm:ssZ")));
+            formData.Add(new KeyValuePair<string, string>("PageSize", PageSize.ToString()));
+            formData.Add(new KeyValuePair<string, string>("PageNumber", PageNumber.ToString()));
+            formData.Add(new KeyValuePair<string, string>("SearchType", SearchType));
+            return formData;
         }
 
         /// <summary>

@@ -17,18 +17,18 @@ namespace GardaVia.CCure
 
         public List<KeyValuePair<string, string>> GetFormData()
         {
-            var arr = new List<KeyValuePair<string, string>>();
-            arr.Add(new KeyValuePair<string, string>("MessageType", MessageType));
+            var formData = new List<KeyValuePair<string, string>>();
+            formData.Add(new KeyValuePair<string, string>("MessageType", MessageType));
             // A literal Z is appended without converting the value, so FromDate and ToDate must
             // already be in UTC.
-            arr.Add(new KeyValuePair<string, string>("fromDate", FromDate.ToString("yyyy-MM-ddTHH:mm:ssZ")));
-            arr.Add(new KeyValuePair<string, string>("toDate", ToDate.ToString("yyyy-MM-ddTHH:mm:ssZ")));
-            arr.Add(new KeyValuePair<string, string>("PageSize", PageSize.ToString()));
-            arr.Add(new KeyValuePair<string, string>("PageNumber", PageNumber.ToString()));
-            arr.Add(new KeyValuePair<string, string>("SearchType", SearchType));
+            formData.Add(new KeyValuePair<string, string>("fromDate", FromDate.ToString("yyyy-MM-ddTHH:mm:ssZ")));
+            formData.Add(new KeyValuePair<string, string>("toDate", ToDate.ToString("yyyy-MM-ddTHH:mm:ssZ")));
+            formData.Add(new KeyValuePair<string, string>("PageSize", PageSize.ToString()));
+            formData.Add(new KeyValuePair<string, string>("PageNumber", PageNumber.ToString()));
+            formData.Add(new KeyValuePair<string, string>("SearchType", SearchType));
             // ObjectType is always sent. Its default is an empty string.
-            arr.Add(new KeyValuePair<string, string>("ObjectType", ObjectType));
-            return arr;
+            formData.Add(new KeyValuePair<string, string>("ObjectType", ObjectType));
+            return formData;
         }
 
         public Dictionary<string, string> GetQueryParams()
