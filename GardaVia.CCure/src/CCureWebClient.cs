@@ -1286,12 +1286,12 @@ namespace GardaVia.CCure
         /// </summary>
         private void RemoveTokenFromException(Flurl.Http.FlurlHttpException flurlHttpException)
         {
-            System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"http[^\s]+");
-            if (r.IsMatch(flurlHttpException.Message))
+            System.Text.RegularExpressions.Regex urlRegex = new System.Text.RegularExpressions.Regex(@"http[^\s]+");
+            if (urlRegex.IsMatch(flurlHttpException.Message))
             {
-                var m = r.Match(flurlHttpException.Message);
-                Url u = GetLoggedUrl(new Url(m.Value));
-                var repStr = r.Replace(flurlHttpException.Message, u);
+                var urlMatch = urlRegex.Match(flurlHttpException.Message);
+                Url loggedUrl = GetLoggedUrl(new Url(urlMatch.Value));
+                var repStr = urlRegex.Replace(flurlHttpException.Message, loggedUrl);
 
                 // Each "?." step quietly skips the write when the type or field lookup returns
                 // null, so a change to the exception's internal layout leaves the token unmasked
